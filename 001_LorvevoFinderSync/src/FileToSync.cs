@@ -6,10 +6,12 @@
 using System;
 using SQLite;
 
-namespace Lorvevo.FinderSync;
+namespace Lorvevo.Models.Database;
 
 public class FileToSync
 {
+    public const int NotToSync = (int)FileToSyncStatus.NotSynched;
+
     /// <summary>
     /// Id stays 0 on a new object until sqlite-net inserts it, then holds the generated key.
     /// </summary>

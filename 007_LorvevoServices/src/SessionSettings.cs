@@ -1,5 +1,3 @@
-using Lorvevo.Services.Enums;
-
 namespace Lorvevo.Services
 {
     /// <summary>

@@ -22,10 +22,11 @@ namespace Lorvevo.Database
         {
             Mobile,
             Windows,
-            Mac
+            Mac,
+            Desktop = Windows
         }
 
-        public LorvevoDatabase(DatabaseDeviceType deviceType, bool isFirstLaunchEver) : base(isFirstLaunchEver)
+        public LorvevoDatabase(DatabaseDeviceType deviceType, bool isFirstLaunchEver = false) : base(isFirstLaunchEver)
         {
             // Define database path
             var databasePath = string.Empty;
@@ -97,8 +98,8 @@ namespace Lorvevo.Database
                             await LorvevoCommonDatabase.Database.DeleteAllAsync<Checksum>();
                             await LorvevoCommonDatabase.Database.DeleteAllAsync<UserPreferences>();
                         }
-                        SetInitialized();
                     }
+                    SetInitialized();
                 }
             }
             catch (Exception)

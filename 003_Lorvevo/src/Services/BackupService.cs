@@ -27,7 +27,7 @@ namespace Lorvevo.Services
         private const string SYNC_DB_FILENAME = "syncDB.db3";
         private const string FOLDER_HIDDEN_FILENAME = "folder_info.json";
 
-        public static readonly List<string> ImageExtensions = new List<string> {".jpg", ".jpeg", ".png", ".gif", ".tiff", ".tif", ".pdf", ".psd", ".eps", ".ai", ".avi", ".mpg", ".mpeg", ".m4v", ".wmv", ".mov", ".mp4", ".raw", ".tif", ".raf", ".crw", ".cr2", ".k25", ".kdc", ".dcs", ".dcr", ".drf", ".mrw", ".nef", ".orf", ".dng", ".ptx", ".pef", ".arw", ".srf", ".sr2", ".x3f", ".erf", ".mes", ".mos", ".cap", ".iiq", ".r3d", ".fff", ".pxn", ".bay", ".rwl", ".rw2", ".3gp", ".mts", ".m2ts", ".flv", ".3fr", ".heic", ".cr3" };
+        public static readonly List<string> ImageExtensions = Utils.ImageExtensions;
 
         #endregion
 

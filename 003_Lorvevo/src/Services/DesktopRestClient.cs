@@ -31,7 +31,7 @@ namespace Lorvevo.Services
 		/// rather than only at the start.
 		/// </summary>
 		protected override bool IsConnected => _hasInternetConnectionDel.Invoke();
-		public string AppHostUrlPath => $"https://www.{EnvPrefix}photoshare.example/tools/desktop/";
+		public string AppHostUrlPath => (LocalServerUrl ?? $"https://www.{EnvPrefix}photoshare.example/") + "tools/desktop/";
 
 		public DesktopRestClient(IPreferences appSettings, HasInternetConnection hasInternetConnection, Action logoutCallback) : base(null, appSettings)
 		{
@@ -565,9 +565,7 @@ namespace Lorvevo.Services
 				fileStream.Seek(0, SeekOrigin.End);
 
 				var progress = (double)totalBytesRead / fileSize;
-				// BeginInvoke runs the callback asynchronously, so progress reports may arrive out
-				// of order.
-				progressChangedCallback?.BeginInvoke(progress, null, null);
+				progressChangedCallback?.Invoke(progress);
 
 				var request = (HttpWebRequest)WebRequest.Create(download.DownloadUrl);
 				request.Method = "GET";
@@ -610,7 +608,7 @@ namespace Lorvevo.Services
 							}
 						}
 						download.BytesLoaded = (int)totalBytesRead;
-						progressChangedCallback?.BeginInvoke(progress, null, null);
+						progressChangedCallback?.Invoke(progress);
 					}
 					while (countBytes > 0);
 				}
@@ -648,7 +646,7 @@ namespace Lorvevo.Services
 		/// Fetches the update manifest from the desktop tools path; any failure collapses into a
 		/// generic error with code -1.
 		/// </summary>
-		public async Task<ResponseResultGeneric<string>> GetLastestVersionXml(CancellationToken ct, string xmlFileName = "AppVersion.xml")
+		public async Task<ResponseResultGeneric<string>> GetLastestVersionXml(CancellationToken ct = default, string xmlFileName = "AppVersion.xml")
 		{
 			try
 			{
