@@ -47,7 +47,7 @@ namespace Lorvevo
 
         public static string ReplaceInvalidFileNameChars(this string fileName)
         {
-            return string.Join("_", fileName.Split(Path.GetInvalidFileNameChars())).Trim();
+            return UtilsDesktop.ReplaceInvalidFileNameChars(fileName);
         }
 
         /// <summary>

@@ -778,7 +778,7 @@ namespace Lorvevo.Services
         /// Looks for an album with exactly this label in the folder and creates it if there is
         /// none. Returns null when a server call fails or the token is cancelled.
         /// </summary>
-        private async Task<string> CreateAlbumIfNotExist(string folderId, string albumName, CancellationToken ct)
+        internal async Task<string> CreateAlbumIfNotExist(string folderId, string albumName, CancellationToken ct)
         {
             var listResult = await _restClient.GetLastAlbums(-1, folderId, null, FoldersSorting.Label, SortDirection.Ascending, ct);
             if (ct.IsCancellationRequested)
@@ -821,7 +821,7 @@ namespace Lorvevo.Services
         /// segment. Creation is tried up to 3 times with a 1 second pause in between. An empty path
         /// returns "", the id used for the top level.
         /// </summary>
-        private async Task<string> CreateFolderIfNotExist(string folderPath, CancellationToken ct)
+        internal async Task<string> CreateFolderIfNotExist(string folderPath, CancellationToken ct)
         {
             var folders = folderPath.Split(new string[] { "<-|#|->" }, StringSplitOptions.RemoveEmptyEntries);
             var folderId = "";
