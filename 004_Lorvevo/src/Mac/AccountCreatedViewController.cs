@@ -4,7 +4,6 @@ using CoreGraphics;
 using System;
 using Lorvevo.Models;
 using Lorvevo.Desktop.Resources;
-using Microsoft.AppCenter.Analytics;
 using Lorvevo.Desktop;
 using Lorvevo.Mac.CustomViews;
 
@@ -120,7 +119,7 @@ namespace Lorvevo.Mac
 			lblTitle.StringValue = DesktopStrings.desktop_account_created_title;
 			lblInformationTitle.StringValue = DesktopStrings.account_created_info_space;
 			lblAddressTitle.StringValue = DesktopStrings.desktop_account_created_address;
-			lblOrBy.StringValue = DesktopStrings.desktop_account_created_jomeo_link;
+			lblOrBy.StringValue = DesktopStrings.desktop_account_created_daldetro_link;
 			lblSpceTitle.StringValue = DesktopStrings.account_created_your_space;
 			lblEmailTitle.StringValue = DesktopStrings.desktop_account_created_your_email;
 			lblAdvantage.StringValue = DesktopStrings.account_created_message;

@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using CoreGraphics;
 using Foundation;
 using Lorvevo.Core.Resources;
-using Lorvevo.Core.Utils;
 using Lorvevo.Desktop;
 using Lorvevo.Desktop.Messages;
 using Lorvevo.Desktop.Resources;
@@ -473,7 +472,7 @@ namespace Lorvevo.Mac
 				var file = new FileInfo (exePath);
 				if (file.Exists)
 				{
-					Process.Start (exePath);
+					Process.Start ("open", exePath);
 					NSApplication.SharedApplication.ActivationPolicy = NSApplicationActivationPolicy.Accessory;
 					NSApplication.SharedApplication.Terminate (this);
 				}
@@ -528,7 +527,7 @@ namespace Lorvevo.Mac
 
 				var userPrefs = await AppDelegate.GetCurrentUserPrefs ();
 				var downloadGroups = await AppDelegate.Database.GetTransferGroups (userPrefs.UserEmail);
-				if (downloadGroups != null && downloadGroups.FirstOrDefault(x => x.TransferType == (int)TransferType.DownloadProject && (x.Status == (int)TransferGroupStatus.Waiting || x.Status == (int)TransferGroupStatus.Paused || x.Status == (int)TransferGroupStatus.InProgress)) != null)
+				if (downloadGroups != null && downloadGroups.FirstOrDefault(x => x.TransferType == (int)TransferType.DownloadProject && (x.Status == (int)TransferTaskStatus.Waiting || x.Status == (int)TransferTaskStatus.Paused || x.Status == (int)TransferTaskStatus.Playing)) != null)
 				{
 					SettingsWindowController.ShowInfoPopup (DesktopStrings.error, DesktopStrings.download_all_already_ongoing);
 					return;

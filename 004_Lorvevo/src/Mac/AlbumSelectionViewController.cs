@@ -7,7 +7,6 @@ using Lorvevo.Models.Database;
 using Lorvevo.Models.Rest;
 using Lorvevo.Mac.CustomViews;
 using Lorvevo.Services;
-using Lorvevo.ViewModels.UserControls.Settings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -226,7 +225,7 @@ namespace Lorvevo.Mac
             {
                 var pathFolders = startingFolder.Split(new string[] { "<-|#|->" }, StringSplitOptions.None);
                 CancellationToken ct = GetCancellationToken();
-                var foldersList = await AppDelegate.RestClient.GetFolders("", FoldersSorting.LABEL, SortDirection.ASC, ct);
+                var foldersList = await AppDelegate.RestClient.GetFolders("", FoldersSorting.Label, SortDirection.Ascending, ct);
                 // Cancellation leaves _folderStack untouched and skips the final reload.
                 if (ct.IsCancellationRequested) return;
 
@@ -253,7 +252,7 @@ namespace Lorvevo.Mac
                             if (folderDetail == null) break;
 
                             folderStack.Add(new NavigationFolder(folderDetail.Label, folderDetail.FolderId));
-                            foldersList = await AppDelegate.RestClient.GetFolders(folderDetail.FolderId, FoldersSorting.LABEL, SortDirection.ASC, ct);
+                            foldersList = await AppDelegate.RestClient.GetFolders(folderDetail.FolderId, FoldersSorting.Label, SortDirection.Ascending, ct);
                             if (ct.IsCancellationRequested) return;
                             if (foldersList.StatusCode == System.Net.HttpStatusCode.OK)
                             {
@@ -624,7 +623,7 @@ namespace Lorvevo.Mac
                 CancellationToken ct = GetCancellationToken();
 
                 // Folders
-                var folders = await AppDelegate.RestClient.GetFolders(folderId, FoldersSorting.LABEL, SortDirection.ASC, ct);
+                var folders = await AppDelegate.RestClient.GetFolders(folderId, FoldersSorting.Label, SortDirection.Ascending, ct);
                 if (ct.IsCancellationRequested) return;
 
                 FolderRow currentROw = new FolderRow();
@@ -659,7 +658,7 @@ namespace Lorvevo.Mac
                 if (!_onlyFolders)
                 {
                     // Albums
-                    var albumsListResponse = await AppDelegate.RestClient.GetLastAlbums(-1, folderId ?? string.Empty, null, FoldersSorting.LABEL, SortDirection.ASC, ct);
+                    var albumsListResponse = await AppDelegate.RestClient.GetLastAlbums(-1, folderId ?? string.Empty, null, FoldersSorting.Label, SortDirection.Ascending, ct);
                     if (ct.IsCancellationRequested) return;
 
                     AlbumRow currentRow = new AlbumRow();

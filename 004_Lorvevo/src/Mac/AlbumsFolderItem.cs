@@ -4,7 +4,6 @@ using CoreGraphics;
 using Foundation;
 using Lorvevo.Models;
 using Lorvevo.Mac.CustomViews;
-using Lorvevo.Mac.Resources;
 using Lorvevo.Services;
 using System.Threading.Tasks;
 

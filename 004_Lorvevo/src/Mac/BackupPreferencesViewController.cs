@@ -14,7 +14,6 @@ using Lorvevo.Database;
 using Lorvevo.Desktop.Messages;
 using Lorvevo.Desktop.Resources;
 using Lorvevo.Mac.CustomViews;
-using Lorvevo.Mac.Extensions;
 using Lorvevo.Models;
 using Lorvevo.Models.Database;
 using Lorvevo.Services;
@@ -386,7 +385,7 @@ namespace Lorvevo.Mac
             // 100 ms until they do, and the event hookups wait until then.
             while (AppDelegate.TransfersService == null)
                 await Task.Delay(100);
-            IsTransferring = AppDelegate.TransfersService.State == TransfersService.TransfersState.Start;
+            IsTransferring = AppDelegate.TransfersService.State == TransfersService.TransfersState.Sending;
             if (!IsTransferring)
             {
                 IsSynching = AppDelegate.BackupService?.CurrentSyncingFolder != null;
@@ -442,7 +441,7 @@ namespace Lorvevo.Mac
         {
             base.ViewDidLoad();
 
-            _userDefaults = new NSUserDefaults("TEAM_ID_PLACEHOLDER.digitalphoto.lorvevo.mac", NSUserDefaultsType.SuiteName);
+            _userDefaults = new NSUserDefaults("S88763S2KV.digitalphoto.lorvevo.mac", NSUserDefaultsType.SuiteName);
 
             #region Translatable control languages variables
             this.lblSwitchTitle.StringValue = DesktopStrings.desktop_preferences_enable_backup;
@@ -552,7 +551,7 @@ namespace Lorvevo.Mac
         {
             // An upload counts as running only when the service is started and holds at least one
             // transfer group; a started service with no groups counts as idle.
-            IsTransferring = AppDelegate.TransfersService != null && AppDelegate.TransfersService.State == TransfersService.TransfersState.Start && (AppDelegate.TransfersService.TransferGroups?.Count ?? 0) > 0;
+            IsTransferring = AppDelegate.TransfersService != null && AppDelegate.TransfersService.State == TransfersService.TransfersState.Sending && (AppDelegate.TransfersService.TransferGroups?.Count ?? 0) > 0;
             // When uploads stop while a folder scan still runs, the status falls back to the
             // scanning display.
             if (!IsTransferring && AppDelegate.BackupService.CurrentSyncingFolder != null)
@@ -563,7 +562,7 @@ namespace Lorvevo.Mac
         }
         private async void TransfersService_ProgressChanged(object sender, EventArgs e)
         {
-            IsTransferring = AppDelegate.TransfersService != null && AppDelegate.TransfersService.State == TransfersService.TransfersState.Start && (AppDelegate.TransfersService.TransferGroups?.Count ?? 0) > 0;
+            IsTransferring = AppDelegate.TransfersService != null && AppDelegate.TransfersService.State == TransfersService.TransfersState.Sending && (AppDelegate.TransfersService.TransferGroups?.Count ?? 0) > 0;
             if (!IsTransferring && AppDelegate.BackupService.CurrentSyncingFolder != null)
             {
                 IsSynching = true;
@@ -708,7 +707,7 @@ namespace Lorvevo.Mac
 
         private void TransfersService_StateChanged(object sender, EventArgs e)
         {
-            IsTransferring = AppDelegate.TransfersService != null && AppDelegate.TransfersService.State == TransfersService.TransfersState.Start && (AppDelegate.TransfersService.TransferGroups?.Count ?? 0) > 0;
+            IsTransferring = AppDelegate.TransfersService != null && AppDelegate.TransfersService.State == TransfersService.TransfersState.Sending && (AppDelegate.TransfersService.TransferGroups?.Count ?? 0) > 0;
             if (!IsTransferring && AppDelegate.BackupService.CurrentSyncingFolder != null)
             {
                 IsSynching = true;

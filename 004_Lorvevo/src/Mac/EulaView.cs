@@ -5,7 +5,6 @@ using Lorvevo.Desktop.Resources;
 using System.Globalization;
 using System;
 using Lorvevo.Mac.CustomViews;
-using Microsoft.AppCenter.Analytics;
 
 namespace Lorvevo.Mac
 {

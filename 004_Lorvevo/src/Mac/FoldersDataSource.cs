@@ -19,7 +19,6 @@ using System.IO;
 using Lorvevo.Database;
 using Lorvevo.Models.Database;
 using Lorvevo.Mac.CustomViews;
-using Lorvevo.Utils.Log;
 using Lorvevo.Desktop.Resources;
 
 namespace Lorvevo.Mac

@@ -32,6 +32,8 @@ namespace Lorvevo.Mac
 
         public NSImage AvatarImage => imgAvatar?.Image;
 
+        public NSViewController CurrentTabController => _currentVC;
+
         private NSView _currentView;
 
         private NSViewController _currentVC;

@@ -13,7 +13,6 @@ using Lorvevo.Models.Database;
 using Lorvevo.Mac.CustomViews;
 using AppKit;
 using System.IO;
-using Microsoft.AppCenter.Analytics;
 using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.Messaging;

@@ -8,7 +8,6 @@ using Lorvevo.Desktop;
 using AppKit;
 using Microsoft.Maui.Storage;
 using Lorvevo.Mac.CustomViews;
-using Microsoft.AppCenter.Analytics;
 
 namespace Lorvevo.Mac
 {

@@ -137,7 +137,7 @@ namespace Lorvevo.Mac
 
             // Type image
             var img = new NSImageView();
-            if (_transferGroup.TransferType == TransferType.UPLOAD)
+            if (_transferGroup.TransferType == (int)TransferType.Upload)
             {
                 img.Image = NSImage.ImageNamed("upload");
                 img.Frame = new CGRect(15, 24, 35, 28);
@@ -157,7 +157,7 @@ namespace Lorvevo.Mac
             {
                 title = DesktopStrings.transfer_folder_folder_prefix + " " + _transferGroup.FolderName;
             }
-            else if (_transferGroup.TransferType == TransferType.DOWNLOAD_ALL)
+            else if (_transferGroup.TransferType == (int)TransferType.DownloadProject)
             {
                 title = DesktopStrings.download_all_task_name + " " + AppDelegate.AppSettings.Get<string>("space_name", "");
             }
@@ -296,7 +296,7 @@ namespace Lorvevo.Mac
             var text = "";
 
             var playingOrCompleted = false;
-            switch (_transferGroup.Status)
+            switch ((TransferTaskStatus)_transferGroup.Status)
             {
                 case TransferTaskStatus.Playing:
                     text = DesktopStrings.transfer_folder_in_progress;
@@ -317,11 +317,11 @@ namespace Lorvevo.Mac
                     break;
             }
             _lblState.StringValue = text;
-            _imgWarning.Hidden = !(_transferGroup.Status == TransferTaskStatus.CompletedError);
+            _imgWarning.Hidden = !(_transferGroup.Status == (int)TransferTaskStatus.CompletedError);
             // Pause shows for Waiting and Playing; play only for Paused; completed tasks show
             // neither, only the warning on error.
-            _btnPause.Hidden = _transferGroup.Status != TransferTaskStatus.Waiting && _transferGroup.Status != TransferTaskStatus.Playing;
-            _btnPlay.Hidden = _transferGroup.Status != TransferTaskStatus.Paused;
+            _btnPause.Hidden = _transferGroup.Status != (int)TransferTaskStatus.Waiting && _transferGroup.Status != (int)TransferTaskStatus.Playing;
+            _btnPlay.Hidden = _transferGroup.Status != (int)TransferTaskStatus.Paused;
             // A global pause setting turns the green running look off even for playing or
             // completed tasks.
             playingOrCompleted &= !AppDelegate.AppSettings.Get<bool>("PAUSED", false);

@@ -52,7 +52,7 @@ namespace Lorvevo.Mac
         {
             // True only when exactly one group remains and it finished successfully; an empty or
             // null list gives false.
-            return _transferGroups != null && _transferGroups.Count == 1 && _transferGroups[0].Status == TransferTaskStatus.CompletedSuccess;
+            return _transferGroups != null && _transferGroups.Count == 1 && _transferGroups[0].Status == (int)TransferTaskStatus.CompletedSuccess;
         }
 
         public void SetData(List<TransferGroup> transferGroups, bool expanded)

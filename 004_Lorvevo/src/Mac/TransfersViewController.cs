@@ -282,13 +282,13 @@ namespace Lorvevo.Mac
                 // Status 3 marks the error section here; everywhere else in this class the waiting
                 // section is every status other than 3.
                 bool hasPendingFiles = true;
-                if (iStatus == LorvevoConst.TRANSFER_STATUS_PENDING)
+                if (iStatus == (int)FileToTransferStatus.Waiting)
                 {
                     // For the waiting section the removal is only treated as having pending files
                     // if some file is neither completed nor status 3; with none left the
                     // confirmation is skipped.
                     if (AppDelegate.TransfersService?.FilesToTransfer?.Count(x =>
-                        x.TransferTaskId == _folderExpandedId && x.Status != LorvevoConst.TRANSFER_STATUS_COMPLETED && x.Status != 3) == 0)
+                        x.TransferTaskId == _folderExpandedId && x.Status != (int)FileToTransferStatus.Done && x.Status != 3) == 0)
                         hasPendingFiles = false;
                 }
 
@@ -347,8 +347,8 @@ namespace Lorvevo.Mac
                     TransferTask transferTask = await AppDelegate.Database.GetTransferTask(_folderExpandedId, _userPrefs?.UserEmail ?? "");
                     // A task is removed only once its analysis has finished or it is manual, so a
                     // task still being analysed is kept even with no files queued.
-                    if (transferTask != null && (transferTask.AnalysisFinished || transferTask.TransferType == TransferType.Manual) && 
-                        AppDelegate.TransfersService?.FilesToTransfer?.Count(x => string.IsNullOrEmpty(x.HeaderText) && x.Status != LorvevoConst.TRANSFER_STATUS_COMPLETED) == 0)
+                    if (transferTask != null && (transferTask.AnalysisFinished || transferTask.TransferType == (int)TransferType.Manual) && 
+                        AppDelegate.TransfersService?.FilesToTransfer?.Count(x => string.IsNullOrEmpty(x.HeaderText) && x.Status != (int)FileToTransferStatus.Done) == 0)
                     {
                         await AppDelegate.Database.RemoveTransferTask(_folderExpandedId);
 
@@ -406,7 +406,7 @@ namespace Lorvevo.Mac
             try
             {
                 // Completed files are removed without asking, since nothing would be lost.
-                if (ftt.Status == LorvevoConst.TRANSFER_STATUS_COMPLETED)
+                if (ftt.Status == (int)FileToTransferStatus.Done)
                 {
                     await AppDelegate.Database.RemoveFileToTransfer(ftt.Id);
                     WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
@@ -420,7 +420,7 @@ namespace Lorvevo.Mac
                     ShowConfirmPopup(PopupType.RemoveFile, ftt, DesktopStrings.transfer_window_confirm_remove_file, ftt.FileName);
 
                 // Nothing left for this folder?
-                if (AppDelegate.TransfersService.FilesToTransfer.Count(x => x.TransferTaskId == ftt.TransferTaskId && string.IsNullOrEmpty(x.HeaderText) && x.Status != LorvevoConst.TRANSFER_STATUS_COMPLETED) == 0)
+                if (AppDelegate.TransfersService.FilesToTransfer.Count(x => x.TransferTaskId == ftt.TransferTaskId && string.IsNullOrEmpty(x.HeaderText) && x.Status != (int)FileToTransferStatus.Done) == 0)
                 {
                     await AppDelegate.Database.RemoveTransferTask(_folderExpandedId);
 
@@ -515,7 +515,7 @@ namespace Lorvevo.Mac
                         await RemoveFile((FileToTransfer)_popInfo);
                         AppDelegate.AppSettings.Set<bool>("DONT_ASK_REMOVE_FILE", e.DontAskAgain);
 
-                        if (AppDelegate.TransfersService?.FilesToTransfer?.Count(x => string.IsNullOrEmpty(x.HeaderText) && x.Status != LorvevoConst.TRANSFER_STATUS_COMPLETED) == 0)
+                        if (AppDelegate.TransfersService?.FilesToTransfer?.Count(x => string.IsNullOrEmpty(x.HeaderText) && x.Status != (int)FileToTransferStatus.Done) == 0)
                         {
                             await AppDelegate.Database.RemoveTransferTask(_folderExpandedId);
 
@@ -591,7 +591,7 @@ namespace Lorvevo.Mac
 
                 if (fts != null)
                 {
-                    fts.Status = LorvevoConst.SYNC_FILE_NOT_SYNC_ANYMORE;
+                    fts.Status = FileToSync.NotToSync;
                     await syncDB.UpdateFileToSync(fts);
 
                     await UtilsDesktop.UpdateFolderToSyncStatus(syncDB, fts.FolderToSyncId, _userPrefs?.UserEmail ?? "");
@@ -677,7 +677,7 @@ namespace Lorvevo.Mac
             IsBusy = true;
             try
             {
-                if (group.Status == LorvevoConst.TRANSFER_STATUS_COMPLETED || AppDelegate.AppSettings.Get<bool>("DONT_ASK_REMOVE_FOLDER"))
+                if (group.Status == (int)TransferTaskStatus.CompletedSuccess || AppDelegate.AppSettings.Get<bool>("DONT_ASK_REMOVE_FOLDER"))
                 {
                     await RemoveFolder(group.TaskId);
 
@@ -715,7 +715,7 @@ namespace Lorvevo.Mac
                 if (transferTask.Auto)
                 {
                     // Sync is turned off only for tasks that are neither completed nor status 3.
-                    if (transferTask.Status != LorvevoConst.TRANSFER_STATUS_COMPLETED && transferTask.Status != 3)
+                    if (transferTask.Status != (int)TransferTaskStatus.CompletedSuccess && transferTask.Status != 3)
                     {
                         // Update SyncFolder.SyncOn = false
                         List<SyncFolder> foundSyncFolders = await AppDelegate.Database.GetSyncFolders(_userPrefs?.UserEmail ?? "");
@@ -767,7 +767,7 @@ namespace Lorvevo.Mac
             {
                 // A retried file restarts from zero with no upload id, so the upload begins again
                 // instead of resuming a failed session.
-                file.Status = LorvevoConst.TRANSFER_STATUS_PENDING;
+                file.Status = (int)FileToTransferStatus.Waiting;
                 file.BytesLoaded = 0;
                 file.UploadId = null;
                 await AppDelegate.Database.UpdateFileToTransfer(file);
@@ -797,18 +797,18 @@ namespace Lorvevo.Mac
             {
                 if (AppDelegate.TransfersService.FilesToTransfer.Count(x =>
                         x.TransferTaskId == taskId && // Same folder
-                        x.Status != LorvevoConst.TRANSFER_STATUS_COMPLETED && // Not completed
+                        x.Status != (int)FileToTransferStatus.Done && // Not completed
                         x.Status != 3)
                     > 0)
                 {
-                    await AppDelegate.Database.SetTransferTaskState(taskId, LorvevoConst.TRANSFER_STATUS_PENDING, _userPrefs?.UserEmail ?? "");
+                    await AppDelegate.Database.SetTransferTaskState(taskId, TransferTaskStatus.Waiting, _userPrefs?.UserEmail ?? "");
                 }
                 else if (AppDelegate.TransfersService.FilesToTransfer.Count(x =>
                         x.TransferTaskId == taskId && // Same folder
                         x.Status == 3)
                     == 0)
                 {
-                    await AppDelegate.Database.SetTransferTaskState(taskId, (TransferTaskStatus)LorvevoConst.TRANSFER_STATUS_COMPLETED, _userPrefs?.UserEmail ?? "");
+                    await AppDelegate.Database.SetTransferTaskState(taskId, TransferTaskStatus.CompletedSuccess, _userPrefs?.UserEmail ?? "");
                 }
             }
         }

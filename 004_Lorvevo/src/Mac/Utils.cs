@@ -18,7 +18,6 @@ using AppKit;
 using CoreImage;
 using Foundation;
 using Lorvevo.Desktop;
-using Lorvevo.Mac.Resources;
 using Lorvevo.Mac.ViewControllers;
 using Lorvevo.Models.Database;
 using CommunityToolkit.Mvvm.Messaging;
@@ -157,7 +156,7 @@ namespace Lorvevo.Mac
 			progressIndicator.ContentFilters = new[] { filter };
 		}
 
-		public static void SetLineSpacing(this NSTextField label, float spacing, float maxLineHeight, NSTextAlignment alignment)
+		public static void SetLineSpacing(this NSTextField label, float spacing, float maxLineHeight, NSTextAlignment alignment = NSTextAlignment.Left)
 		{
 			var paragraphStyle = new NSMutableParagraphStyle();
 			paragraphStyle.LineSpacing = spacing;

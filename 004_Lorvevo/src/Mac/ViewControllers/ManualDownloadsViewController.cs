@@ -14,7 +14,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using Lorvevo.Mac.Resources;
 using Lorvevo.Mac.Views;
 using Lorvevo.Mac.CustomViews;
 using Lorvevo.Mac.ViewControllers;
@@ -200,15 +199,15 @@ namespace Lorvevo.Mac.ViewControllers
                     // The task record is written before any download starts, and its id is
                     // captured by the delegate below so the files it adds belong to this task.
                     var transferTaskId = await AppDelegate.Database.AddTransferTask(
-                        localId: string.Empty, 
+                        srcPath: string.Empty, 
                         transferType: TransferType.Download, 
-                        isAsynchronousTask: false, 
-                        id: -1, 
-                        userEmail: userPrefs.UserEmail, 
-                        title: transferTitle, 
+                        auto: false, 
+                        syncFolderId: -1, 
+                        user: userPrefs.UserEmail, 
+                        taskName: transferTitle, 
                         remoteFolderId: selectedFolder.Id, 
                         remoteAlbumId: null, 
-                        localPath: downloadFolder);
+                        downloadFolder: downloadFolder);
                     // Deferred so that every task record exists before any download begins. Each
                     // foreach iteration has its own selectedFolder variable, so every delegate
                     // keeps its own folder id.
@@ -227,15 +226,15 @@ namespace Lorvevo.Mac.ViewControllers
                     downloadFolder = UtilsDesktop.GetUniqueFolderPath(downloadFolder);
 
                     var transferTaskId = await AppDelegate.Database.AddTransferTask(
-                        localId: string.Empty, 
+                        srcPath: string.Empty, 
                         transferType: TransferType.Download, 
-                        isAsynchronousTask: false, 
-                        id: -1, 
-                        userEmail: userPrefs.UserEmail, 
-                        title: transferTitle, 
+                        auto: false, 
+                        syncFolderId: -1, 
+                        user: userPrefs.UserEmail, 
+                        taskName: transferTitle, 
                         remoteFolderId: null, 
                         remoteAlbumId: selectedAlbum.Id, 
-                        localPath: downloadFolder);
+                        downloadFolder: downloadFolder);
 
                     var task = new Func<Task<int>>(() => UtilsDesktop.CreateTaskToDownloadAlbumFiles(ct, AppDelegate.RestClient, AppDelegate.Database, AppDelegate.TransfersService, selectedAlbum.Id, transferTaskId, downloadFolder, userPrefs.UserEmail, null));
                     transfersTasks.Add(task);

@@ -95,7 +95,7 @@ namespace Lorvevo.Mac.Windows
 
                     if (new FileInfo(exePath).Exists)
                     {
-                        Process.Start(exePath);
+                        Process.Start("open", exePath);
 
                         NSApplication.SharedApplication.ActivationPolicy = NSApplicationActivationPolicy.Accessory;
 
