@@ -339,7 +339,7 @@ namespace SelleTor
             }
             finally
             {
-                jconnection?.Close();
+                jconnection?.CloseAsync().Wait();
                 db?.CloseSync();
 				lockerDB.Release();
             }
