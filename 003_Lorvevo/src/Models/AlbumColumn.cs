@@ -3,11 +3,16 @@
  * shows of it.
  */
 using System;
+using System.ComponentModel;
 using Lorvevo.Models.Rest;
 namespace Lorvevo.Models
 {
-    public class AlbumColumn
+    public class AlbumColumn : INotifyPropertyChanged
     {
+        private bool _isSelected;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
         public string Label { get; set; }
 
         public string Id { get; set; }
@@ -24,7 +29,11 @@ namespace Lorvevo.Models
 
         public string SoundId { get; set; }
 
-        public bool IsSelected { get; set; }
+        public bool IsSelected
+        {
+            get => _isSelected;
+            set { _isSelected = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected))); }
+        }
 
         public bool IsFolder { get; set; }
 

@@ -1,5 +1,5 @@
 /*
- * Hosts the tray application's lifetime: the constructor initialises Xamarin.Forms, starts Init
+ * Hosts the tray application's lifetime: the constructor starts Init
  * without awaiting it and registers the link protocol, and OnStartup then reads the command line,
  * starts analytics, handles a link download or Explorer upload requests, checks for a mandatory
  * update and shows the settings window. Init opens the local SQLite database and creates the
@@ -10,8 +10,7 @@
  * processes talk to the running app by creating marker files in the local .lorvevo folder, which
  * a FileSystemWatcher picks up.
  */
-using AsyncAwaitBestPractices;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -46,10 +45,11 @@ using System.Runtime.InteropServices;
 using Lorvevo.Models.Rest;
 using System.Web;
 using SQLite;
-using Lorvevo.Desktop.Helpers;
 using Lorvevo.Windows.Properties;
 using Lorvevo.Windows.Views;
 using Lorvevo.Desktop.Resources;
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Messages;
 
 namespace Lorvevo.Windows
 {
@@ -265,14 +265,11 @@ namespace Lorvevo.Windows
         public static App Instance { get; private set; }
 
         /// <summary>
-        /// Forms.Init must come before any MessagingCenter use in Init. Init is fire-and-forget so
-        /// the constructor does not block. The protocol key is rewritten on every launch, so it
-        /// always points at the current executable's location.
+        /// Init is fire-and-forget so the constructor does not block. The protocol key is rewritten
+        /// on every launch, so it always points at the current executable's location.
         /// </summary>
         public App()
         {
-            Xamarin.Forms.Forms.Init();
-
             Instance = this;
             Init().SafeFireAndForget();
             RegisterUriScheme();
@@ -360,9 +357,9 @@ namespace Lorvevo.Windows
 
             // Lets other code ask for an Explorer overlay refresh of a path; Logout unsubscribes,
             // and the next Init subscribes again.
-            MessagingCenter.Subscribe<string>(this, "REFRESH_ICON_OVERLAY", (path) =>
+            WeakReferenceMessenger.Default.Register<RefreshIconOverlayMessage>(this, (r, m) =>
             {
-                RefreshIconOverlayForPath(path);
+                RefreshIconOverlayForPath(m.Value);
             });
 
             string syncFolder = SHGetKnownFolderPath(new Guid("374DE290-123F-4565-9164-39C4925E467B"), 0);
@@ -557,7 +554,7 @@ namespace Lorvevo.Windows
             if (File.Exists(refreshSyncFilePath))
             {
                 // Subscribers reload the sync folder list when Refresh.txt exists.
-                MessagingCenter.Send<object>(this, "REFRESH_SYNC_FOLDERS");
+                WeakReferenceMessenger.Default.Send(new RefreshSyncFoldersMessage());
             }
 
             if (File.Exists(toOpenFilePath))
@@ -821,6 +818,8 @@ namespace Lorvevo.Windows
 
             // FindResource throws when the resource is missing, because the tray icon is required.
             NotifyIcon = (TaskbarIcon)FindResource("NotifyIcon");
+            // An icon declared in resources shows only once created; false leaves Efficiency Mode off.
+            NotifyIcon.ForceCreate(false);
 
             // A link download takes precedence over the replace path, so Explorer upload requests
             // are not read in that case.
@@ -848,7 +847,7 @@ namespace Lorvevo.Windows
             {
                 if (Utils.IsInternetAvailable())
                 {
-                    resp = await RestClient.GetLastestVersionXml();
+                    resp = await RestClient.GetLastestVersionXml(CancellationToken.None);
                 }
             });
 
@@ -932,7 +931,7 @@ namespace Lorvevo.Windows
 
                 Action updateQueueCallback = () =>
                 {
-                    MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 };
 
                 foreach (TransferTask tT in tasks)
@@ -1078,7 +1077,7 @@ namespace Lorvevo.Windows
                                 //ADD TASK
                                 Action updateQueueCallback = () =>
                                 {
-                                    MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                                 };
 
                                 // The transfers view opens before enumeration, so the user sees
@@ -1127,7 +1126,7 @@ namespace Lorvevo.Windows
                                                 RemoteAlbumId = fileNode.Attributes["albumID"].Value,
                                                 RemoteFileId = fileInfo.FileId,
                                                 Checksum = fileInfo.Checksum?.ChecksumStr,
-                                                Status = (int)FileToTransfer.ToTransferStatus.NOT_TRANSFERRED,
+                                                Status = (int)FileToTransferStatus.Waiting,
                                                 FileSize = (int)fileInfo.Size,
                                                 DownloadUrl = fileInfo.Links?.Original,
                                                 LocalFolderPath = localFolder,
@@ -1149,7 +1148,7 @@ namespace Lorvevo.Windows
 
                     // Sent after every successful lookup, including when no album, folder or files
                     // node was found.
-                    MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
 
                     if (NotifyIconViewModel.Instance != null)
                     {
@@ -1257,7 +1256,7 @@ namespace Lorvevo.Windows
             }
             _currentUserPrefs = null;
 
-            MessagingCenter.Unsubscribe<string>(Instance, "REFRESH_ICON_OVERLAY");
+            WeakReferenceMessenger.Default.Unregister<RefreshIconOverlayMessage>(Instance);
 
             IsInitialized = false;
         }

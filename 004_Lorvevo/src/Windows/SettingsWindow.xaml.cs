@@ -4,7 +4,7 @@
  * route: an empty "session_id" sends every settings, upload or download request to the login page,
  * and a missing "onboarding_shown" sends a fresh login to onboarding. Every navigation sits in a
  * try/catch that logs to analytics, so a failure leaves the frame on its current page. Moving or
- * deactivating the window is broadcast through MessagingCenter so other parts of the app can
+ * deactivating the window is broadcast through the messenger so other parts of the app can
  * react.
  */
 using System;
@@ -14,9 +14,10 @@ using Lorvevo.Desktop.Resources;
 using Lorvevo.Models;
 using Lorvevo.Models.Database;
 using Lorvevo.Windows.Pages;
-using Lorvevo.Windows.Utils;
 using Lorvevo.Windows.ViewModels;
 using Xamarin.Forms;
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Messages;
 
 namespace Lorvevo.Windows;
 
@@ -90,9 +91,7 @@ public partial class SettingsWindow : Window
     {
         base.OnLocationChanged(e);
 
-        // The window itself is the sender, so subscribers must register for SettingsWindow to
-        // receive this message.
-        MessagingCenter.Send(this, "SETTINGS_WINDOW_LOCATION_CHANGED");
+        WeakReferenceMessenger.Default.Send(new SettingsWindowLocationChangedMessage());
     }
 
     public void OnAccountCreated(Dictionary<string, string> extraData)
@@ -180,8 +179,8 @@ public partial class SettingsWindow : Window
     {
         base.OnDeactivated(e);
 
-        // Broadcast with the window as sender whenever it loses focus.
-        MessagingCenter.Send(this, "SETTINGS_WINDOW_DEACTIVATED");
+        // Broadcast whenever the window loses focus.
+        WeakReferenceMessenger.Default.Send(new SettingsWindowDeactivatedMessage());
     }
 
     public void OpenDownloadMode(List<ExplorerUploadRequests> requests = null)

@@ -4,7 +4,6 @@
  * window forward, writes a fresh empty Open.txt under LocalAppData\.lorvevo and returns true. Any
  * exception is swallowed and leaves the result found so far.
  */
-using Lorvevo.Utils;
 using System;
 using System.Diagnostics;
 using System.IO;

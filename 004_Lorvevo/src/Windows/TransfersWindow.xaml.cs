@@ -10,6 +10,8 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using Lorvevo.Windows.ViewModels;
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Messages;
 
 namespace Lorvevo.Windows
 {
@@ -35,8 +37,8 @@ namespace Lorvevo.Windows
         {
             InitializeComponent();
 
-            Xamarin.Forms.MessagingCenter.Subscribe<object>(this, "SCROLL_TRANSFERS_TO_ITEM", o => {
-                lvFiles.ScrollIntoView(o);
+            WeakReferenceMessenger.Default.Register<ScrollTransfersToItemMessage>(this, (r, m) => {
+                lvFiles.ScrollIntoView(m.Value);
             });
         }
 
@@ -45,7 +47,7 @@ namespace Lorvevo.Windows
             base.OnClosing(e);
 
             // Removes the subscription so a closed window no longer reacts to scroll messages.
-            Xamarin.Forms.MessagingCenter.Unsubscribe<object>(this, "SCROLL_TRANSFERS_TO_ITEM");
+            WeakReferenceMessenger.Default.Unregister<ScrollTransfersToItemMessage>(this);
 
             if (DataContext is TransfersViewModel viewModel) {
                 viewModel.CleanUpdatedGroups();

@@ -2,12 +2,17 @@
  * One watched local folder of a user. LocalId is the local absolute path and Destination the
  * remote folder path, its segments joined by "<-|#|->".
  */
+using System.ComponentModel;
 using SQLite;
 
 namespace Lorvevo.Models.Database
 {
-    public class SyncFolder
+    public class SyncFolder : INotifyPropertyChanged
     {
+        private string _statusImageSource;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
         [PrimaryKey, AutoIncrement]
         public int Id { get; set; }
         public string LocalId { get; set; }
@@ -23,6 +28,10 @@ namespace Lorvevo.Models.Database
         public bool ChangedDestination { get; set; }
 
         [Ignore]
-        public string StatusImageSource { get; set; }
+        public string StatusImageSource
+        {
+            get => _statusImageSource;
+            set { _statusImageSource = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(StatusImageSource))); }
+        }
     }
 }

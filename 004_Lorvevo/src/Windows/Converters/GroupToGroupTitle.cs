@@ -18,7 +18,7 @@ namespace Lorvevo.Windows.Converters
                 {
                     if (group.Auto)
                         title = $"{DesktopStrings.transfer_folder_folder_prefix} {group.FolderName}";
-                    else if (group.TransferType == (int)Models.TransferType.Download)
+                    else if (group.TransferType == (int)Models.Database.TransferType.TO_GENERATE_AND_DOWNLOAD_TREE)
                         title = $"{DesktopStrings.download_all_task_name} {App.AppSettings.GetValueOrDefault("space_name", "")}";
                     else if (!string.IsNullOrEmpty(group.TaskName))
                         title = group.TaskName;

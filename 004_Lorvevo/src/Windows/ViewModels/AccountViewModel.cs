@@ -10,6 +10,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Messages;
 
 namespace Lorvevo.Windows.ViewModels
 {
@@ -323,13 +325,13 @@ namespace Lorvevo.Windows.ViewModels
                 var userPrefs = await App.GetCurrentUserPrefs();
 
                 var allTransfers = await App.Database.GetTransferGroups(userPrefs.UserEmail);
-                if (allTransfers != null && allTransfers.FirstOrDefault(x => x.TransferType == (short)TransferType.TO_GENERATE_AND_DOWNLOAD_TREE && (x.Status == (short)TransferStatus.WAITING_FOR_CONNECTION || x.Status == (short)TransferStatus.PAUSED || x.Status == (short)TransferStatus.IN_PROGRESS)) != null)
+                if (allTransfers != null && allTransfers.FirstOrDefault(x => x.TransferType == (short)TransferType.TO_GENERATE_AND_DOWNLOAD_TREE && (x.Status == (short)TransferTaskStatus.Waiting || x.Status == (short)TransferTaskStatus.Paused || x.Status == (short)TransferTaskStatus.InProcess)) != null)
                 {
                     ShowingAlreadyDownloadingAllPopup = true;
                     return;
                 }
 
-                Action lUpdateQueueCallback = () => MessagingCenter.Send<Object>(this, "TRANSFERS_QUEUE_UPDATED");
+                Action lUpdateQueueCallback = () => WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
 
                 NotifyIconViewModel.Instance?.ShowTransfersCommand.Execute(null);
 

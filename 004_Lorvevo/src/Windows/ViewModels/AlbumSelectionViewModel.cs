@@ -21,6 +21,8 @@ using Lorvevo.Models.Rest;
 using Lorvevo.Services;
 using Lorvevo.Windows.Controls;
 using Xamarin.Forms;
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Messages;
 
 namespace Lorvevo.Windows.ViewModels
 {
@@ -211,7 +213,7 @@ namespace Lorvevo.Windows.ViewModels
 
 			// Closes any open create popup when the settings window loses activation; OnCancel and
 			// OnOk's navigating branch remove this subscription.
-			MessagingCenter.Subscribe<SettingsWindow>(this, "SETTINGS_WINDOW_DEACTIVATED", (s) =>
+			WeakReferenceMessenger.Default.Register<SettingsWindowDeactivatedMessage>(this, (r, m) =>
 			{
 				this.OnClosePopup();
 			});
@@ -798,7 +800,7 @@ namespace Lorvevo.Windows.ViewModels
 				return;
 			}
 
-			MessagingCenter.Unsubscribe<SettingsWindow>(this, "SETTINGS_WINDOW_DEACTIVATED");
+			WeakReferenceMessenger.Default.Unregister<SettingsWindowDeactivatedMessage>(this);
 			Closing?.Invoke(this, null);
 			if (!_dontGoBack && Navigation.CanGoBack)
             {
@@ -841,7 +843,7 @@ namespace Lorvevo.Windows.ViewModels
 				// not the page leaves.
 				if (!_dontCloseOnOk && !_dontGoBack && Navigation.CanGoBack)
 				{
-					MessagingCenter.Unsubscribe<SettingsWindow>(this, "SETTINGS_WINDOW_DEACTIVATED");
+					WeakReferenceMessenger.Default.Unregister<SettingsWindowDeactivatedMessage>(this);
 					Closing?.Invoke(this, null);
 					Navigation.GoBack();
 				}

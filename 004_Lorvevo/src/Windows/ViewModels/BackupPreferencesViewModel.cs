@@ -8,12 +8,15 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Lorvevo.Database;
+using Lorvevo.Desktop.Models;
 using Lorvevo.Desktop.Resources;
 using Lorvevo.Models.Database;
 using Lorvevo.Services;
 using Xamarin.Forms;
 using DialogResult = System.Windows.Forms.DialogResult;
 using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Messages;
 
 namespace Lorvevo.Windows.ViewModels
 {
@@ -252,7 +255,7 @@ namespace Lorvevo.Windows.ViewModels
             await SetSyncFolders(_userPrefs.UserEmail, ct);
 
             HasChanges = false;
-            MessagingCenter.Subscribe<object>(this, "REFRESH_SYNC_FOLDERS", async (o) =>
+            WeakReferenceMessenger.Default.Register<RefreshSyncFoldersMessage>(this, async (r, m) =>
             {
                 if (HasChanges)
                 {
@@ -262,8 +265,8 @@ namespace Lorvevo.Windows.ViewModels
                 await SetSyncFolders(uPrefs.UserEmail, ct);
             });
 
-            MessagingCenter.Subscribe<string>(this, "REFRESH_ICON_OVERLAY",
-                (path) => { UpdateFoldersStatus(path).SafeFireAndForget(); });
+            WeakReferenceMessenger.Default.Register<RefreshIconOverlayMessage>(this,
+                (r, m) => { UpdateFoldersStatus(m.Value).SafeFireAndForget(); });
 
             while (App.TransfersService == null)
             {
@@ -353,7 +356,7 @@ namespace Lorvevo.Windows.ViewModels
                     {
                         User = userPrefs.UserEmail,
                         Name = "Lorvevo",
-                        AlbumType = (int) AlbumTypes.DEVICE,
+                        AlbumType = (int) AlbumTypeEnum.SystemAlbum,
                         Destination = userPrefs.DefaultDestination,
                         LocalId = lorvevoFolderPath,
                         Count = 0,
@@ -730,7 +733,7 @@ namespace Lorvevo.Windows.ViewModels
                     {
                         User = userPrefs.UserEmail,
                         Name = folderName,
-                        AlbumType = (int) AlbumTypes.YOURS,
+                        AlbumType = (int) AlbumTypeEnum.UserAlbum,
                         Destination = userPrefs.DefaultDestination + "<-|#|->" + folderName,
                         LocalId = localPath,
                         Count = 0,
@@ -815,7 +818,7 @@ namespace Lorvevo.Windows.ViewModels
 
                         App.Analytics?.LogEvent("RemovedSyncfolder");
 
-                        if (syncFolder.AlbumType != (int) AlbumTypes.DEVICE ||
+                        if (syncFolder.AlbumType != (int) AlbumTypeEnum.SystemAlbum ||
                             !syncFolder.Name.ToLower().Equals("lorvevo"))
                         {
                             continue;

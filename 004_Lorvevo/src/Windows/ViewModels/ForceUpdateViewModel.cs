@@ -1,4 +1,3 @@
-using Lorvevo.DB;
 using System;
 using System.Net;
 using System.Threading.Tasks;

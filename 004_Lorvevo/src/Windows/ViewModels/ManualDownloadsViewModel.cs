@@ -10,6 +10,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Xamarin.Forms;
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Messages;
 
 namespace Lorvevo.Windows.ViewModels
 {
@@ -75,7 +77,7 @@ namespace Lorvevo.Windows.ViewModels
 
                 List<Func<Task<int>>> transfersTasks = new List<Func<Task<int>>>();
 
-                var updateQueueCallback = new Action(() => { MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED"); });
+                var updateQueueCallback = new Action(() => { WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage()); });
 
                 foreach (var selectedAlbum in _selectedAlbums)
                 {
@@ -113,18 +115,18 @@ namespace Lorvevo.Windows.ViewModels
 
                 NotifyIconViewModel.Instance?.ShowTransfersCommand.Execute(null);
 
-                MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
 
                 foreach (var task in transfersTasks)
                 {
                     var prevCount = filesAdded;
                     filesAdded = prevCount + await task();
-                    MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 }
 
                 if(filesAdded == 0)
                 {
-                    MessagingCenter.Send<object>(this, "NO_FILES_FOUND_TO_DOWNLOAD");
+                    WeakReferenceMessenger.Default.Send(new NoFilesFoundToDownloadMessage());
                 }
             }
             catch (Exception ex)

@@ -9,6 +9,8 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xamarin.Forms;
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Messages;
 
 namespace Lorvevo.Windows.ViewModels
 {
@@ -269,7 +271,7 @@ namespace Lorvevo.Windows.ViewModels
 
                 NotifyIconViewModel.Instance?.ShowTransfersCommand.Execute(null);
 
-                MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
             });
 
             Navigation.Navigate(page);
@@ -360,7 +362,7 @@ namespace Lorvevo.Windows.ViewModels
 
                 NotifyIconViewModel.Instance?.ShowTransfersCommand.Execute(null);
 
-                MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
             });
             Navigation.Navigate(page);
         }

@@ -1,6 +1,8 @@
 using Lorvevo.Windows.Pages;
 using System;
 using Xamarin.Forms;
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Messages;
 
 namespace Lorvevo.Windows.ViewModels
 {
@@ -29,7 +31,7 @@ namespace Lorvevo.Windows.ViewModels
             HelpCommand = new Command(OnHelp);
             ClosePopupCommand = new Command(OnClosePopup);
 
-            MessagingCenter.Subscribe<object>(this, "NO_FILES_FOUND_TO_DOWNLOAD", async (o) =>
+            WeakReferenceMessenger.Default.Register<NoFilesFoundToDownloadMessage>(this, async (r, m) =>
             {
                 ShowingNoFilesPopup = true;
             });

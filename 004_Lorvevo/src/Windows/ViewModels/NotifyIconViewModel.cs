@@ -6,6 +6,8 @@ using System.Windows.Input;
 using Lorvevo.App.Services;
 using Lorvevo.Services;
 using Xamarin.Forms;
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Messages;
 
 namespace Lorvevo.Windows.ViewModels
 {
@@ -35,13 +37,13 @@ namespace Lorvevo.Windows.ViewModels
         {
             TransfersPaused = App.AppSettings.GetValueOrDefault("PAUSED", false, null);
 
-            MessagingCenter.Subscribe<object>(this, "UPDATE_CONTEXT_MENU", (o) =>
+            WeakReferenceMessenger.Default.Register<UpdateContextMenuMessage>(this, (r, m) =>
             {
                 TransfersPaused = App.AppSettings.GetValueOrDefault("PAUSED", false, null);
             });
 
 
-            MessagingCenter.Subscribe<object>(this, "TRANSFERS_ADDED_AUTO", (o) =>
+            WeakReferenceMessenger.Default.Register<TransfersAddedAutoMessage>(this, (r, m) =>
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {

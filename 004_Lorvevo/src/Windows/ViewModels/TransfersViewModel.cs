@@ -1,6 +1,5 @@
 using Lorvevo.Database;
 using Lorvevo.Desktop;
-using Lorvevo.Desktop.Services;
 using Lorvevo.Models.Database;
 using Lorvevo.Windows.Popups;
 using System;
@@ -12,6 +11,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using Xamarin.Forms;
 using static Lorvevo.Desktop.Resources.DesktopStrings;
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Messages;
 
 namespace Lorvevo.Windows.ViewModels
 {
@@ -270,7 +271,7 @@ namespace Lorvevo.Windows.ViewModels
                 App.Analytics.LogEvent("TransfersResumedAll");
             }
             
-            Xamarin.Forms.MessagingCenter.Send<object>(this, "UPDATE_CONTEXT_MENU");
+            WeakReferenceMessenger.Default.Send(new UpdateContextMenuMessage());
         }
     
         private void ShowInFolder(FileToTransfer file)
@@ -299,7 +300,7 @@ namespace Lorvevo.Windows.ViewModels
         {
             try
             {
-                if (group.TransferType == TransferGroup.DOWNLOAD)
+                if (group.TransferType == (int)TransferType.TO_GENERATE_AND_DOWNLOAD_TREE)
                 {
                     Process.Start(_userPrefs.DefaultDownload);
                 }
@@ -331,7 +332,7 @@ namespace Lorvevo.Windows.ViewModels
                 if (!fromSection)
                 {
                     await ResetTransferTaskStatus(file.TransferTaskId);
-                    MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
 					App.Analytics.LogEvent("TransfersReloadFile");
                 }
             }
@@ -348,12 +349,12 @@ namespace Lorvevo.Windows.ViewModels
                 if (file.Status == FileToTransfer.Finished)
                 {
                     await App.Database.RemoveFileToTransfer(file.Id);
-                    MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 }
                 else if (App.AppSettings.GetValueOrDefault("DONT_ASK_REMOVE_FILE", false))
                 {
                     await RemoveFile(file);
-                    MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 }
                 else
                 {
@@ -365,7 +366,7 @@ namespace Lorvevo.Windows.ViewModels
                 {
                     // In this case, the files have all been transferred, so we remove the transfer from the list
                     await App.Database.RemoveTransferTask(_folderExpandedId);
-                    MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                     OnCloseFolder(_folderExpandedId);
                 }
 
@@ -418,7 +419,7 @@ namespace Lorvevo.Windows.ViewModels
                 if (App.AppSettings.GetValueOrDefault("DONT_ASK_REMOVE_SECTION", false) || !hasPendingFiles)
                 {
                     await RemoveSection(iStatus, hasPendingFiles);
-                    MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 }
                 else
                 {
@@ -448,7 +449,7 @@ namespace Lorvevo.Windows.ViewModels
                     await ResetTransferTaskStatus(fml[0].TransferTaskId); // Change the status of the transfer task
                 }
 
-                MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED"); // Only need to send this message once per segment 
+                WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage()); // Only need to send this message once per segment 
             }
             catch (Exception ex)
             {
@@ -459,15 +460,15 @@ namespace Lorvevo.Windows.ViewModels
         private async Task ResetTransferTaskStatus(int taskId)
         {
             var group = await App.Database.GetTransferTask(taskId, _userPrefs?.UserEmail ?? "");
-            if (group != null && group.Status == TransferTask.StatusError)
+            if (group != null && group.Status == (int)TransferTaskStatus.Error)
             {
                 if (FilesToTransfer.Count(x => x.TransferTaskId == taskId && x.Status != FileToTransfer.Finished) > 0)
                 {
-                    await App.Database.SetTransferTaskState(taskId, TransferTask.StatusWaiting, _userPrefs?.UserEmail ?? "");
+                    await App.Database.SetTransferTaskState(taskId, TransferTaskStatus.Waiting, _userPrefs?.UserEmail ?? "");
                 }
                 else
                 {
-                    await App.Database.SetTransferTaskState(taskId, TransferTask.StatusFinished, _userPrefs?.UserEmail ?? "");
+                    await App.Database.SetTransferTaskState(taskId, TransferTaskStatus.Done, _userPrefs?.UserEmail ?? "");
                 }
             }
         }
@@ -489,19 +490,19 @@ namespace Lorvevo.Windows.ViewModels
                 else if (popupType == PopupType.RemoveFile)
                 {
                     await RemoveFile((FileToTransfer)popupInfo);
-                    MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                     App.AppSettings.AddOrUpdateValue("DONT_ASK_REMOVE_FILE", DontAskAgain);
 
                     int waitingFilesCount = FilesToTransfer.Where(x => String.IsNullOrEmpty(x.HeaderText) && x.Status != FileToTransfer.Finished).Count();
                     if (waitingFilesCount == 0)
                     {
                         await App.Database.RemoveTransferTask(_folderExpandedId);
-                        MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                        WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                         OnCloseFolder(_folderExpandedId);
                     }
                 }
 
-                MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 popupWindow?.Close();
             }
             catch (Exception ex)
@@ -537,7 +538,7 @@ namespace Lorvevo.Windows.ViewModels
 
                 await ResetTransferTaskStatus(_folderExpandedId); // Change the status of the transfer task
 
-                MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED"); // Only need to send this message once
+                WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage()); // Only need to send this message once
 
                 var currentTask = await App.Database.GetTransferTask(_folderExpandedId, _userPrefs?.UserEmail ?? "");
                 int? waitingFilesCount = App.TransfersService?.FilesToTransfer?.Count(x => String.IsNullOrEmpty(x.HeaderText) && x.Status != FileToTransfer.Finished);
@@ -545,7 +546,7 @@ namespace Lorvevo.Windows.ViewModels
                 {
                     // In this case, the files have all been transferred, so we remove the transfer from the list
                     await App.Database.RemoveTransferTask(_folderExpandedId);
-                    MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                     OnCloseFolder(_folderExpandedId);
                 }
 
@@ -635,7 +636,7 @@ namespace Lorvevo.Windows.ViewModels
 
                 if (tt.Auto)
                 {
-                    if (tt.Status != TransferTask.StatusFinished && tt.Status != TransferTask.StatusError) // Remove folder to sync as we cancelled the upload
+                    if (tt.Status != (int)TransferTaskStatus.Done && tt.Status != (int)TransferTaskStatus.Error) // Remove folder to sync as we cancelled the upload
                     {
                         var fts = (await App.Database.GetSyncFolders(_userPrefs?.UserEmail ?? ""))?.FirstOrDefault(x => x.Id == tt.SyncFolderId);
                         if (fts != null)
@@ -689,8 +690,8 @@ namespace Lorvevo.Windows.ViewModels
         {
             try
             {
-                await App.Database.SetTransferTaskState(folder.TaskId, TransferTask.StatusWaiting, _userPrefs?.UserEmail ?? "");
-                MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                await App.Database.SetTransferTaskState(folder.TaskId, TransferTaskStatus.Waiting, _userPrefs?.UserEmail ?? "");
+                WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 App.Analytics.LogEvent("TransfersResumedFolder");
             }
             catch (Exception ex)
@@ -703,8 +704,8 @@ namespace Lorvevo.Windows.ViewModels
         {
             try
             {
-                await App.Database.SetTransferTaskState(folder.TaskId, TransferTask.StatusPaused, _userPrefs?.UserEmail ?? "");
-                MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                await App.Database.SetTransferTaskState(folder.TaskId, TransferTaskStatus.Paused, _userPrefs?.UserEmail ?? "");
+                WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 App.Analytics.LogEvent("TransfersPausedFolder");
             }
             catch (Exception ex)
@@ -933,7 +934,7 @@ namespace Lorvevo.Windows.ViewModels
             {
                 if (_lastTask != null)
                 {
-                    bool completed = (_lastTask.Status == TransferGroup.Finished);
+                    bool completed = (_lastTask.Status == (int)TransferTaskStatus.Done);
                     _lastTask = null;
                     return completed;
                 }
@@ -1013,7 +1014,7 @@ namespace Lorvevo.Windows.ViewModels
                 TransferGroups = GetTransferGroups();
 
                 var fileSelected = (FilesToTransfer?.Count ?? 0) > 0 ? FilesToTransfer[0] : null;
-                MessagingCenter.Send<object>(fileSelected, "SCROLL_TRANSFERS_TO_ITEM");
+                WeakReferenceMessenger.Default.Send(new ScrollTransfersToItemMessage(fileSelected));
 
                 App.Analytics.LogEvent("TransfersCloseFolder");
             }
@@ -1027,10 +1028,10 @@ namespace Lorvevo.Windows.ViewModels
         {
             try
             {
-                if (group.Status == TransferGroup.Finished || App.AppSettings.GetValueOrDefault("DONT_ASK_REMOVE_FOLDER", false))
+                if (group.Status == (int)TransferTaskStatus.Done || App.AppSettings.GetValueOrDefault("DONT_ASK_REMOVE_FOLDER", false))
                 {
                     await RemoveFolder(group.TaskId);
-                    MessagingCenter.Send<object>(this, "TRANSFERS_QUEUE_UPDATED");
+                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 }
                 else
                 {
