@@ -18,26 +18,43 @@ namespace Lorvevo.Database
         // then what is left to do, then errors, then done
         static readonly FileToSyncStatus[] rollUpOrder = { FileToSyncStatus.CurrentlyJoomeing, FileToSyncStatus.Downloading, FileToSyncStatus.PreparedToBeJoomed, FileToSyncStatus.FailedToBeJoomed, FileToSyncStatus.SuccessfullyJoomed, FileToSyncStatus.NotSynched };
 
+        // sqlite-net shares one pooled connection per file: it is closed when the last instance on it closes
+        static readonly Dictionary<string, int> openCount = new Dictionary<string, int>();
+
         readonly SQLiteAsyncConnection db;
         readonly Task created;
+        bool closed;
 
         public string DbPath { get; }
 
         public SyncDatabase(string dbPath)
         {
             DbPath = dbPath;
+            lock (openCount) openCount[dbPath] = openCount.TryGetValue(dbPath, out var n) ? n + 1 : 1;
             db = new SQLiteAsyncConnection(dbPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.SharedCache, true);
             created = db.CreateTablesAsync<FolderToSync, FileToSync>();
         }
 
         public async Task Close()
         {
-            await db.CloseAsync().ConfigureAwait(false);
+            if (Release()) await db.CloseAsync().ConfigureAwait(false);
         }
 
         public void CloseSync()
         {
-            db.CloseAsync().Wait();
+            if (Release()) db.CloseAsync().Wait();
+        }
+
+        bool Release()
+        {
+            lock (openCount)
+            {
+                if (closed) return false;
+                closed = true;
+                if (--openCount[DbPath] > 0) return false;
+                openCount.Remove(DbPath);
+                return true;
+            }
         }
 
         async Task<SQLiteAsyncConnection> Db()

@@ -6,6 +6,7 @@ using Xunit;
 namespace Lorvevo.Tests;
 
 /// <summary>DesktopRestClient, built as the apps build it, against the stand-in photo server.</summary>
+[Collection("Database")] // one stand-in at a time: LORVEVO_API_URL is process-wide
 public sealed class RestClientTests : IClassFixture<StandInServer>, IDisposable
 {
 	private readonly MemoryPreferences _prefs = new();

@@ -87,6 +87,8 @@ namespace Lorvevo.Services
 			var ct = _cts.Token;
 			try
 			{
+				// Once per run: each reload would also drop a task queued a moment before its files.
+				await _db.DeleteZombieTransfers(_user);
 				while (!ct.IsCancellationRequested && !worker.CancellationPending)
 				{
 					FileToTransfer file = null;
@@ -176,7 +178,6 @@ namespace Lorvevo.Services
 		/// </summary>
 		private async Task ReloadQueue()
 		{
-			await _db.DeleteZombieTransfers(_user);
 			var files = await _db.GetFilesToTransfer(_user) ?? new List<FileToTransfer>();
 			var current = _currentFile;
 			var index = current == null ? -1 : files.FindIndex(x => x.Id == current.Id);
@@ -258,9 +259,14 @@ namespace Lorvevo.Services
 			{
 				return new ResponseResultGeneric<UploadResponse>(HttpStatusCode.NotFound, null, null, DesktopStrings.transfer_window_file_not_found);
 			}
-			if (string.IsNullOrEmpty(file.RemoteAlbumId))
+			// The folder id is also resolved for a file that has its album, so that TransferFinished
+			// stores it on the folder row.
+			if (string.IsNullOrEmpty(file.RemoteFolderId) && (file.RemoteFolderPath != null || string.IsNullOrEmpty(file.RemoteAlbumId)))
 			{
 				file.RemoteFolderId = await _backupService.CreateFolderIfNotExist(file.RemoteFolderPath ?? "", ct);
+			}
+			if (string.IsNullOrEmpty(file.RemoteAlbumId))
+			{
 				file.RemoteAlbumId = file.RemoteFolderId == null ? null : await _backupService.CreateAlbumIfNotExist(file.RemoteFolderId, file.RemoteAlbumName, ct);
 				if (ct.IsCancellationRequested)
 				{

@@ -1,0 +1,163 @@
+using Lorvevo.Database;
+using Lorvevo.Models.Database;
+using Xunit;
+using static Lorvevo.Tests.DesktopApp;
+
+namespace Lorvevo.Tests;
+
+/// <summary>Backups, jobs and transfers through the services as App.Init joins them, against the stand-in server.</summary>
+[Collection("Database")]
+public sealed class BackupAndTransfersTests : IClassFixture<StandInServer>, IDisposable
+{
+	private readonly LorvevoDatabase _db;
+	private readonly string _dir = Directory.CreateTempSubdirectory("lorvevo-backup").FullName;
+	private readonly string _host = Environment.MachineName;
+	private DesktopApp _app;
+
+	public BackupAndTransfersTests(DatabaseFixture fixture, StandInServer server) => _db = fixture.Db;
+
+	public void Dispose()
+	{
+		_app?.Dispose();
+		Directory.Delete(_dir, true);
+	}
+
+	private string Photo(string path)
+	{
+		path = Path.Combine(_dir, path);
+		Directory.CreateDirectory(Path.GetDirectoryName(path));
+		var bytes = new byte[3000];
+		Random.Shared.NextBytes(bytes);
+		File.WriteAllBytes(path, bytes);
+		return path;
+	}
+
+	private async Task<int?> SyncStatus(string folder, string name)
+	{
+		var path = Path.Combine(_dir, "Trip", ".lorvevo", "lorvevo_transfer", "syncDB.db3");
+		if (!File.Exists(path)) return null;
+		var sync = new SyncDatabase(path);
+		try
+		{
+			return (await sync.GetFileToSyncFromPath(Path.Combine(_dir, folder), name, _app.User))?.Status;
+		}
+		finally
+		{
+			await sync.Close();
+		}
+	}
+
+	/// <summary>Trip holds a.jpg, b.jpg and Sub/c.jpg; returns once the first pass has them synced.</summary>
+	private async Task BackUpTrip()
+	{
+		Photo("Trip/a.jpg");
+		Photo("Trip/b.jpg");
+		Photo("Trip/Sub/c.jpg");
+		_app = await SignIn(_db, Path.Combine(_dir, "Trip"));
+		await Until(async () => await SyncStatus("Trip", "a.jpg") == 4 && await SyncStatus("Trip", "b.jpg") == 4 && await SyncStatus("Trip/Sub", "c.jpg") == 4
+			&& (await _db.GetTransferGroups(_app.User)).All(g => g.Status == (int)TransferTaskStatus.Done));
+	}
+
+	private async Task<(string Folder, string Album)> Seed()
+	{
+		var trips = (await _app.Rest.CreateFolder("Trips", "", default)).Result.FolderId;
+		var rome = (await _app.Rest.CreateAlbum("Rome", trips, default)).Result.Albumid;
+		var paris = (await _app.Rest.CreateAlbum("Paris", (await _app.Rest.CreateFolder("2020", trips, default)).Result.FolderId, default)).Result.Albumid;
+		foreach (var (name, album) in new[] { ("r.jpg", rome), ("p.jpg", paris) })
+		{
+			var upload = new FileToTransfer { LocalFolderPath = Path.GetDirectoryName(Photo("src/" + name)), FileName = name, RemoteAlbumId = album };
+			await _app.Rest.CreateUpload(upload, true, default);
+			await _app.Rest.UploadToS3WithProgress(upload, null, default);
+		}
+		return (trips, rome);
+	}
+
+	private Task<int> DownloadTask(string folder, string album, string path)
+		=> _db.AddTransferTask("", TransferType.DOWNLOAD_MULTIPLE_FOLDER, false, -1, _app.User, path, folder, album, Path.Combine(_dir, path));
+
+	private void AssertDownloaded(string source, string target)
+		=> Assert.Equal(File.ReadAllBytes(Path.Combine(_dir, "src", source)), File.ReadAllBytes(Path.Combine(_dir, target)));
+
+	[Fact]
+	public async Task A_backup_pass_uploads_new_files_into_the_album_the_folder_names()
+	{
+		await BackUpTrip();
+		Assert.Equal(new[] { "a.jpg", "b.jpg" }, (await _app.AlbumFiles(_host, "Trip", "Trip")).Select(f => f.Name).Order());
+		Assert.Equal("c.jpg", Assert.Single(await _app.AlbumFiles(_host, "Trip", "Sub", "Sub")).Name);
+	}
+
+	[Fact]
+	public async Task Renames_and_moves_are_made_on_the_server_instead_of_uploading_again()
+	{
+		await BackUpTrip();
+		var ids = (await _app.AlbumFiles(_host, "Trip", "Trip")).Concat(await _app.AlbumFiles(_host, "Trip", "Sub", "Sub")).ToDictionary(f => f.Name, f => f.FileId);
+		File.Move(Path.Combine(_dir, "Trip/a.jpg"), Path.Combine(_dir, "Trip/a2.jpg"));
+		Directory.Move(Path.Combine(_dir, "Trip/Sub"), Path.Combine(_dir, "Trip/Sub2"));
+		Directory.CreateDirectory(Path.Combine(_dir, "Trip/Other"));
+		File.Move(Path.Combine(_dir, "Trip/b.jpg"), Path.Combine(_dir, "Trip/Other/b.jpg"));
+		await _app.Pass();
+
+		await Until(async () => (await _app.AlbumFiles(_host, "Trip", "Trip"))?.Select(f => f.Name).SequenceEqual(new[] { "a2.jpg" }) == true
+			&& await _app.AlbumFiles(_host, "Trip", "Other", "Other") is [_] && await _app.AlbumFiles(_host, "Trip", "Sub2", "Sub2") is [_]);
+		Assert.Equal(ids["a.jpg"], Assert.Single(await _app.AlbumFiles(_host, "Trip", "Trip")).FileId);
+		Assert.Equal(ids["c.jpg"], Assert.Single(await _app.AlbumFiles(_host, "Trip", "Sub2", "Sub2")).FileId);
+		Assert.Equal("b.jpg", Assert.Single(await _app.AlbumFiles(_host, "Trip", "Other", "Other")).Name);
+		Assert.Null(await _app.AlbumFiles(_host, "Trip", "Sub", "Sub"));
+		Assert.Equal(4, await SyncStatus("Trip/Other", "b.jpg"));
+	}
+
+	[Fact]
+	public async Task An_album_and_a_folder_tree_are_queued_and_brought_down()
+	{
+		_app = await SignIn(_db);
+		var (trips, rome) = await Seed();
+		var albumTask = await DownloadTask(null, rome, "down/Rome");
+		Assert.Equal(1, await UtilsDesktop.CreateTaskToDownloadAlbumFiles(default, _app.Rest, _db, _app.Transfers, rome, albumTask, Path.Combine(_dir, "down/Rome"), _app.User));
+		var folderTask = await DownloadTask(trips, null, "down/Trips");
+		Assert.Equal(2, await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(default, _app.Settings, _app.Rest, _db, _app.Transfers, trips, folderTask, Path.Combine(_dir, "down/Trips"), _app.User, null));
+
+		await Until(async () => (await _db.GetTransferTask(albumTask, _app.User)).Status == (int)TransferTaskStatus.Done && (await _db.GetTransferTask(folderTask, _app.User)).Status == (int)TransferTaskStatus.Done);
+		AssertDownloaded("r.jpg", "down/Rome/r.jpg");
+		AssertDownloaded("r.jpg", "down/Trips/Rome/r.jpg");
+		AssertDownloaded("p.jpg", "down/Trips/2020/Paris/p.jpg");
+	}
+
+	[Fact]
+	public async Task A_paused_task_is_skipped_until_resumed()
+	{
+		_app = await SignIn(_db);
+		var (_, rome) = await Seed();
+		var paused = await DownloadTask(null, rome, "paused");
+		await _db.SetTransferTaskState(paused, TransferTaskStatus.Paused, _app.User);
+		await UtilsDesktop.CreateTaskToDownloadAlbumFiles(default, _app.Rest, _db, _app.Transfers, rome, paused, Path.Combine(_dir, "paused"), _app.User);
+		var other = await DownloadTask(null, rome, "other");
+		await UtilsDesktop.CreateTaskToDownloadAlbumFiles(default, _app.Rest, _db, _app.Transfers, rome, other, Path.Combine(_dir, "other"), _app.User);
+
+		await Until(() => File.Exists(Path.Combine(_dir, "other/r.jpg")));
+		Assert.False(File.Exists(Path.Combine(_dir, "paused/r.jpg")));
+		Assert.Equal((int)TransferTaskStatus.Paused, (await _db.GetTransferTask(paused, _app.User)).Status);
+		await _db.SetTransferTaskState(paused, TransferTaskStatus.Waiting, _app.User);
+		await Until(() => File.Exists(Path.Combine(_dir, "paused/r.jpg")));
+		AssertDownloaded("r.jpg", "paused/r.jpg");
+	}
+
+	[Fact]
+	public async Task A_file_that_vanished_before_its_upload_ends_in_error_with_a_message()
+	{
+		_app = await SignIn(_db);
+		var album = (await _app.Rest.CreateAlbum("Uploads", "", default)).Result.Albumid;
+		var path = Photo("gone.jpg");
+		File.Delete(path);
+		var task = await _db.AddTransferTask(string.Empty, TransferType.Uploading, false, -1, _app.User);
+		await _db.AddFileToTransfer(new FileToTransfer
+		{
+			TransferTaskId = task, FileToSyncId = -1, FolderToSyncId = -1, User = _app.User, FileName = "gone.jpg", Checksum = Guid.NewGuid().ToString("N"),
+			LocalFolderPath = _dir, RemoteAlbumId = album, CreatedDate = DateTime.UtcNow
+		});
+
+		await Until(async () => (await _db.GetTransferTask(task, _app.User)).Status == (int)TransferTaskStatus.Error);
+		var file = Assert.Single(await _db.GetFilesToTransfer(_app.User));
+		Assert.Equal((int)FileToTransferStatus.Error, file.Status);
+		Assert.False(string.IsNullOrEmpty(file.ErrorMessage));
+	}
+}
