@@ -9,9 +9,16 @@ using System.Reflection;
 // Runs each [RunInstaller(true)] installer of the assembly with the context parameters msiexec
 // passes to an Installer custom action (assemblypath and the NAME=value pairs).
 var path = Path.GetFullPath(args[0]);
-foreach (var type in Assembly.LoadFrom(path).GetTypes())
+Type[] types;
+// Types whose dependencies can't load (WPF under Mono) are left out; the installers load.
+try { types = Assembly.LoadFrom(path).GetTypes(); }
+catch (ReflectionTypeLoadException e) { types = e.Types; }
+foreach (var type in types)
 {
-    if (!typeof(Installer).IsAssignableFrom(type) || type.GetCustomAttribute<RunInstallerAttribute>()?.RunInstaller != true)
+    bool isInstaller;
+    try { isInstaller = type != null && typeof(Installer).IsAssignableFrom(type) && type.GetCustomAttribute<RunInstallerAttribute>()?.RunInstaller == true; }
+    catch (TypeLoadException) { continue; }
+    if (!isInstaller)
         continue;
     var installer = (Installer)Activator.CreateInstance(type);
     installer.Context = new InstallContext();

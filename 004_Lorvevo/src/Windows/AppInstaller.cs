@@ -199,7 +199,7 @@ namespace Lorvevo.Windows
                     p.Kill();
                 }
                 this.DeleteShortcuts();
-                this.DeleteLorvevoFolders();
+                this.DeleteLorvevoFolders().Wait();
                 this.DeleteLorvevoAppData();
             }
             catch (Exception)
@@ -216,7 +216,7 @@ namespace Lorvevo.Windows
         /// table exists so the query finds a table even in a new file. Each LocalId is then treated
         /// as a local directory path, and paths that no longer exist are skipped.
         /// </summary>
-        private async void DeleteLorvevoFolders()
+        private async System.Threading.Tasks.Task DeleteLorvevoFolders()
         {
             var localAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             localAppDataPath = Path.Combine(localAppDataPath, ".lorvevo", "lorvevo_transfer", "LorvevoSQLite.db3");
