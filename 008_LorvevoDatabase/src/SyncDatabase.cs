@@ -30,28 +30,43 @@ namespace Lorvevo.Database
         public SyncDatabase(string dbPath)
         {
             DbPath = dbPath;
-            lock (openCount) openCount[dbPath] = openCount.TryGetValue(dbPath, out var n) ? n + 1 : 1;
+            lock (openCount)
+            {
+                openCount[dbPath] = openCount.TryGetValue(dbPath, out var n) ? n + 1 : 1;
+            }
             db = new SQLiteAsyncConnection(dbPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.SharedCache, true);
             created = db.CreateTablesAsync<FolderToSync, FileToSync>();
         }
 
         public async Task Close()
         {
-            if (Release()) await db.CloseAsync().ConfigureAwait(false);
+            if (Release())
+            {
+                await db.CloseAsync().ConfigureAwait(false);
+            }
         }
 
         public void CloseSync()
         {
-            if (Release()) db.CloseAsync().Wait();
+            if (Release())
+            {
+                db.CloseAsync().Wait();
+            }
         }
 
         bool Release()
         {
             lock (openCount)
             {
-                if (closed) return false;
+                if (closed)
+                {
+                    return false;
+                }
                 closed = true;
-                if (--openCount[DbPath] > 0) return false;
+                if (--openCount[DbPath] > 0)
+                {
+                    return false;
+                }
                 openCount.Remove(DbPath);
                 return true;
             }

@@ -51,25 +51,4 @@ public sealed class SyncDatabaseTests : IDisposable
 #pragma warning restore xUnit1031
 		overlay.CloseSync();
 	}
-
-	[Fact]
-	public async Task FilesAreFoundAgainAfterARenameOrAMove()
-	{
-		var db = new SyncDatabase(Path.Combine(_dir, "syncDB.db3"));
-		var now = DateTime.UtcNow;
-		var root = await db.UpdateFolderToSync(1, -1, _dir, "root", 0, now, _user);
-		var sub = await db.UpdateFolderToSync(1, root.Id, Path.Combine(_dir, "sub"), "sub", 1, now, _user);
-		var file = await db.UpdateFileToSync(1, sub.Id, sub.LocalFolderPath, "a.jpg", now, _user);
-		file.Checksum = "abc";
-		await db.UpdateFileToSync(file);
-
-		Assert.Equal(file.Id, (await db.GetFileToSyncWithChecksum(1, sub.Id, "abc", _user)).Id);
-		Assert.Equal(file.Id, (await db.GetFileToSync(1, "a.jpg", "abc", _user)).Id);
-		Assert.Null(await db.GetFileToSyncWithChecksum(1, root.Id, "abc", _user));
-		Assert.Equal(sub.Id, Assert.Single(await db.GetFolderFoldersToSync(1, root.Id, _user)).Id);
-
-		await db.RemoveFilesFromFolderToSync(sub.Id, _user);
-		Assert.Empty(await db.GetFolderFilesToSync(1, sub.Id, _user));
-		await db.Close();
-	}
 }

@@ -144,6 +144,9 @@ namespace Lorvevo.Services
 			}
 		}
 
+		// A null id is sent empty, so the call answers instead of throwing
+		private static string Esc(string id) => Uri.EscapeDataString(id ?? "");
+
 		private static string Query(params (string Key, object Value)[] pars)
 		{
 			return "?" + string.Join("&", pars.Where(p => p.Value != null).Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value.ToString())));
@@ -180,10 +183,10 @@ namespace Lorvevo.Services
 		public Task DeleteSessionId() => Send<object>(HttpMethod.Delete, "auth/session", null, CancellationToken.None, new SessionInfo { SessionId = SessionId });
 
 		public Task<ResponseResultGeneric<SessionInfo>> GetSessionInfo(string sessionId, CancellationToken ct)
-			=> Send<SessionInfo>(HttpMethod.Get, "sessions/" + Uri.EscapeDataString(sessionId), null, ct, null, false);
+			=> Send<SessionInfo>(HttpMethod.Get, "sessions/" + Esc(sessionId), null, ct, null, false);
 
 		public Task<ResponseResultGeneric<ExchangeData>> GetExchangeData(string id, CancellationToken ct)
-			=> Send<ExchangeData>(HttpMethod.Get, "exchange/" + Uri.EscapeDataString(id ?? ""), null, ct, null, false);
+			=> Send<ExchangeData>(HttpMethod.Get, "exchange/" + Esc(id), null, ct, null, false);
 
 		public Task<ResponseResultGeneric<UserInfoResponse>> GetUserInfo(CancellationToken ct) => Send<UserInfoResponse>(HttpMethod.Get, "user", null, ct);
 
@@ -213,7 +216,7 @@ namespace Lorvevo.Services
 			var all = new List<AlbumFile>();
 			while (true)
 			{
-				var page = await Send<ListResult<AlbumFile>>(HttpMethod.Get, $"albums/{Uri.EscapeDataString(albumId)}/files" + Query(("offset", all.Count), ("limit", pageSize), ("sort", sorting), ("dir", direction)), null, ct, specificSession);
+				var page = await Send<ListResult<AlbumFile>>(HttpMethod.Get, $"albums/{Esc(albumId)}/files" + Query(("offset", all.Count), ("limit", pageSize), ("sort", sorting), ("dir", direction)), null, ct, specificSession);
 				if (page.StatusCode != HttpStatusCode.OK || page.Result?.List == null)
 				{
 					return page;
@@ -228,10 +231,10 @@ namespace Lorvevo.Services
 		}
 
 		public Task<ResponseResultGeneric<AlbumFile>> GetFile(string fileId, CancellationToken ct, SessionInfo specificSession = null)
-			=> Send<AlbumFile>(HttpMethod.Get, "files/" + Uri.EscapeDataString(fileId), null, ct, specificSession);
+			=> Send<AlbumFile>(HttpMethod.Get, "files/" + Esc(fileId), null, ct, specificSession);
 
 		public Task<ResponseResultGeneric<AlbumStats>> GetAlbumStats(string albumId, CancellationToken ct)
-			=> Send<AlbumStats>(HttpMethod.Get, $"albums/{Uri.EscapeDataString(albumId)}/stats", null, ct);
+			=> Send<AlbumStats>(HttpMethod.Get, $"albums/{Esc(albumId)}/stats", null, ct);
 
 		public Task<ResponseResultGeneric<ListResult<AlbumFile>>> GetDeletedFilesFrom(CancellationToken ct, DateTime from)
 			=> Send<ListResult<AlbumFile>>(HttpMethod.Get, "files/deleted" + Query(("from", new DateTimeOffset(from.ToUniversalTime()).ToUnixTimeSeconds())), null, ct);
@@ -250,19 +253,19 @@ namespace Lorvevo.Services
 			=> Send<AlbumDetail>(HttpMethod.Post, "albums", new { label = name, folderid = folderId ?? "" }, ct);
 
 		public Task<ResponseResultGeneric<object>> UpdateFolder(string folderId, FolderUpdate update, CancellationToken ct)
-			=> Send<object>(HttpMethod.Put, "folders/" + Uri.EscapeDataString(folderId), update, ct);
+			=> Send<object>(HttpMethod.Put, "folders/" + Esc(folderId), update, ct);
 
 		public Task<ResponseResultGeneric<object>> UpdateAlbum(string albumId, AlbumUpdate update, CancellationToken ct)
-			=> Send<object>(HttpMethod.Put, "albums/" + Uri.EscapeDataString(albumId), update, ct);
+			=> Send<object>(HttpMethod.Put, "albums/" + Esc(albumId), update, ct);
 
 		public Task<ResponseResultGeneric<object>> UpdateFile(string fileId, string albumId, FileUpdate update, CancellationToken ct)
-			=> Send<object>(HttpMethod.Put, $"albums/{Uri.EscapeDataString(albumId)}/files/{Uri.EscapeDataString(fileId)}", update, ct);
+			=> Send<object>(HttpMethod.Put, $"albums/{Esc(albumId)}/files/{Esc(fileId)}", update, ct);
 
 		public Task<ResponseResultGeneric<object>> DeleteFile(string albumId, string fileId, CancellationToken ct)
-			=> Send<object>(HttpMethod.Delete, $"albums/{Uri.EscapeDataString(albumId)}/files/{Uri.EscapeDataString(fileId)}", null, ct);
+			=> Send<object>(HttpMethod.Delete, $"albums/{Esc(albumId)}/files/{Esc(fileId)}", null, ct);
 
 		public Task<ResponseResultGeneric<CopiedFile>> CopyFileToAlbum(string fileName, string fileId, string fromAlbumId, string toAlbumId, CancellationToken ct)
-			=> Send<CopiedFile>(HttpMethod.Post, $"albums/{Uri.EscapeDataString(toAlbumId)}/files", new { name = fileName, fileid = fileId, fromalbumid = fromAlbumId }, ct);
+			=> Send<CopiedFile>(HttpMethod.Post, $"albums/{Esc(toAlbumId)}/files", new { name = fileName, fileid = fileId, fromalbumid = fromAlbumId }, ct);
 
 		/// <summary>
 		/// Opens an upload of the transfer's local file into its RemoteAlbumId and fills Endpoint
@@ -273,7 +276,12 @@ namespace Lorvevo.Services
 		/// </summary>
 		public async Task<ResponseResultGeneric<UploadResponse>> CreateUpload(FileToTransfer upload, bool presigned, CancellationToken ct)
 		{
-			var size = new FileInfo(Path.Combine(upload.LocalFolderPath, upload.FileName)).Length;
+			var path = Path.Combine(upload.LocalFolderPath ?? "", upload.FileName ?? "");
+			if (!File.Exists(path))
+			{
+				return new ResponseResultGeneric<UploadResponse>(HttpStatusCode.InternalServerError, null, null, DesktopStrings.transfer_window_file_not_found, (int)LorvevoStatusCode.UPLOAD_KO);
+			}
+			var size = new FileInfo(path).Length;
 			var response = await Send<UploadResponse>(HttpMethod.Post, "uploads", new { albumid = upload.RemoteAlbumId, name = upload.FileName, size, presigned }, ct);
 			if (response.Result != null)
 			{
@@ -290,7 +298,7 @@ namespace Lorvevo.Services
 		/// </summary>
 		public async Task<bool> RefreshPresignedMultipartUpload(MultipartUploadContext uploadMultipart, int partOffset, CancellationToken ct)
 		{
-			var response = await Send<MultipartUploadContext>(HttpMethod.Post, $"uploads/{Uri.EscapeDataString(uploadMultipart.UploadId)}/refresh" + Query(("from", partOffset)), null, ct);
+			var response = await Send<MultipartUploadContext>(HttpMethod.Post, $"uploads/{Esc(uploadMultipart.UploadId)}/refresh" + Query(("from", partOffset)), null, ct);
 			if (response.StatusCode != HttpStatusCode.OK || response.Result?.UploadPartsURLs == null)
 			{
 				return false;
@@ -300,7 +308,7 @@ namespace Lorvevo.Services
 		}
 
 		public Task<ResponseResultGeneric<UploadResponse>> SendCompleteMultipartUpload(string uploadId, MultipartUploadContext uploadMultipart, CancellationToken ct)
-			=> Send<UploadResponse>(HttpMethod.Post, $"uploads/{Uri.EscapeDataString(uploadId)}/complete", uploadMultipart, ct);
+			=> Send<UploadResponse>(HttpMethod.Post, $"uploads/{Esc(uploadId)}/complete", uploadMultipart, ct);
 
 		/// <summary>
 		/// The answer to a failed upload request; a rejected session logs the user out.
@@ -312,10 +320,16 @@ namespace Lorvevo.Services
 				return new ResponseResultGeneric<UploadResponse>(HttpStatusCode.InternalServerError, null, null, IsConnected ? DesktopStrings.transfer_window_upload_error : DesktopStrings.error_internet_connection,
 					(int)(IsConnected ? LorvevoStatusCode.UPLOAD_KO : LorvevoStatusCode.MISSING_INTERNET_CONNECTION));
 			}
-			string text;
-			using (var reader = new StreamReader(httpResponse.GetResponseStream()))
+			string text = null;
+			try
 			{
-				text = reader.ReadToEnd();
+				using (var reader = new StreamReader(httpResponse.GetResponseStream()))
+				{
+					text = reader.ReadToEnd();
+				}
+			}
+			catch (Exception)
+			{
 			}
 			if (httpResponse.StatusCode == HttpStatusCode.Unauthorized)
 			{

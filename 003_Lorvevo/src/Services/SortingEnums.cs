@@ -1,6 +1,5 @@
 /*
- * Sort orders of the folder, album and media lists; the capitalised names are the apps'
- * spellings of the same values.
+ * Sort orders of the folder, album and media lists; Alphabetic is another spelling of Label.
  */
 namespace Lorvevo.Services
 {
@@ -8,15 +7,12 @@ namespace Lorvevo.Services
     {
         Label,
 
-        Alphabetic = Label,
-        LABEL = Label
+        Alphabetic = Label
     }
 
     public enum SortDirection
     {
-        Ascending,
-
-        ASC = Ascending
+        Ascending
     }
 
     public enum MediaSorting

@@ -202,7 +202,11 @@ namespace Lorvevo.Services
 			Action<double> progress = (p) =>
 			{
 				CurrentTransferProgress = p;
-				group?.OnPropertyChanged("Percentage");
+				if (group != null)
+				{
+					group.CurrentTransferFileProgress = p;
+					group.OnPropertyChanged("Percentage");
+				}
 				CurrentTransferProgressChanged?.Invoke(this, EventArgs.Empty);
 			};
 
@@ -214,13 +218,13 @@ namespace Lorvevo.Services
 				{
 					var result = await _restClient.DownloadWithProgress(file, progress, fileCt);
 					stopped = result == null;
-					errorMessage = result?.StatusCode == HttpStatusCode.OK ? null : result?.ErrorMessage ?? DesktopStrings.transfer_window_download_error;
+					errorMessage = result?.StatusCode == HttpStatusCode.OK ? null : string.IsNullOrEmpty(result?.ErrorMessage) ? DesktopStrings.transfer_window_download_error : result.ErrorMessage;
 				}
 				else
 				{
 					var result = await Upload(file, progress, fileCt);
 					stopped = result == null;
-					errorMessage = result?.Result?.ErrorCode == 0 && (result.StatusCode == HttpStatusCode.OK || result.StatusCode == HttpStatusCode.Created) ? null : result?.ErrorMessage ?? DesktopStrings.transfer_window_upload_error;
+					errorMessage = result?.Result?.ErrorCode == 0 && (result.StatusCode == HttpStatusCode.OK || result.StatusCode == HttpStatusCode.Created) ? null : string.IsNullOrEmpty(result?.ErrorMessage) ? DesktopStrings.transfer_window_upload_error : result.ErrorMessage;
 				}
 			}
 			catch (Exception ex)
@@ -231,11 +235,16 @@ namespace Lorvevo.Services
 			_currentFile = null;
 			CurrentTransferProgress = 0;
 
-			// Stopped (cancelled or offline): the file waits for the next run.
+			// Stopped (cancelled, offline or a multipart part failed): the file waits for the next
+			// run, a second later when it was not cancelled.
 			if (stopped || fileCt.IsCancellationRequested)
 			{
 				file.Status = (int)FileToTransferStatus.Waiting;
 				await _db.UpdateFileToTransfer(file);
+				if (!fileCt.IsCancellationRequested)
+				{
+					await Task.Delay(1000);
+				}
 				return;
 			}
 			var success = string.IsNullOrEmpty(errorMessage);

@@ -1,7 +1,8 @@
 /*
  * The parts of MAUI's VersionTracking that the app uses, which MAUI Essentials does not implement
  * on AppKit: the bundle's version and build from Info.plist, and whether this is the first launch
- * on this machine, remembered in the user defaults.
+ * on this machine, remembered in a defaults suite of its own (as MAUI does), so that clearing the
+ * app's settings (AppSettings.Clear) does not make the next launch count as the first.
  */
 using Foundation;
 
@@ -30,7 +31,7 @@ namespace Lorvevo.Mac
             }
             tracked = true;
 
-            var defaults = NSUserDefaults.StandardUserDefaults;
+            var defaults = new NSUserDefaults(NSBundle.MainBundle.BundleIdentifier + ".versiontracking", NSUserDefaultsType.SuiteName);
             IsFirstLaunchEver = !defaults.BoolForKey(LaunchedKey);
             defaults.SetBool(true, LaunchedKey);
         }

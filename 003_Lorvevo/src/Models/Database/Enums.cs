@@ -69,11 +69,9 @@ namespace Lorvevo.Models.Database
         DownloadProject = 2,
 
         Uploading = Upload,
-        UPLOAD = Upload,
         Manual = Upload,
         Download = DownloadFilesAlbum,
         DOWNLOAD_MULTIPLE_FOLDER = DownloadFilesAlbum,
-        TO_GENERATE_AND_DOWNLOAD_TREE = DownloadProject,
-        DOWNLOAD_ALL = DownloadProject
+        TO_GENERATE_AND_DOWNLOAD_TREE = DownloadProject
     }
 }
