@@ -9,47 +9,15 @@ namespace Lorvevo.Mac.CustomViews;
 /// Dimmed overlay with a message and No/Yes buttons; either answer removes the overlay and then
 /// runs its callback, when there is one.
 /// </summary>
-public class ConfirmPopupView : NSView {
+public class ConfirmPopupView : PopupOverlayView {
 	private NSTextField _lblMessage;
 	private Action _positiveCallback;
 	private Action _negativeCallback;
 
-	public ConfirmPopupView(CGRect frameRect) : base(frameRect) {
-		WantsLayer = true;
-		Layer.BackgroundColor = NSColor.FromDeviceRgba(0, 0, 0, 100).CGColor;
-
-		var box = new NSView(new CGRect((Bounds.Width - 440) / 2, (Bounds.Height - 220) / 2, 440, 220)) {
-			WantsLayer = true
-		};
-		box.Layer.BackgroundColor = NSColor.White.CGColor;
-		box.Layer.CornerRadius = 4f;
-		AddSubview(box);
-
-		_lblMessage = new NSTextField(new CGRect(30, 80, 380, 110)) {
-			Font = NSFont.FromFontName("BeVietnam-Regular", 18f),
-			TextColor = LorvevoColors.DarkTextColor,
-			Alignment = NSTextAlignment.Center,
-			Editable = false,
-			Selectable = false,
-			Bordered = false,
-			Bezeled = false,
-			DrawsBackground = false,
-			LineBreakMode = NSLineBreakMode.ByWordWrapping,
-			UsesSingleLineMode = false
-		};
-		box.AddSubview(_lblMessage);
-
-		var btnNo = new BackgroundButton(new CGRect(40, 25, 170, 38));
-		btnNo.SetText(DesktopStrings.no);
-		btnNo.SetStyle(BackgroundButton.BackgroundButtonStyle.Secondary);
-		btnNo.Activated += (sender, e) => Answer(_negativeCallback);
-		box.AddSubview(btnNo);
-
-		var btnYes = new BackgroundButton(new CGRect(230, 25, 170, 38));
-		btnYes.SetText(DesktopStrings.yes);
-		btnYes.SetStyle(BackgroundButton.BackgroundButtonStyle.Primary);
-		btnYes.Activated += (sender, e) => Answer(_positiveCallback);
-		box.AddSubview(btnYes);
+	public ConfirmPopupView(CGRect frameRect) : base(frameRect, 220) {
+		_lblMessage = AddLabel(new CGRect(30, 80, 380, 110), "BeVietnam-Regular", 18f, true);
+		AddButton(40, DesktopStrings.no, BackgroundButton.BackgroundButtonStyle.Secondary, (sender, e) => Answer(_negativeCallback));
+		AddButton(230, DesktopStrings.yes, BackgroundButton.BackgroundButtonStyle.Primary, (sender, e) => Answer(_positiveCallback));
 	}
 
 	public void SetMessage(string message) {

@@ -11,7 +11,7 @@ namespace Lorvevo.Mac.CustomViews;
 /// disabled while the name is empty; the overlay closes when the callback returns true and stays
 /// open on false.
 /// </summary>
-public class InputPopupView : NSView {
+public class InputPopupView : PopupOverlayView {
 	public delegate Task<bool> CreateDelegate(string name);
 
 	private NSImageView _imgView;
@@ -20,48 +20,17 @@ public class InputPopupView : NSView {
 	private BackgroundButton _btnCreate;
 	private CreateDelegate _positiveCallback;
 
-	public InputPopupView(CGRect frameRect) : base(frameRect) {
-		WantsLayer = true;
-		Layer.BackgroundColor = NSColor.FromDeviceRgba(0, 0, 0, 100).CGColor;
-
-		var box = new NSView(new CGRect((Bounds.Width - 440) / 2, (Bounds.Height - 280) / 2, 440, 280)) {
-			WantsLayer = true
-		};
-		box.Layer.BackgroundColor = NSColor.White.CGColor;
-		box.Layer.CornerRadius = 4f;
-		AddSubview(box);
-
+	public InputPopupView(CGRect frameRect) : base(frameRect, 280) {
 		_imgView = new NSImageView(new CGRect(200, 225, 40, 34));
-		box.AddSubview(_imgView);
-
-		_lblTitle = new NSTextField(new CGRect(20, 170, 400, 39)) {
-			Font = NSFont.FromFontName("BeVietnam-Bold", 24f),
-			TextColor = LorvevoColors.DarkTextColor,
-			Alignment = NSTextAlignment.Center,
-			Editable = false,
-			Selectable = false,
-			Bordered = false,
-			Bezeled = false,
-			DrawsBackground = false
-		};
-		box.AddSubview(_lblTitle);
+		Box.AddSubview(_imgView);
+		_lblTitle = AddLabel(new CGRect(20, 170, 400, 39), "BeVietnam-Bold", 24f, false);
 
 		_txtName = new InputTextBox(new CGRect(40, 100, 360, 40));
 		_txtName.Changed += TxtName_Changed;
-		box.AddSubview(_txtName);
-
-		var btnCancel = new BackgroundButton(new CGRect(40, 25, 170, 38));
-		btnCancel.SetText(DesktopStrings.cancel);
-		btnCancel.SetStyle(BackgroundButton.BackgroundButtonStyle.Secondary);
-		btnCancel.Activated += (sender, e) => RemoveFromSuperview();
-		box.AddSubview(btnCancel);
-
-		_btnCreate = new BackgroundButton(new CGRect(230, 25, 170, 38));
-		_btnCreate.SetText(DesktopStrings.desktop_create);
-		_btnCreate.SetStyle(BackgroundButton.BackgroundButtonStyle.Primary);
+		Box.AddSubview(_txtName);
+		AddButton(40, DesktopStrings.cancel, BackgroundButton.BackgroundButtonStyle.Secondary, (sender, e) => RemoveFromSuperview());
+		_btnCreate = AddButton(230, DesktopStrings.desktop_create, BackgroundButton.BackgroundButtonStyle.Primary, BtnCreate_Activated);
 		_btnCreate.IsDisabled = true;
-		_btnCreate.Activated += BtnCreate_Activated;
-		box.AddSubview(_btnCreate);
 	}
 
 	public void Setup(string title, string placeholder, string imgName, int imgWidth, int imgHeight, CreateDelegate positiveCallback) {
