@@ -22,16 +22,17 @@ public sealed class BackupAndTransfersTests : IClassFixture<StandInServer>, IDis
 		Directory.Delete(_dir, true);
 	}
 
-	private string Photo(string path)
+	private string Photo(string path, int size = 3000)
 	{
 		path = Path.Combine(_dir, path);
 		Directory.CreateDirectory(Path.GetDirectoryName(path));
-		var bytes = new byte[3000];
+		var bytes = new byte[size];
 		Random.Shared.NextBytes(bytes);
 		File.WriteAllBytes(path, bytes);
 		return path;
 	}
 
+	/// <summary>The status of a file's row in Trip's sync database, or of the folder's own row when name is null.</summary>
 	private async Task<int?> SyncStatus(string folder, string name)
 	{
 		var path = Path.Combine(_dir, "Trip", ".lorvevo", "lorvevo_transfer", "syncDB.db3");
@@ -39,12 +40,20 @@ public sealed class BackupAndTransfersTests : IClassFixture<StandInServer>, IDis
 		var sync = new SyncDatabase(path);
 		try
 		{
-			return (await sync.GetFileToSyncFromPath(Path.Combine(_dir, folder), name, _app.User))?.Status;
+			return name == null ? (await sync.GetFolderToSyncFromPath(Path.Combine(_dir, folder), Path.GetFileName(folder), _app.User))?.Status
+				: (await sync.GetFileToSyncFromPath(Path.Combine(_dir, folder), name, _app.User))?.Status;
 		}
 		finally
 		{
 			await sync.Close();
 		}
+	}
+
+	/// <summary>Signs in with Trip, still empty, as the sync folder.</summary>
+	private async Task SignInWithEmptyTrip()
+	{
+		Directory.CreateDirectory(Path.Combine(_dir, "Trip"));
+		_app = await SignIn(_db, Path.Combine(_dir, "Trip"));
 	}
 
 	/// <summary>Trip holds a.jpg, b.jpg and Sub/c.jpg; returns once the first pass has them synced.</summary>
@@ -159,5 +168,72 @@ public sealed class BackupAndTransfersTests : IClassFixture<StandInServer>, IDis
 		var file = Assert.Single(await _db.GetFilesToTransfer(_app.User));
 		Assert.Equal((int)FileToTransferStatus.Error, file.Status);
 		Assert.False(string.IsNullOrEmpty(file.ErrorMessage));
+	}
+
+	[Fact]
+	public async Task A_sync_folder_file_shows_as_transferring_while_it_is_sent_then_as_synced()
+	{
+		await SignInWithEmptyTrip();
+		var sending = new TaskCompletionSource();
+		using var release = new ManualResetEventSlim();
+		_app.Transfers.CurrentTransferProgressChanged += (s, e) =>
+		{
+			if (sending.TrySetResult()) release.Wait();
+		};
+		Photo("Trip/Sub/a.jpg");
+		await _app.Pass();
+
+		await sending.Task.WaitAsync(TimeSpan.FromSeconds(30));
+		var whileSent = new[] { await SyncStatus("Trip/Sub", "a.jpg"), await SyncStatus("Trip/Sub", null), await SyncStatus("Trip", null) };
+		release.Set();
+		Assert.Equal(new int?[] { 2, 2, 2 }, whileSent);
+		await Until(async () => await SyncStatus("Trip/Sub", "a.jpg") == 4 && await SyncStatus("Trip", null) == 4);
+	}
+
+	[Fact]
+	public async Task After_a_restart_a_file_left_in_progress_and_a_retried_multipart_upload_are_sent()
+	{
+		_app = await SignIn(_db);
+		var album = (await _app.Rest.CreateAlbum("Uploads", "", default)).Result.Albumid;
+		await _app.PauseTransfers(true);
+		var task = await _db.AddTransferTask(string.Empty, TransferType.Uploading, false, -1, _app.User);
+		// As a quit leaves a multipart upload, and as the transfers window's retry leaves one the server refused.
+		foreach (var (name, status) in new[] { ("left.jpg", FileToTransferStatus.InProgress), ("retried.jpg", FileToTransferStatus.Waiting) })
+		{
+			var file = new FileToTransfer
+			{
+				TransferTaskId = task, FileToSyncId = -1, FolderToSyncId = -1, User = _app.User, FileName = name, Checksum = Guid.NewGuid().ToString("N"),
+				LocalFolderPath = Path.GetDirectoryName(Photo(name, 1_500_000)), RemoteAlbumId = album, CreatedDate = DateTime.UtcNow
+			};
+			await _app.Rest.CreateUpload(file, true, default);
+			Assert.NotNull(file.MultipartUploadInfos);
+			file.Status = (int)status;
+			file.UploadId = status == FileToTransferStatus.Waiting ? null : file.UploadId;
+			await _db.AddFileToTransfer(file);
+		}
+		await _app.PauseTransfers(false);
+
+		await Until(async () => (await _db.GetTransferTask(task, _app.User)).Status >= (int)TransferTaskStatus.CompletedError);
+		Assert.All(await _db.GetFilesToTransfer(_app.User), f => Assert.Equal((int)FileToTransferStatus.Done, f.Status));
+		Assert.Equal(new[] { "left.jpg", "retried.jpg" }, (await _app.AlbumFiles("Uploads")).Select(f => f.Name).Order());
+	}
+
+	[Fact]
+	public async Task A_moved_subfolder_takes_its_own_queued_files_and_leaves_its_old_parents()
+	{
+		await SignInWithEmptyTrip();
+		await _app.PauseTransfers(true);
+		Photo("Trip/Trips/v.jpg");
+		Photo("Trip/Trips/Seaside/u.jpg");
+		await _app.Pass();
+		await Until(async () => (await _db.GetFilesToTransfer(_app.User))?.Count == 2);
+		Directory.Move(Path.Combine(_dir, "Trip/Trips/Seaside"), Path.Combine(_dir, "Trip/Seaside"));
+		await _app.Pass();
+		await _app.PauseTransfers(false);
+
+		await Until(async () => (await _db.GetFilesToTransfer(_app.User)).All(f => f.Status >= (int)FileToTransferStatus.Error));
+		Assert.Equal("v.jpg", Assert.Single(await _app.AlbumFiles(_host, "Trip", "Trips", "Trips")).Name);
+		var moved = (await _db.GetFilesToTransfer(_app.User)).Single(f => f.FileName == "u.jpg");
+		Assert.Equal((Path.Combine(_dir, "Trip/Seaside"), (int)FileToTransferStatus.Done), (moved.LocalFolderPath, moved.Status));
 	}
 }

@@ -76,6 +76,20 @@ public sealed class DesktopApp : IDisposable
 		await Until(() => !_backupWorker.IsBusy);
 	}
 
+	/// <summary>Pauses or resumes the transfers as App.TransfersPausedChanged does; a pause returns once the worker stopped.</summary>
+	public async Task PauseTransfers(bool paused)
+	{
+		Settings.Set("PAUSED", paused);
+		if (!paused)
+		{
+			_transfersWorker.RunWorkerAsync();
+			return;
+		}
+		Transfers.Cancel();
+		_transfersWorker.CancelAsync();
+		await Until(() => !_transfersWorker.IsBusy);
+	}
+
 	public static Task Until(Func<bool> done) => Until(() => Task.FromResult(done()));
 
 	public static async Task Until(Func<Task<bool>> done, int seconds = 30)

@@ -1107,7 +1107,21 @@ namespace Lorvevo.Services
         /// icon message is sent, and the variable is cleared so the finally block closes it only if
         /// an exception came first.
         /// </summary>
-        public async Task TransferFinished(FileToTransfer transfer, Boolean success)
+        public Task TransferFinished(FileToTransfer transfer, Boolean success)
+        {
+            return UpdateTransferredFileStatus(transfer, success ? 4 : 8, success);
+        }
+
+        /// <summary>
+        /// Called when a transfer starts, with sending true, and when it stops before its end, with
+        /// false: the file row shows it being sent, or waiting again, and its folders follow.
+        /// </summary>
+        public Task TransferStarted(FileToTransfer transfer, Boolean sending)
+        {
+            return UpdateTransferredFileStatus(transfer, sending ? 2 : 1, false);
+        }
+
+        private async Task UpdateTransferredFileStatus(FileToTransfer transfer, int status, Boolean success)
         {
             SyncDatabase syncDB = new SyncDatabase(transfer.DatabasePath);
             try
@@ -1115,7 +1129,7 @@ namespace Lorvevo.Services
                 FileToSync fts = await syncDB.GetFileToSync(transfer.FileToSyncId);
                 if (fts != null)
                 {
-                    fts.Status = success ? 4 : 8;
+                    fts.Status = status;
                     if (success)
                     {
                         fts.RemoteFileId = transfer.RemoteFileId;
@@ -1315,7 +1329,6 @@ namespace Lorvevo.Services
                                     return;
                                 }
                                 folderToSync = oldFolderToSync;
-                                var oldParentId = folderToSync.ParentId;
                                 folderToSync.ParentId = parentId;
                                 folderToSync.LocalFolderPath = folderAbsolutePath;
                                 folderToSync.SyncFolderId = syncFolder.Id;
@@ -1326,7 +1339,7 @@ namespace Lorvevo.Services
                                 }
 
                                 // We update the transfers queue with the local folder path for every files of this oldFolderToSync
-                                List<FileToTransfer> transfers = await _db.GetFolderFilesFromTransferQueue(oldParentId, oldFolderInfo.SyncFolderId, _userPrefs.UserEmail);
+                                List<FileToTransfer> transfers = await _db.GetFolderFilesFromTransferQueue(folderToSync.Id, oldFolderInfo.SyncFolderId, _userPrefs.UserEmail);
                                 if (ct.IsCancellationRequested || _worker.CancellationPending)
                                 {
                                     return;
@@ -1335,7 +1348,6 @@ namespace Lorvevo.Services
                                 {
                                     foreach (FileToTransfer transfer in transfers)
                                     {
-                                        transfer.FolderToSyncId = parentId;
                                         transfer.LocalFolderPath = folderAbsolutePath;
                                         await _db.UpdateFileToTransfer(transfer);
                                     }

@@ -89,6 +89,12 @@ namespace Lorvevo.Services
 			{
 				// Once per run: each reload would also drop a task queued a moment before its files.
 				await _db.DeleteZombieTransfers(_user);
+				// A file left in progress when the app quit waits again, and resumes as a stopped one does.
+				foreach (var left in (await _db.GetFilesToTransfer(_user) ?? new List<FileToTransfer>()).Where(x => x.Status == (int)FileToTransferStatus.InProgress))
+				{
+					left.Status = (int)FileToTransferStatus.Waiting;
+					await _db.UpdateFileToTransfer(left);
+				}
 				while (!ct.IsCancellationRequested && !worker.CancellationPending)
 				{
 					FileToTransfer file = null;
@@ -199,6 +205,11 @@ namespace Lorvevo.Services
 			await _db.SetCurrentTransferTask(file.TransferTaskId, _user);
 			file.Status = (int)FileToTransferStatus.InProgress;
 			await _db.UpdateFileToTransfer(file);
+			var auto = group?.Auto == true && _backupService != null;
+			if (auto)
+			{
+				await _backupService.TransferStarted(file, true);
+			}
 			Action<double> progress = (p) =>
 			{
 				CurrentTransferProgress = p;
@@ -241,6 +252,10 @@ namespace Lorvevo.Services
 			{
 				file.Status = (int)FileToTransferStatus.Waiting;
 				await _db.UpdateFileToTransfer(file);
+				if (auto)
+				{
+					await _backupService.TransferStarted(file, false);
+				}
 				if (!fileCt.IsCancellationRequested)
 				{
 					await Task.Delay(1000);
@@ -251,7 +266,7 @@ namespace Lorvevo.Services
 			file.Status = (int)(success ? FileToTransferStatus.Done : FileToTransferStatus.Error);
 			file.ErrorMessage = errorMessage;
 			await _db.UpdateFileToTransfer(file);
-			if (group?.Auto == true && _backupService != null)
+			if (auto)
 			{
 				await _backupService.TransferFinished(file, success);
 			}
@@ -286,8 +301,9 @@ namespace Lorvevo.Services
 					return new ResponseResultGeneric<UploadResponse>(HttpStatusCode.InternalServerError, null, null, DesktopStrings.transfer_window_upload_error);
 				}
 			}
-			// A multipart upload resumes after its parts already sent; any other is opened anew.
-			if (string.IsNullOrEmpty(file.MultipartUploadInfos))
+			// A multipart upload resumes after its parts already sent; any other, and one whose upload
+			// id was cleared for a retry, is opened anew.
+			if (string.IsNullOrEmpty(file.MultipartUploadInfos) || string.IsNullOrEmpty(file.UploadId))
 			{
 				var created = await _restClient.CreateUpload(file, true, ct);
 				if (ct.IsCancellationRequested)
