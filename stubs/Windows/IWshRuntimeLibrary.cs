@@ -1,4 +1,5 @@
-// Stand-in for the Windows Script Host COM interop (IWshRuntimeLibrary), which cannot be referenced off Windows:
+// Stand-in for the Windows Script Host COM interop (IWshRuntimeLibrary), which cannot be referenced off Windows
+// (on Windows the project takes the real one by a COM reference and leaves this file out):
 // the members App.CreateShortcut and AppInstaller call. Save() writes the .lnk path as a text file holding
 // "TargetPath=", "Arguments=" and "Description=" lines.
 using System;

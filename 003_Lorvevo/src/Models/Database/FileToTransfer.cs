@@ -17,6 +17,7 @@ namespace Lorvevo.Models.Database
 
         private int _status;
         private int _bytesLoaded;
+        private bool _expandedError;
 
         [PrimaryKey, AutoIncrement]
         public int Id { get; set; }
@@ -71,7 +72,11 @@ namespace Lorvevo.Models.Database
         [Ignore]
         public object HeaderBackColor { get; set; }
         [Ignore]
-        public bool ExpandedError { get; set; }
+        public bool ExpandedError
+        {
+            get => _expandedError;
+            set { _expandedError = value; OnPropertyChanged(nameof(ExpandedError)); }
+        }
 
         public void OnPropertyChanged(string name)
         {
