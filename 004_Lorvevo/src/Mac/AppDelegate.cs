@@ -167,14 +167,6 @@ namespace Lorvevo.Mac
             {
                 InvokeOnMainThread(() => OpenTransfersWindow());
             });
-            WeakReferenceMessenger.Default.Register<UpdateContextMenuMessage>(this, (r, m) =>
-            {
-                InvokeOnMainThread(() => UpdateContextMenu());
-            });
-            WeakReferenceMessenger.Default.Register<NoFilesFoundToDownloadMessage>(this, (r, m) =>
-            {
-                InvokeOnMainThread(() => ShowNoFilesFoundToDownload());
-            });
 
             await Init();
             CreateStatusItem();
@@ -721,15 +713,15 @@ namespace Lorvevo.Mac
         #region Windows
 
         /// <summary>
-        /// Shows the settings window, which routes itself to the login or the main tabs; an open
-        /// window is only brought to the front.
+        /// Shows the settings window, which routes itself to the login or the main tabs when first
+        /// built; it is kept for the app's life, as its navigation stack is static, so a closed
+        /// window shows again as it was left.
         /// </summary>
         public static void OpenSettingsWindow()
         {
             if (_settingsWindowController == null)
             {
                 _settingsWindowController = (SettingsWindowController)NSStoryboard.FromName("Main", null).InstantiateControllerWithIdentifier("SettingsWindowController");
-                _settingsWindowController.WindowWillClose += SettingsWindowController_WindowWillClose;
             }
             _settingsWindowController.ShowWindow(Instance);
         }
@@ -737,15 +729,6 @@ namespace Lorvevo.Mac
         public static void CloseSettingsWindow()
         {
             _settingsWindowController?.Close();
-        }
-
-        /// <summary>
-        /// Drops the closed window, so the next request builds a fresh one.
-        /// </summary>
-        private static void SettingsWindowController_WindowWillClose(object sender, EventArgs e)
-        {
-            _settingsWindowController.WindowWillClose -= SettingsWindowController_WindowWillClose;
-            _settingsWindowController = null;
         }
 
         /// <summary>
@@ -836,18 +819,6 @@ namespace Lorvevo.Mac
             }
         }
 
-        private void ShowNoFilesFoundToDownload()
-        {
-            if (_settingsWindowController != null)
-            {
-                SettingsWindowController.ShowInfoPopup(DesktopStrings.error, DesktopStrings.no_files_to_download);
-            }
-            else
-            {
-                new NSAlert { MessageText = DesktopStrings.no_files_to_download }.RunModal();
-            }
-        }
-
         #endregion
 
         #region Status item
@@ -866,18 +837,18 @@ namespace Lorvevo.Mac
             menu.AddItem(new NSMenuItem(DesktopStrings.transfer_window_title, (s, e) => OpenTransfersWindow()));
             menu.AddItem(new NSMenuItem(DesktopStrings.context_item_upload, (s, e) =>
             {
-                var isNew = _settingsWindowController == null;
+                var wasClosed = _settingsWindowController?.Window.IsVisible != true;
                 OpenSettingsWindow();
-                if (OpenManualMode(isNew) != null)
+                if (OpenManualMode(wasClosed) != null)
                 {
                     SettingsWindowController.PushViewController("ManualUploadVC");
                 }
             }));
             menu.AddItem(new NSMenuItem(DesktopStrings.context_item_download, (s, e) =>
             {
-                var isNew = _settingsWindowController == null;
+                var wasClosed = _settingsWindowController?.Window.IsVisible != true;
                 OpenSettingsWindow();
-                OpenManualMode(isNew)?.RequestDownload();
+                OpenManualMode(wasClosed)?.RequestDownload();
             }));
             menu.AddItem(new NSMenuItem(DesktopStrings.context_item_my_space, (s, e) =>
             {
