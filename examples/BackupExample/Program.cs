@@ -30,6 +30,8 @@ if (!(await rest.Login(email, password)).Result)
 	Console.Error.WriteLine($"cannot sign in {email} at {Environment.GetEnvironmentVariable(LorvevoRestClient.ApiUrlVariable)}");
 	return 1;
 }
+// Recorded as the login screen does, so the Explorer overlays know whose files to show.
+await db.UpdateCurrentUser(email, System.Reflection.Assembly.GetExecutingAssembly().Location);
 
 var analytics = new AnalyticsService();
 var transfers = new TransfersService(db, () => true, null, rest, email, analytics);

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the Lorvevo photo server, which can't be had here: the REST API that
  * 003_Lorvevo's LorvevoRestClient and DesktopRestClient call (accounts, sessions, folders, albums,
- * files, uploads with their storage URLs, downloads, link exchange data and the desktop version
- * XML files), written from those calls. Everything is held in memory until the process ends.
+ * files, uploads with their storage URLs, downloads, link exchange data and the published desktop
+ * files: version XML and installers), written from those calls. Everything is held in memory until the process ends.
  * Start: dotnet run --project stubs/LorvevoServer -- --urls http://127.0.0.1:5080
  * and point the client at it with LORVEVO_API_URL=http://127.0.0.1:5080
  */
@@ -19,7 +19,7 @@ var folders = new Dictionary<string, Folder>();
 var albums = new Dictionary<string, Album>();
 var files = new Dictionary<string, StoredFile>();
 var uploads = new Dictionary<string, Upload>();
-var versions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+var published = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 
 string NewId() => Guid.NewGuid().ToString("N")[..12];
 string Md5(byte[] data) => Convert.ToHexString(MD5.HashData(data)).ToLowerInvariant();
@@ -320,15 +320,22 @@ app.MapMethods("download/{id}", new[] { "GET", "HEAD" }, (string id, string toke
 	lock (gate) return files.TryGetValue(id, out var f) && f.Token == token ? Results.File(f.Data, "application/octet-stream", enableRangeProcessing: true) : Results.StatusCode(403);
 });
 
-// Desktop version files: PUT publishes a build (API key needed), GET serves what was published.
-app.MapPut("tools/desktop/{name}", (HttpContext c, string name) => Api(c, _ =>
+// Desktop files: PUT publishes the body as the file of that name (API key needed), the version XML files and the
+// installers alike; GET serves what was published.
+app.MapPut("tools/desktop/{name}", async (HttpContext c, string name) =>
 {
-	if (!int.TryParse(Q(c, "build"), out var build)) return Error(400, 60, "build is required");
-	versions[name] = new XElement("version", new XAttribute("build", build), new XAttribute("forceUpdate", Q(c, "forceUpdate") == "true")).ToString();
-	return Results.Json(new { name, build });
-}, false));
+	var data = await ReadBody(c);
+	return Api(c, _ =>
+	{
+		published[name] = data;
+		return Results.Json(new { name, size = data.Length });
+	}, false);
+}).WithMetadata(new Microsoft.AspNetCore.Mvc.DisableRequestSizeLimitAttribute()); // installers may pass Kestrel's 30 MB default
 
-app.MapGet("tools/desktop/{name}", (string name) => { lock (gate) return versions.TryGetValue(name, out var xml) ? Results.Content(xml, "application/xml") : Results.NotFound(); });
+app.MapGet("tools/desktop/{name}", (string name) =>
+{
+	lock (gate) return published.TryGetValue(name, out var data) ? Results.File(data, name.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) ? "application/xml" : "application/octet-stream") : Results.NotFound();
+});
 
 app.Run();
 

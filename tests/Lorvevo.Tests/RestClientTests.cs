@@ -129,4 +129,14 @@ public sealed class RestClientTests : IClassFixture<StandInServer>, IDisposable
 		Assert.Equal(HttpStatusCode.Unauthorized, (await _client.GetUserInfo(default)).StatusCode);
 		Assert.True(_loggedOut);
 	}
+
+	[Fact]
+	public async Task The_version_check_reads_the_published_version_file()
+	{
+		using var http = new HttpClient();
+		http.DefaultRequestHeaders.Add("X-API-KEY", "YOUR_API_KEY");
+		(await http.PutAsync(_client.AppHostUrlPath + "MacAppVersion.xml", new StringContent("<version build=\"9999\" forceUpdate=\"true\"/>"))).EnsureSuccessStatusCode();
+
+		Assert.Equal("<version build=\"9999\" forceUpdate=\"true\"/>", (await _client.GetLastestVersionXml(default, "MacAppVersion.xml")).Result);
+	}
 }
