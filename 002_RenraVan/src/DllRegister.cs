@@ -38,12 +38,13 @@ namespace RenraVan
             base.Commit(savedState);
             try
             {
-                // Registration starts only after base.Commit returns, and any exception from
-                // starting the process is discarded so the commit still completes.
+                // Registration starts only after base.Commit returns; an exception from
+                // starting the process fails the commit.
                 RegisterDll();
             }
             catch (Exception ) 
             {
+                throw;
             }
         }
 

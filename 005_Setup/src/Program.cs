@@ -27,7 +27,7 @@ namespace Setup
 
             commandLine += " MSIRESTARTMANAGERCONTROL=Disable";
 
-            ProcessStartInfo startInfo = new ProcessStartInfo("cmd.exe", "/K " + commandLine)
+            ProcessStartInfo startInfo = new ProcessStartInfo("cmd.exe", "/C " + commandLine)
             {
                 WindowStyle = ProcessWindowStyle.Hidden,
                 CreateNoWindow = true,

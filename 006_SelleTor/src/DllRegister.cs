@@ -72,7 +72,7 @@ namespace SelleTor
             }
             catch (Exception)
             {
-
+                throw;
             }
         }
 

@@ -77,6 +77,15 @@ public class SelleTorTests
 		Assert.Equal("regasm.exe /codebase " + Dll, Stubs.Run("REGASM_LOG", () => new DllRegister().Commit(new Hashtable())));
 
 	[Fact]
+	public void CommitFailsWhenRegasmCannotStart()
+	{
+		var regasm = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "regasm.exe");
+		File.Move(regasm, regasm + ".off");
+		try { Assert.ThrowsAny<Exception>(() => new DllRegister().Commit(new Hashtable())); }
+		finally { File.Move(regasm + ".off", regasm); }
+	}
+
+	[Fact]
 	public void UninstallUnregistersTheDllWithRegasm() =>
 		Assert.Equal("regasm.exe /unregister " + Dll, Stubs.Run("REGASM_LOG", () => new DllRegister().Uninstall(new Hashtable())));
 }

@@ -20,6 +20,6 @@ public class SetupTests
 	{
 		CultureInfo.CurrentCulture = new CultureInfo(culture);
 		var line = Stubs.Run("CMD_LOG", () => Assembly.Load("Setup").EntryPoint.Invoke(null, new object[] { new string[0] }));
-		Assert.Equal("cmd.exe /K msiexec /i Lorvevo.Windows.msi" + transforms + " MSIRESTARTMANAGERCONTROL=Disable", line);
+		Assert.Equal("cmd.exe /C msiexec /i Lorvevo.Windows.msi" + transforms + " MSIRESTARTMANAGERCONTROL=Disable", line);
 	}
 }
