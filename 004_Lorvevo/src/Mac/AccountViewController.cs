@@ -430,6 +430,8 @@ namespace Lorvevo.Mac
 					Utils.ProcessVersionXml (result.Result);
 					CheckUpToDate ();
 				}
+				else
+					CheckUpToDate ();
 			}
 			catch (Exception ex)
 			{
@@ -569,7 +571,7 @@ namespace Lorvevo.Mac
 			try
 			{
 				var sessionId = AppDelegate.AppSettings.Get ("session_id", "");
-				var url = new NSUrl ("http://account." + ((LorvevoRestClient)AppDelegate.RestClient).EnvPrefix + "service.example/v2/profile?sessionid=" + sessionId);
+				var url = new NSUrl ("https://account." + ((LorvevoRestClient)AppDelegate.RestClient).EnvPrefix + "service.example/v2/profile?sessionid=" + sessionId);
 				NSWorkspace.SharedWorkspace.OpenUrl (url);
 			}
 			catch (Exception ex)

@@ -263,16 +263,15 @@ namespace Lorvevo.Mac
                                 else
                                 {
                                     // If a level's children cannot be read, the stack is reset to
-                                    // its initial state. The loop goes on matching the remaining
-                                    // segments against the previous subFolders list.
+                                    // its initial state and the remaining segments are skipped.
                                     folderStack = new List<NavigationFolder>(_folderStack);
-                                    continue;
+                                    break;
                                 }
                             }
                             else
                             {
                                 folderStack = new List<NavigationFolder>(_folderStack);
-                                continue;
+                                break;
                             }
                         }
                     }
@@ -685,8 +684,10 @@ namespace Lorvevo.Mac
                     }
                 }
 
-                // When the fresh rows match the cache, the method returns early and the cached
-                // rows stay on screen. The spinner is still stopped by the finally block.
+                // When the fresh album and folder rows both match the cache, the method returns
+                // early and the cached rows stay on screen. The spinner is still stopped by the
+                // finally block.
+                bool albumsUnchanged = false;
                 if (useCache)
                 {
                     if (folder?.AlbumRows != null && folder.AlbumRows.Count == albumRows.Count)
@@ -702,11 +703,11 @@ namespace Lorvevo.Mac
                             if (isDirty) break;
                         }
 
-                        if (!isDirty) return;
+                        albumsUnchanged = !isDirty;
                     }
                 }
 
-                if (useCache)
+                if (albumsUnchanged)
                 {
                     if (folder?.FolderRows != null && folder.FolderRows.Count == folderRows.Count)
                     {

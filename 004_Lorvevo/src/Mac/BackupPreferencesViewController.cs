@@ -31,6 +31,7 @@ namespace Lorvevo.Mac
         private static NSUserDefaults _userDefaults;
         private List<SyncFolder> _syncFolders;
         private UserPreferences _userPrefs;
+        private int _appearance;
         #endregion
 
         #region Outlets
@@ -377,14 +378,18 @@ namespace Lorvevo.Mac
         public override async void ViewDidAppear()
         {
             base.ViewDidAppear();
+            var appearance = ++_appearance;
 
             // Setting SyncOn also writes the preference back through ApplySyncOn, but that only
             // saves when the stored value differs, so loading the current value writes nothing.
             this.SyncOn = (await AppDelegate.GetCurrentUserPrefs()).SyncModeOn;
             // The services may not exist yet when the panel first appears; the loop polls every
-            // 100 ms until they do, and the event hookups wait until then.
+            // 100 ms until they do, and the event hookups wait until then. If the view disappears
+            // meanwhile, nothing is attached.
             while (AppDelegate.TransfersService == null)
                 await Task.Delay(100);
+            if (appearance != _appearance)
+                return;
             IsTransferring = AppDelegate.TransfersService.State == TransfersService.TransfersState.Sending;
             if (!IsTransferring)
             {
@@ -398,6 +403,8 @@ namespace Lorvevo.Mac
 
             while (AppDelegate.BackupService == null)
                 await Task.Delay(100);
+            if (appearance != _appearance)
+                return;
             AppDelegate.BackupService.SyncingFolderChanged += BackupService_SyncingFolderChanged;
 
             // The messenger may call back from any thread, so reloading the folder list is moved
@@ -419,6 +426,7 @@ namespace Lorvevo.Mac
         public override void ViewDidDisappear()
         {
             base.ViewDidDisappear();
+            _appearance++;
 
             if (AppDelegate.TransfersService != null)
             {
@@ -552,20 +560,20 @@ namespace Lorvevo.Mac
             // An upload counts as running only when the service is started and holds at least one
             // transfer group; a started service with no groups counts as idle.
             IsTransferring = AppDelegate.TransfersService != null && AppDelegate.TransfersService.State == TransfersService.TransfersState.Sending && (AppDelegate.TransfersService.TransferGroups?.Count ?? 0) > 0;
-            // When uploads stop while a folder scan still runs, the status falls back to the
-            // scanning display.
-            if (!IsTransferring && AppDelegate.BackupService.CurrentSyncingFolder != null)
+            // When uploads stop, the status falls back to the scanning display while a folder
+            // scan still runs, or to idle once it has ended.
+            if (!IsTransferring)
             {
-                IsSynching = true;
+                IsSynching = AppDelegate.BackupService?.CurrentSyncingFolder != null;
             }
             await SetProgressLabels(true);
         }
         private async void TransfersService_ProgressChanged(object sender, EventArgs e)
         {
             IsTransferring = AppDelegate.TransfersService != null && AppDelegate.TransfersService.State == TransfersService.TransfersState.Sending && (AppDelegate.TransfersService.TransferGroups?.Count ?? 0) > 0;
-            if (!IsTransferring && AppDelegate.BackupService.CurrentSyncingFolder != null)
+            if (!IsTransferring)
             {
-                IsSynching = true;
+                IsSynching = AppDelegate.BackupService?.CurrentSyncingFolder != null;
             }
             await SetProgressLabels(false);
         }
@@ -708,9 +716,9 @@ namespace Lorvevo.Mac
         private void TransfersService_StateChanged(object sender, EventArgs e)
         {
             IsTransferring = AppDelegate.TransfersService != null && AppDelegate.TransfersService.State == TransfersService.TransfersState.Sending && (AppDelegate.TransfersService.TransferGroups?.Count ?? 0) > 0;
-            if (!IsTransferring && AppDelegate.BackupService.CurrentSyncingFolder != null)
+            if (!IsTransferring)
             {
-                IsSynching = true;
+                IsSynching = AppDelegate.BackupService?.CurrentSyncingFolder != null;
             }
         }
 
@@ -822,7 +830,7 @@ namespace Lorvevo.Mac
                     // The .lorvevo folders are removed from the source folder and all its
                     // subfolders before the record is deleted.
                     RemoveAllLorvevoHiddenFolders(syncFolder.LocalId);
-                    ((LorvevoCommonDatabase)AppDelegate.Database).DeleteSyncFolder(syncFolder).SafeFireAndForget();
+                    await ((LorvevoCommonDatabase)AppDelegate.Database).DeleteSyncFolder(syncFolder);
 
                     // Removing the default album folder sets RemovedLorvevoFolder, so
                     // CheckLorvevoFolder does not create it again on the next load.

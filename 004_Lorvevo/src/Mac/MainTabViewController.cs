@@ -217,8 +217,10 @@ namespace Lorvevo.Mac
                     if (!string.IsNullOrEmpty(userInfo.Avatars?.Default))
                     {
                         // Appends a fixed default query to the avatar URL; the image is loaded
-                        // straight from the URL on this thread.
-                        imgAvatar.Image = new NSImage(NSUrl.FromString(userInfo.Avatars.Default + "?default=2"));
+                        // off the main thread and only assigned to the view after the await.
+                        NSImage avatar = null;
+                        await Task.Run(() => { avatar = new NSImage(NSUrl.FromString(userInfo.Avatars.Default + "?default=2")); });
+                        imgAvatar.Image = avatar;
                     }
                     else
                     {

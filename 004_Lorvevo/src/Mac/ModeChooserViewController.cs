@@ -172,7 +172,7 @@ namespace Lorvevo.Mac
                 SettingsWindowController.SetViewController("MainTabVC");
                 ((MainTabViewController)SettingsWindowController.CurrentViewcontroller).SelectTab(1);
 
-                btnHelpManual.MouseExited(null);
+                btnManual.MouseExited(null);
             }
             catch (Exception contactEx)
             {

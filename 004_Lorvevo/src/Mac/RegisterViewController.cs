@@ -208,8 +208,8 @@ namespace Lorvevo.Mac
 			}
 			catch (Exception ex)
 			{
-				// Exceptions are only logged; no error text is shown to the user.
 				AppDelegate.Analytics.LogException("RegisterViewController.BtnRegister_Activated", ex);
+				lblError.StringValue = DesktopStrings.error_something_wrong;
 			}
 			finally
 			{
