@@ -1006,7 +1006,7 @@ namespace Lorvevo.Mac
                                 folderPath = UtilsDesktop.GetUniqueFolderPath(folderPath);
 
                                 string name = DesktopStrings.transfer_folder_folder_prefix + " " + Uri.UnescapeDataString(remoteFolderLabel);
-                                int taskId = await Database.AddTransferTask("", TransferType.DownloadFilesAlbum, false, -1, "", name, null, remoteFolderId, folderPath);
+                                int taskId = await Database.AddTransferTask("", TransferType.DownloadFilesAlbum, false, -1, "", name, remoteFolderId, null, folderPath);
 
                                 await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(ct, AppSettings, RestClient, Database, TransfersService, remoteFolderId, taskId, folderPath, "", updateQueueCallback, sessionInfo);
                             }

@@ -635,7 +635,9 @@ namespace Lorvevo.Windows
         {
             if (!string.IsNullOrEmpty(path))
             {                
-                Utils.SHChangeNotify(Utils.HChangeNotifyEventID.SHCNE_UPDATEDIR, Utils.HChangeNotifyFlags.SHCNF_PATHA, Marshal.StringToHGlobalAnsi(path), IntPtr.Zero);
+                IntPtr pathPtr = Marshal.StringToHGlobalAnsi(path);
+                Utils.SHChangeNotify(Utils.HChangeNotifyEventID.SHCNE_UPDATEDIR, Utils.HChangeNotifyFlags.SHCNF_PATHA, pathPtr, IntPtr.Zero);
+                Marshal.FreeHGlobal(pathPtr);
             }
         }
 
@@ -801,6 +803,7 @@ namespace Lorvevo.Windows
             {
                 LogMessage("Aborting current process to avoid multiple instances");
                 System.Windows.Application.Current.Shutdown();
+                return;
             }
             
 
@@ -938,11 +941,11 @@ namespace Lorvevo.Windows
                 {
                     if (!string.IsNullOrEmpty(tT.RemoteAlbumId))
                     {
-                        await UtilsDesktop.CreateTaskToDownloadAlbumFiles(ct, RestClient, Database, TransfersService, tT.RemoteAlbumId, tT.Id, tT.DownloadFolder, userPrefs.UserEmail);
+                        await UtilsDesktop.CreateTaskToDownloadAlbumFiles(ct, RestClient, Database, TransfersService, tT.RemoteAlbumId, tT.Id, tT.DownloadFolder, userPrefs?.UserEmail ?? "");
                     }
                     else
                     {
-                        await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(ct, AppSettings, RestClient, Database, TransfersService, tT.RemoteFolderId, tT.Id, tT.DownloadFolder, userPrefs.UserEmail, updateQueueCallback);
+                        await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(ct, AppSettings, RestClient, Database, TransfersService, tT.RemoteFolderId, tT.Id, tT.DownloadFolder, userPrefs?.UserEmail ?? "", updateQueueCallback);
                     }
                 }
 
@@ -1088,7 +1091,7 @@ namespace Lorvevo.Windows
                                 folderPath = UtilsDesktop.GetUniqueFolderPath(folderPath);
 
                                 string name = DesktopStrings.transfer_folder_folder_prefix + " " + Uri.UnescapeDataString(remoteFolderLabel);
-                                int taskId = await App.Database.AddTransferTask("", TransferType.DownloadFilesAlbum, false, -1, "", name, null, remoteFolderId, folderPath);
+                                int taskId = await App.Database.AddTransferTask("", TransferType.DownloadFilesAlbum, false, -1, "", name, remoteFolderId, null, folderPath);
 
                                 await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(ct, App.AppSettings, App.RestClient, App.Database, App.TransfersService, remoteFolderId, taskId, folderPath, "", updateQueueCallback, sessionInfo);
                                 updateQueueCallback = null;

@@ -196,7 +196,13 @@ namespace Lorvevo.Windows
                 Process[] processes = Process.GetProcessesByName("Lorvevo Transfer");
                 foreach (Process p in processes)
                 {
-                    p.Kill();
+                    try
+                    {
+                        p.Kill();
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
                 this.DeleteShortcuts();
                 this.DeleteLorvevoFolders().Wait();
@@ -222,19 +228,22 @@ namespace Lorvevo.Windows
             localAppDataPath = Path.Combine(localAppDataPath, ".lorvevo", "lorvevo_transfer", "LorvevoSQLite.db3");
 
             var dbConnection = new SQLiteAsyncConnection(localAppDataPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.SharedCache, true);
-            await dbConnection.CreateTablesAsync(CreateFlags.None, typeof(SyncFolder));
+            try {
+                await dbConnection.CreateTablesAsync(CreateFlags.None, typeof(SyncFolder));
 
-            var syncFolders = await dbConnection.Table<SyncFolder>().ToListAsync();
-            if (syncFolders != null && syncFolders.Count > 0) {
-                foreach (var syncFolder in syncFolders) {
-                    var directoryInfo = new DirectoryInfo(syncFolder.LocalId);
-                    if (directoryInfo.Exists) {
-                        DeleteAllLorvevoSubFolders(directoryInfo);
+                var syncFolders = await dbConnection.Table<SyncFolder>().ToListAsync();
+                if (syncFolders != null && syncFolders.Count > 0) {
+                    foreach (var syncFolder in syncFolders) {
+                        var directoryInfo = new DirectoryInfo(syncFolder.LocalId);
+                        if (directoryInfo.Exists) {
+                            DeleteAllLorvevoSubFolders(directoryInfo);
+                        }
                     }
                 }
-            }
-            if (dbConnection != null) {
-                await dbConnection.CloseAsync();
+            } finally {
+                if (dbConnection != null) {
+                    await dbConnection.CloseAsync();
+                }
             }
         }
 

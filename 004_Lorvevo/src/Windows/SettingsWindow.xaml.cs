@@ -57,7 +57,7 @@ public partial class SettingsWindow : Window
     /// Through the null-conditional chain, a null frame or a null Source gives false rather than an
     /// exception; true only when the current Source URI contains "LoginPage".
     /// </summary>
-    public bool IsShowingLoginPage() => MainFrame?.Source?.AbsoluteUri.Contains("LoginPage") == true;
+    public bool IsShowingLoginPage() => MainFrame?.Source?.OriginalString.Contains("LoginPage") == true;
 
     /// <summary>
     /// Private, so the window can only be obtained through Instance.

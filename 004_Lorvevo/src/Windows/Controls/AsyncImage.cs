@@ -69,11 +69,10 @@ namespace Lorvevo.Windows.Controls
             try
             {
                 _path = path;
+                Source = null;
 
                 if (string.IsNullOrEmpty(path))
                     return;
-
-                Source = null;
 
                 var fromCache = GetFromCache(path);
                 if (fromCache != null)
@@ -99,8 +98,8 @@ namespace Lorvevo.Windows.Controls
                             try
                             {
                                 ShellFile shellFile = ShellFile.FromFilePath(path);
-                                Bitmap bitmap = shellFile.Thumbnail.Bitmap;
-                                bi = ConvertBitmapToBitmapImage(bitmap);
+                                using (Bitmap bitmap = shellFile.Thumbnail.Bitmap)
+                                    bi = ConvertBitmapToBitmapImage(bitmap);
                             }
                             catch (Exception)
                             {
@@ -176,7 +175,8 @@ namespace Lorvevo.Windows.Controls
                     _locker.Release();
                 }
 
-                Source = bi;
+                if (path == _path)
+                    Source = bi;
             }
             catch (Exception ex)
             {

@@ -259,6 +259,7 @@ namespace Lorvevo.Windows.ViewModels
 
                 while ((subscription?.Result == null || subscription.StatusCode != System.Net.HttpStatusCode.OK))
                 {
+                    await Task.Delay(1000);
                     if (ct.IsCancellationRequested)
                         return;
 
@@ -290,8 +291,9 @@ namespace Lorvevo.Windows.ViewModels
                 if (ct.IsCancellationRequested)
                     return;
 
-                if ((storage?.Result == null || storage.StatusCode != System.Net.HttpStatusCode.OK))
+                while ((storage?.Result == null || storage.StatusCode != System.Net.HttpStatusCode.OK))
                 {
+                    await Task.Delay(1000);
                     if (ct.IsCancellationRequested)
                         return;
 

@@ -302,6 +302,7 @@ namespace Lorvevo.Windows.ViewModels
 		                    else
 		                    {
 			                    stack = new List<NavigationFolder>(FolderStack);
+			                    break;
 		                    }
 	                    }
                     }

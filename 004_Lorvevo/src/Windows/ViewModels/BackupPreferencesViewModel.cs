@@ -694,6 +694,19 @@ namespace Lorvevo.Windows.ViewModels
             {
                 CancelCancellationToken();
 
+                WeakReferenceMessenger.Default.UnregisterAll(this);
+                if (App.TransfersService != null)
+                {
+                    App.TransfersService.StateChanged -= TransfersService_StateChanged;
+                    App.TransfersService.ProgressChanged -= TransfersService_ProgressChanged;
+                    App.TransfersService.CurrentTransferProgressChanged -= TransfersService_CurrentTransferProgressChanged;
+                }
+
+                if (App.BackupService != null)
+                {
+                    App.BackupService.SyncingFolderChanged -= BackupService_SyncingFolderChanged;
+                }
+
                 SettingsWindow.Instance.Close();
             }
             catch (Exception e)
@@ -839,9 +852,12 @@ namespace Lorvevo.Windows.ViewModels
 
                     await App.Database.SaveSyncFolder(syncFolder);
 
-                    syncFolder.NewlyAdded = false;
+                    if (syncFolder.NewlyAdded)
+                    {
+                        App.Analytics?.LogEvent("AddedSyncfolder");
+                    }
 
-                    App.Analytics?.LogEvent("AddedSyncfolder");
+                    syncFolder.NewlyAdded = false;
 
                     if (syncFolder.ChangedDestination)
                     {

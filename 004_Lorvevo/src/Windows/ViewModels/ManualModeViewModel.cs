@@ -265,7 +265,7 @@ namespace Lorvevo.Windows.ViewModels
                     }
                     catch (Exception ex)
                     {
-
+                        App.Analytics.LogException("ManualModeViewModel.ChooseDestination", ex);
                     }
                 }
 
@@ -347,7 +347,7 @@ namespace Lorvevo.Windows.ViewModels
                     }
                     catch (Exception ex)
                     {
-
+                        App.Analytics.LogException("ManualModeViewModel.ChooseDestination", ex);
                     }
 
                     t.TransferTaskId = transferTaskId;

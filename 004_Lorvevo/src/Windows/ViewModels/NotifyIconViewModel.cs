@@ -101,6 +101,10 @@ namespace Lorvevo.Windows.ViewModels
                                 _settingsWindow.OpenManualMode(null);
                                 _settingsWindow.Show();
                             }
+                            else
+                            {
+                                _settingsWindow.OpenManualMode(null);
+                            }
                             _settingsWindow.Activate();
                         }
                         catch (Exception ex)
@@ -128,6 +132,10 @@ namespace Lorvevo.Windows.ViewModels
                                 _settingsWindow.Closing += SettingsWindow_Closing;
                                 _settingsWindow.OpenDownloadMode(null);
                                 _settingsWindow.Show();
+                            }
+                            else
+                            {
+                                _settingsWindow.OpenDownloadMode(null);
                             }
                             _settingsWindow.Activate();
                         }
@@ -189,6 +197,7 @@ namespace Lorvevo.Windows.ViewModels
             IntPtr dcHandle = CreateDC(hostingScreen.DeviceName, "", "", IntPtr.Zero);
 
             int logPixelsX = GetDeviceCaps(dcHandle, (int)DeviceCap.LOGPIXELSX);
+            DeleteDC(dcHandle);
             return 96f / logPixelsX;
         }
         /// <summary>
@@ -201,6 +210,7 @@ namespace Lorvevo.Windows.ViewModels
             IntPtr dcHandle = CreateDC(hostingScreen.DeviceName, "", "", IntPtr.Zero);
 
             int logPixelsY = GetDeviceCaps(dcHandle, (int)DeviceCap.LOGPIXELSY);
+            DeleteDC(dcHandle);
             return 96f / logPixelsY;
         }
 
@@ -290,7 +300,7 @@ namespace Lorvevo.Windows.ViewModels
             TaskBarLocation location = TaskBarLocation.BOTTOM;
             if (screen.WorkingArea.Width == screen.Bounds.Width) // top ou bottom
             {
-                if (screen.WorkingArea.Top > 0)
+                if (screen.WorkingArea.Top > screen.Bounds.Top)
                 {
                     location = TaskBarLocation.TOP;
                 }
@@ -301,7 +311,7 @@ namespace Lorvevo.Windows.ViewModels
             }
             else
             {
-                if (screen.WorkingArea.Left > 0)
+                if (screen.WorkingArea.Left > screen.Bounds.Left)
                 {
                     location = TaskBarLocation.LEFT;
                 }
@@ -323,6 +333,7 @@ namespace Lorvevo.Windows.ViewModels
             IntPtr dcHandle = CreateDC(System.Windows.Forms.Screen.FromHandle(wih.Handle).DeviceName, "", "", IntPtr.Zero);
             int horizontalResolution = GetDeviceCaps(dcHandle, (int)DeviceCap.DESKTOPHORZRES);
             int verticalResolution = GetDeviceCaps(dcHandle, (int)DeviceCap.DESKTOPVERTRES);
+            DeleteDC(dcHandle);
 
             return new System.Windows.Size(horizontalResolution, verticalResolution);
         }
@@ -422,6 +433,9 @@ namespace Lorvevo.Windows.ViewModels
 
         [DllImport("gdi32.dll")]
         private static extern IntPtr CreateDC(String devicename, String a, String b, IntPtr c);
+
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteDC(IntPtr hdc);
         #endregion
 
         public ICommand StartCommand

@@ -138,7 +138,7 @@ namespace Lorvevo.Windows.ViewModels
             {
                 await App.Database.Lock();
 
-                FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog();
+                using FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog();
                 _ = folderBrowserDialog.ShowDialog();
                 if (!string.IsNullOrEmpty(folderBrowserDialog.SelectedPath))
                 {
@@ -226,7 +226,7 @@ namespace Lorvevo.Windows.ViewModels
                 pref.ShowIconStatus = ShowIconStatus;
                 pref.LaunchStartup = LaunchStartup;
 
-                App.SaveCurrentUserPrefs().SafeFireAndForget();
+                await App.SaveCurrentUserPrefs();
 
                 HasChanges = false;
             }

@@ -541,7 +541,7 @@ namespace Lorvevo.Windows.ViewModels
                 WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage()); // Only need to send this message once
 
                 var currentTask = await App.Database.GetTransferTask(_folderExpandedId, _userPrefs?.UserEmail ?? "");
-                int? waitingFilesCount = App.TransfersService?.FilesToTransfer?.Count(x => String.IsNullOrEmpty(x.HeaderText) && x.Status != FileToTransfer.Finished);
+                int? waitingFilesCount = App.TransfersService?.FilesToTransfer?.Count(x => x.TransferTaskId == _folderExpandedId && String.IsNullOrEmpty(x.HeaderText) && x.Status != FileToTransfer.Finished);
                 if (waitingFilesCount == 0 && (currentTask.AnalysisFinished || currentTask.TransferType == 0))
                 {
                     // In this case, the files have all been transferred, so we remove the transfer from the list
@@ -582,9 +582,9 @@ namespace Lorvevo.Windows.ViewModels
                 {
                     fileToSync.Status = FileToSync.NotToSync;
                     await syncDB.UpdateFileToSync(fileToSync);
-                }
 
-                await UtilsDesktop.UpdateFolderToSyncStatus(syncDB, fileToSync.FolderToSyncId, _userPrefs?.UserEmail ?? "");
+                    await UtilsDesktop.UpdateFolderToSyncStatus(syncDB, fileToSync.FolderToSyncId, _userPrefs?.UserEmail ?? "");
+                }
             }
             finally
             {
@@ -652,7 +652,7 @@ namespace Lorvevo.Windows.ViewModels
                         for (var i = FilesToTransfer.Count - 1; i >= 0; i--)
                         {
                             var file = FilesToTransfer[i];
-                            if (file.Status == FileToTransfer.Error)
+                            if (file.TransferTaskId == taskId && file.Status == FileToTransfer.Error)
                             {
                                 await RemoveFile(file);
                             }
@@ -979,13 +979,13 @@ namespace Lorvevo.Windows.ViewModels
             {
                 CleanUpdatedGroups();
 
-                TransferGroups = GetTransferGroups();
-
                 if (TransferGroups != null && TransferGroups.Count > 0)
                 {
                     _folderExpandedId = taskId;
                     FolderExpanded = true;
                 }
+
+                TransferGroups = GetTransferGroups();
 
                 OnPropertyChanged("FoldersMaxHeight");
                 OnPropertyChanged("FoldersScrollEnabled");
@@ -1051,7 +1051,7 @@ namespace Lorvevo.Windows.ViewModels
             try 
             {
                 ((Window)sender).Deactivated -= PopupWindow_Deactivated;
-                ((Window)sender).Closed -= PopupWindow_Closing;
+                ((Window)sender).Closing -= PopupWindow_Closing;
                 ShowingPopup = false;
                 popupWindow = null;
             }
