@@ -156,6 +156,7 @@ namespace Lorvevo
                 var albumDetails = await restClient.GetLastAlbums(-1, folderId ?? string.Empty, null, Services.FoldersSorting.Label, SortDirection.Ascending, ct, specificSession);
 
                 if (ct.IsCancellationRequested) return -1;
+                if (level > 0 && albumDetails.StatusCode != HttpStatusCode.OK) return -1;
 
                 var uniqueAlbumNames = new List<string>();
                 if (albumDetails.StatusCode == HttpStatusCode.OK && albumDetails.Result?.List != null)
@@ -186,6 +187,7 @@ namespace Lorvevo
                             {
                                 var restAlbumFiles = await restClient.GetAllAlbumFiles(albumId, MediaSorting.None, SortDirection.Ascending, ct, specificSession);
                                 if (ct.IsCancellationRequested) return -1;
+                                if (level > 0 && restAlbumFiles?.StatusCode != HttpStatusCode.OK) return -1;
                                 if (restAlbumFiles?.Result != null && restAlbumFiles.StatusCode == HttpStatusCode.OK)
                                 {
                                     albumFiles = restAlbumFiles.Result.List;
@@ -234,6 +236,11 @@ namespace Lorvevo
                                 updateQueueCallback?.Invoke();
                             }
                         }
+                        else if (albumDetails.Result.List[i].AccessRules.Download)
+                        {
+                            // An album analysed by an earlier run keeps its name reserved.
+                            GetUniqueName(uniqueAlbumNames, albumDetails.Result.List[i].Label);
+                        }
                     }
                 }
 
@@ -241,6 +248,7 @@ namespace Lorvevo
 
                 var restAlbumFolders = await restClient.GetFolders(folderId ?? string.Empty, FoldersSorting.Label, SortDirection.Ascending, ct, specificSession);
                 if (ct.IsCancellationRequested) return -1;
+                if (level > 0 && restAlbumFolders.StatusCode != HttpStatusCode.OK) return -1;
                 List<FolderDetail>? folders = null;
                 if (restAlbumFolders.StatusCode == HttpStatusCode.OK)
                 {
@@ -260,17 +268,20 @@ namespace Lorvevo
                             return -1;
                         }
 
-                        // A folder already in AnalysedIds is skipped along with its whole subtree.
+                        // A folder already in AnalysedIds is skipped along with its whole subtree,
+                        // its name still reserved.
                         if (transferDB.AnalysedIds?.Split(';').Contains(folder.FolderId) == true)
                         {
+                            GetUniqueName(uniqueAlbumNames, folder.Label);
                             continue;
                         }
 
                         string absolutePath = GetUniqueName(uniqueAlbumNames, folder.Label);
                         int nbFilesAddedInside = nbFilesAdded;
                         var nbFilesAddedAfter = await CreateTaskToDownloadAllFilesFromFolder(ct,appSettings, restClient, database, transfersService, folder.FolderId, transferTaskId, destinationPath + "/" + ReplaceInvalidFileNameChars(absolutePath), userEmail, updateQueueCallback, specificSession, level + 1);
-                        // The child call returns its own count, or -1 when it stopped early, and
-                        // that value is added to the total gathered before the call.
+                        // The child call returns its own count, or -1 when it stopped early; a
+                        // stopped child stops this walk too, so the folder is not marked analysed.
+                        if (nbFilesAddedAfter < 0) return -1;
                         nbFilesAdded = nbFilesAddedInside + nbFilesAddedAfter;
                         if (IsSessionValid(appSettings, userEmail) == false)
                         {
@@ -283,10 +294,11 @@ namespace Lorvevo
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { if (level > 0) return -1; }
             // Only the top-level call marks the analysis finished, so nested calls never close the
-            // group while siblings remain. The catch above lets a failing walk still reach this
-            // point, unless the user changed or the work was cancelled.
+            // group while siblings remain. A nested walk that fails returns -1, so its parent stops
+            // too; the catch above lets a failing top-level walk still reach this point, unless the
+            // user changed or the work was cancelled.
             if (level == 0 && IsSessionValid(appSettings, userEmail) && ct.IsCancellationRequested==false)
             {
                 await database.SetTransferTaskAnalysisFinished(transferTaskId);

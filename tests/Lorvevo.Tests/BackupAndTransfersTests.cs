@@ -1,5 +1,8 @@
 using Lorvevo.Database;
 using Lorvevo.Models.Database;
+using Lorvevo.Models.Json;
+using Lorvevo.Services;
+using Newtonsoft.Json;
 using Xunit;
 using static Lorvevo.Tests.DesktopApp;
 
@@ -116,6 +119,32 @@ public sealed class BackupAndTransfersTests : IClassFixture<StandInServer>, IDis
 	}
 
 	[Fact]
+	public async Task A_copy_of_a_synced_subfolder_is_backed_up_as_a_new_folder_and_leaves_the_original()
+	{
+		await BackUpTrip();
+		var original = Assert.Single(await _app.AlbumFiles(_host, "Trip", "Sub", "Sub")).FileId;
+		foreach (var file in Directory.GetFiles(Path.Combine(_dir, "Trip/Sub"), "*", SearchOption.AllDirectories))
+		{
+			var copy = Path.Combine(_dir, "Trip/Copy", Path.GetRelativePath(Path.Combine(_dir, "Trip/Sub"), file));
+			Directory.CreateDirectory(Path.GetDirectoryName(copy));
+			File.Copy(file, copy);
+		}
+		await _app.Pass();
+
+		await Until(async () => await SyncStatus("Trip/Copy", "c.jpg") == 4 && await _app.AlbumFiles(_host, "Trip", "Copy", "Copy") is [_]);
+		Assert.Equal(original, Assert.Single(await _app.AlbumFiles(_host, "Trip", "Sub", "Sub")).FileId);
+	}
+
+	[Fact]
+	public async Task A_folder_move_the_server_refuses_is_not_reported_done()
+	{
+		_app = await SignIn(_db);
+		var backup = new BackupService(_db, _app.Rest, _app.Prefs, new AnalyticsService(), null);
+		var move = new JobMoveFolderParams { FolderName = "Sub", DestinationFolder = "Trips", RemoteFolderId = "unknown" };
+		Assert.False(await backup.ExecuteMoveFolderJob(new Job { Type = (int)JobType.MoveFolder, User = _app.User, Params = JsonConvert.SerializeObject(move) }));
+	}
+
+	[Fact]
 	public async Task An_album_and_a_folder_tree_are_queued_and_brought_down()
 	{
 		_app = await SignIn(_db);
@@ -129,6 +158,34 @@ public sealed class BackupAndTransfersTests : IClassFixture<StandInServer>, IDis
 		AssertDownloaded("r.jpg", "down/Rome/r.jpg");
 		AssertDownloaded("r.jpg", "down/Trips/Rome/r.jpg");
 		AssertDownloaded("p.jpg", "down/Trips/2020/Paris/p.jpg");
+	}
+
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public async Task A_folder_walk_stopped_or_failing_inside_a_subfolder_lists_the_rest_of_it_when_resumed(bool cancel)
+	{
+		_app = await SignIn(_db);
+		var (trips, _) = await Seed();
+		var sub = Assert.Single((await _app.Rest.GetFolders(trips, FoldersSorting.Label, SortDirection.Ascending, default)).Result.List).FolderId;
+		var upload = new FileToTransfer { LocalFolderPath = Path.GetDirectoryName(Photo("src/v.jpg")), FileName = "v.jpg", RemoteAlbumId = (await _app.Rest.CreateAlbum("Venice", sub, default)).Result.Albumid };
+		await _app.Rest.CreateUpload(upload, true, default);
+		await _app.Rest.UploadToS3WithProgress(upload, null, default);
+		var task = await DownloadTask(trips, null, "down/Trips");
+		var session = _app.Settings.Get("session_id", "");
+		using var cts = new CancellationTokenSource();
+		var albums = 0;
+		// Once Paris, the first album in 2020, is queued: a stop, or the server refusing the next requests.
+		Action queued = () =>
+		{
+			if (++albums != 2) return;
+			if (cancel) cts.Cancel();
+			else _app.Settings.Set("session_id", "unknown");
+		};
+		await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(cts.Token, _app.Settings, _app.Rest, _db, _app.Transfers, trips, task, Path.Combine(_dir, "down/Trips"), _app.User, queued);
+		_app.Settings.Set("session_id", session);
+
+		Assert.Equal(1, await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(default, _app.Settings, _app.Rest, _db, _app.Transfers, trips, task, Path.Combine(_dir, "down/Trips"), _app.User, null));
 	}
 
 	[Fact]

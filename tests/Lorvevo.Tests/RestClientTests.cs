@@ -123,6 +123,18 @@ public sealed class RestClientTests : IClassFixture<StandInServer>, IDisposable
 	}
 
 	[Fact]
+	public async Task A_download_named_by_its_file_name_alone_lands_in_its_folder()
+	{
+		var upload = await NewUpload(3000);
+		await _client.CreateUpload(upload, false, default);
+		await _client.UploadWithProgress(upload, 0, null, default);
+		var file = Assert.Single((await _client.GetAllAlbumFiles(upload.RemoteAlbumId, MediaSorting.None, SortDirection.Ascending, default)).Result.List);
+		var download = new FileToTransfer { DownloadUrl = file.Links.Original, LocalFolderPath = Path.Combine(_dir, "down"), FileName = file.Name };
+		Assert.Equal(HttpStatusCode.OK, (await _client.DownloadWithProgress(download, null, default)).StatusCode);
+		Assert.Equal(File.ReadAllBytes(Path.Combine(_dir, "photo.jpg")), File.ReadAllBytes(Path.Combine(_dir, "down", "photo.jpg")));
+	}
+
+	[Fact]
 	public async Task An_unknown_session_logs_out()
 	{
 		_prefs.Set("session_id", "unknown");

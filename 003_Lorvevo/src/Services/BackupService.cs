@@ -44,6 +44,7 @@ namespace Lorvevo.Services
         private FileInfo _logFile;
         private AnalyticsService _analytics;
         private IFileSystemChangesDetector _fileSystemChangesDetector;
+        private readonly object _startLock = new object();
 
         #endregion
 
@@ -92,9 +93,13 @@ namespace Lorvevo.Services
         {
             // Watcher events call Start again while a run may be in progress; this guard turns
             // those calls into no-ops instead of running two walks over the same databases.
-            if (IsSynching)
+            lock (_startLock)
             {
-                return;
+                if (IsSynching)
+                {
+                    return;
+                }
+                IsSynching = true;
             }
 
             try
@@ -411,11 +416,13 @@ namespace Lorvevo.Services
             }
             catch (Exception e)
             {
-                // Any failure ends the whole pass; the current-folder state is cleared here
-                // because Start's finally block runs only later.
+                // Any failure ends the whole pass and is passed on, so Start keeps the older
+                // deleted-files check date; the current-folder state is cleared here because
+                // Start's finally block runs only later.
                 _analytics.LogException($"{nameof(BackupService)}.UpdateSyncDatabase", e);
                 CurrentSyncingFolder = null;
                 SyncingFolderChanged?.Invoke(this, null);
+                throw;
             }
         }
 
@@ -423,7 +430,7 @@ namespace Lorvevo.Services
         #region Watcher methods
         /// <summary>
         /// At most one watcher is started per sync folder id for the lifetime of this service; the
-        /// change handler is attached once per new watcher.
+        /// change handler is attached only once, however many watchers there are.
         /// </summary>
         private void StartWatchingFolder(SyncFolder syncFolder)
         {
@@ -431,6 +438,7 @@ namespace Lorvevo.Services
             if(watchingThread == null)
             {
                 var watcherId = _fileSystemChangesDetector.StartDetectingForFolder(syncFolder.LocalId);
+                _fileSystemChangesDetector.ChangesDetected -= FileSystemChangesDetector_ChangesDetected;
                 _fileSystemChangesDetector.ChangesDetected += FileSystemChangesDetector_ChangesDetected;
                 _foldersBeingWatched.Add(new Tuple<object, SyncFolder>(watcherId, syncFolder));
             }
@@ -758,9 +766,12 @@ namespace Lorvevo.Services
                             ReferenceId = destinationId,
                             Move = "inside"
                         };
-                        await _restClient.UpdateFolder(pars.RemoteFolderId, folderUpdate, ct);
-                        _analytics?.LogEvent("BackupMovedFolder");
-                        return true;
+                        var updateResult = await _restClient.UpdateFolder(pars.RemoteFolderId, folderUpdate, ct);
+                        if (updateResult.StatusCode == HttpStatusCode.OK)
+                        {
+                            _analytics?.LogEvent("BackupMovedFolder");
+                            return true;
+                        }
                     }
                 }
             }
@@ -1234,7 +1245,8 @@ namespace Lorvevo.Services
                         var oldFolderInfo = JsonConvert.DeserializeObject<FolderInfo>(infoFromFile);
                         // Same sync folder but a different stored name means this folder was
                         // renamed in place. The row for the old name is kept, because it holds the
-                        // remote ids, and the row just created for the new path is dropped.
+                        // remote ids, and the row just created for the new path is dropped. While
+                        // the old folder still exists this one is a copy and keeps its own row.
                         if (!oldFolderInfo.Name.Equals(folderName) && oldFolderInfo.SyncFolderId == syncFolder.Id)
                         {
                             var oldFolderToSync = await syncDB.GetFolderToSync(oldFolderInfo.FolderToSyncId);
@@ -1243,7 +1255,7 @@ namespace Lorvevo.Services
                                 return;
                             }
 
-                            if (oldFolderToSync != null)
+                            if (oldFolderToSync != null && (!new DirectoryInfo(oldFolderToSync.LocalFolderPath).Exists || oldFolderToSync.LocalFolderPath.Equals(folderAbsolutePath, StringComparison.OrdinalIgnoreCase)))
                             {
                                 // The row that UpdateFolderToSync created or found for the new
                                 // path is removed so that only the old row, moved to the new path,

@@ -70,7 +70,7 @@ namespace Lorvevo.Services
 					return new ResponseResultGeneric<UploadResponse>(HttpStatusCode.InternalServerError, null, null, DesktopStrings.transfer_window_file_not_found);
 				}
 
-				var inputStream = fi.OpenRead();
+				using var inputStream = fi.OpenRead();
 				// Cast to int, so files of 2 GiB or more overflow FileSize and the progress ratio
 				// built from it.
 				upload.FileSize = (int)inputStream.Length;
@@ -379,7 +379,7 @@ namespace Lorvevo.Services
 						var toCopy = partSize;
 						// Parts are fixed-size slices: part 2 with 5 MiB parts starts at byte
 						// 10485760; the last part may be shorter.
-						inputStream.Position = partOffset * partSize;
+						inputStream.Position = (long)partOffset * partSize;
 						// toCopy caps the read so one part never spills into the next one.
 						while (toCopy > 0 && (bytesRead = await inputStream.ReadAsync(buffer, 0, Math.Min(buffer.Length, toCopy))) > 0)
 						{
@@ -400,7 +400,9 @@ namespace Lorvevo.Services
 					}
 					catch (IOException ioEx)
 					{
+						// A part cut short is not sent, so it is never recorded as uploaded.
 						System.Console.WriteLine("Upload error with IOException: " + ioEx.Message);
+						return (int)LorvevoStatusCode.UPLOAD_KO;
 					}
 				}
 				if (ct.IsCancellationRequested)
@@ -426,7 +428,7 @@ namespace Lorvevo.Services
 						uploadMultipart.UploadedParts.Add(new UploadedPart { PartNumber = partOffset + 1, Etag = checksum });
 						transfer.MultipartUploadInfos = JsonConvert.SerializeObject(uploadMultipart);
 						// Bytes actually consumed, which for the last part is less than partSize.
-						return (int)(inputStream.Position - partOffset * partSize);
+						return (int)(inputStream.Position - (long)partOffset * partSize);
 					}
 
 					var isSignatureError = LorvevoRestClient.IsPresignedUrlSignatureError(response, responseText);
@@ -492,7 +494,7 @@ namespace Lorvevo.Services
 				upload.FileSize = (int)fi.Length;
 				// Resumes the progress count from the bytes saved on the transfer.
 				var totalBytesUploaded = (long)upload.BytesLoaded;
-				var inputStream = fi.OpenRead();
+				using var inputStream = fi.OpenRead();
 
 				// Allocate to handle resumed upload
 				var multipartUploadInfos = JsonConvert.DeserializeObject<MultipartUploadContext>(upload.MultipartUploadInfos);
@@ -554,10 +556,9 @@ namespace Lorvevo.Services
 					directoryInfo.Create();
 				}
 
-				// The temp path is built from FileName alone, not joined with LocalFolderPath, so
-				// it resolves relative to the working directory unless FileName is already a full
-				// path.
-				var tmpFileName = Path.ChangeExtension(download.FileName, ".dwn");
+				// FileName is joined with LocalFolderPath, as for uploads; a full path is kept as is.
+				var fileName = Path.Combine(download.LocalFolderPath, download.FileName);
+				var tmpFileName = Path.ChangeExtension(fileName, ".dwn");
 				fileStream = File.Open(tmpFileName, FileMode.OpenOrCreate);
 				// An existing temp file's length is the resume point; writing continues at its
 				// end.
@@ -569,9 +570,7 @@ namespace Lorvevo.Services
 
 				var request = (HttpWebRequest)WebRequest.Create(download.DownloadUrl);
 				request.Method = "GET";
-				// Convert.ToInt32 throws once a position passes int.MaxValue, so resume ranges
-				// only work below 2 GiB.
-				request.AddRange(Convert.ToInt32(totalBytesRead), Convert.ToInt32(fileSize - 1));
+				request.AddRange(totalBytesRead, fileSize - 1);
 				var response = (HttpWebResponse)await request.GetResponseAsync();
 				if (ct.IsCancellationRequested)
 				{
@@ -615,7 +614,7 @@ namespace Lorvevo.Services
 				fileStream.Close();
 				// File.Move throws if the target exists; the catch then reports it as a download
 				// failure.
-				File.Move(tmpFileName, download.FileName);
+				File.Move(tmpFileName, fileName);
 				return new ResponseResultGeneric<string>(HttpStatusCode.OK, null);
 			}
 			catch (Exception ex)
