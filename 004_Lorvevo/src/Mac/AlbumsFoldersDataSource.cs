@@ -31,6 +31,7 @@ namespace Lorvevo.Mac
 			{
 				item.UnHookEvents();
 				item.AlbumClicked -= Item_AlbumClicked;
+				item.AlbumDoubleClicked -= Item_AlbumDoubleClicked;
 				item.FolderClicked -= Item_FolderClicked;
 				item.FolderDoubleClicked -= Item_FolderDoubleClicked;
 			}

@@ -28,8 +28,8 @@ namespace Lorvevo.Mac
 
         #region Enums / Properties / Variables
         /// <summary>
-        /// Every row returned by GetItem is added here and stays until UnHookEvents clears the
-        /// list; UpdateFolderStatus walks this list.
+        /// Every row returned by GetItem is added here, replacing an earlier row for the same
+        /// folder, and stays until UnHookEvents clears the list; UpdateFolderStatus walks it.
         /// </summary>
         List<SyncFolderRow> createdItems = new List<SyncFolderRow>();
 
@@ -101,7 +101,21 @@ namespace Lorvevo.Mac
             // A new row is built on every call instead of being reused. The collection view's
             // current width is passed in so the close button and separator can stretch to it. The
             // index must lie within the folder list.
-            var item = new SyncFolderRow(_syncFolders[(int)indexPath.Item], collectionView.Bounds.Width);
+            var syncFolder = _syncFolders[(int)indexPath.Item];
+
+            // A row built earlier for the same folder has been discarded by the view, so it is
+            // detached and forgotten before its replacement is recorded.
+            foreach (var oldItem in createdItems.FindAll(x => x.SyncFolder == syncFolder))
+            {
+                oldItem.UnHookEvents();
+                oldItem.RemoveFolder -= Row_RemoveFolder;
+                oldItem.CheckedChanged -= Row_CheckedChanged;
+                oldItem.EditFolder -= Row_EditFolder;
+                oldItem.OpenFolder -= Row_OpenFolder;
+                createdItems.Remove(oldItem);
+            }
+
+            var item = new SyncFolderRow(syncFolder, collectionView.Bounds.Width);
 
             item.RemoveFolder += Row_RemoveFolder;
             item.CheckedChanged += Row_CheckedChanged;
@@ -168,6 +182,8 @@ namespace Lorvevo.Mac
         ImageButton _btnClose;
 
         SyncFolder _syncFolder;
+
+        public SyncFolder SyncFolder { get => _syncFolder; }
 
         /// <summary>
         /// Width given at construction; it sets the view width, the position of the right-edge

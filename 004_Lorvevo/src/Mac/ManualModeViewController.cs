@@ -16,8 +16,8 @@ namespace Lorvevo.Mac
     public class ManualModeViewController : BaseViewController
     {
         /// <summary>
-        /// Set only by RequestDownload and cleared when the album picker closes, so one close
-        /// decides between a single pop and a pop to root.
+        /// Set only by RequestDownload and cleared when the album picker closes, or when no picker
+        /// opens, so one close decides between a single pop and a pop to root.
         /// </summary>
         private bool _popToRoot;
 
@@ -88,6 +88,11 @@ namespace Lorvevo.Mac
 
         public void RequestDownload()
         {
+            // While busy no picker opens, so the flag is not set.
+            if (IsBusy)
+            {
+                return;
+            }
             // The flag must be set before the picker opens, because AlbumSelection_Closed reads it
             // on close.
             _popToRoot = true;
@@ -130,6 +135,7 @@ namespace Lorvevo.Mac
             }
             catch (Exception exception)
             {
+                _popToRoot = false;
                 AppDelegate.Analytics.LogException(nameof(ManualModeViewController) + ".Download", exception);
             }
             finally

@@ -165,7 +165,7 @@ namespace Lorvevo.Mac
 					var file = new FileInfo(x);
 					try
 					{
-						var fs = file.OpenRead();
+						using var fs = file.OpenRead();
 						checksum = Lorvevo.Utils.GetMd5Checksum(fs);
 						fs.Close();
 					}
@@ -236,7 +236,7 @@ namespace Lorvevo.Mac
 				{
 					try
 					{
-						var fs = new FileInfo(Path.Combine(f.LocalFolderPath, f.FileName)).OpenRead();
+						using var fs = new FileInfo(Path.Combine(f.LocalFolderPath, f.FileName)).OpenRead();
 						var checksum = Lorvevo.Utils.GetMd5Checksum(fs);
 						f.Checksum = checksum;
 						fs.Close();

@@ -8,11 +8,11 @@ namespace Lorvevo.Mac
         #region NSTextFieldDelegate Members
 
         /// <summary>
-        /// Only forwards to the base call; it exists as a place to hook editing-start behaviour.
+        /// Does nothing; it exists as a place to hook editing-start behaviour. The base call is
+        /// left out, as the optional delegate method's base implementation throws.
         /// </summary>
         public override void EditingBegan(NSNotification notification)
         {
-            base.EditingBegan(notification);
         }
 
         #endregion

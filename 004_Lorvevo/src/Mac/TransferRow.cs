@@ -58,8 +58,8 @@ namespace Lorvevo.Mac
         }
 
         /// <summary>
-        /// Subscribes to the file at construction, before any view exists, so a progress change
-        /// before LoadView would reach null labels.
+        /// Subscribes to the file at construction, before any view exists; a progress change
+        /// before LoadView is skipped, as LoadView reads the current progress itself.
         /// </summary>
         public TransferRow(FileToTransfer ftt, nfloat width)
         {
@@ -93,6 +93,8 @@ namespace Lorvevo.Mac
                 // touched on the main thread.
                 InvokeOnMainThread(()=>
                 {
+                    if (_lblSizeProgress == null || _lblFileName == null)
+                        return;
                     _lblSizeProgress.StringValue = _ftt.SizeAndProgress;
                     // Re-fits the file name to the new progress text so the two right and left
                     // aligned labels don't overlap, keeping 120 points for the buttons.

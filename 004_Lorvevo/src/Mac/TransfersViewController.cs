@@ -47,6 +47,7 @@ namespace Lorvevo.Mac
         bool _isPaused;
         bool _folderExpanded;
         int _folderExpandedId = -1;
+        bool _appeared;
 
         public bool IsPaused
         {
@@ -157,7 +158,8 @@ namespace Lorvevo.Mac
             btnOpenApp.Activated += BtnSettings_Activated;
 
             // ViewDidLoad is async void, so ViewDidAppear can run before this await returns; code
-            // after this point sees the data sources still null until then.
+            // after this point sees the data sources still null until then, and the handlers
+            // ViewDidAppear skipped are attached below.
             _userPrefs = await AppDelegate.GetCurrentUserPrefs();
 
             IsPaused = AppDelegate.AppSettings.Get<bool>("PAUSED");
@@ -173,24 +175,45 @@ namespace Lorvevo.Mac
             _transfersDataSource.SetData(null, null);
             colViewTransfers.DataSource = _transfersDataSource;
 
+            if (_appeared)
+            {
+                _tasksDataSource.ClosedFolder += TasksDataSource_ClosedFolder;
+                _tasksDataSource.ExpandedFolder += TasksDataSource_ExpandedFolder;
+
+                _transfersDataSource.CollapsedExpandedHeader += TransfersDataSource_CollapsedExpandedHeader;
+                _transfersDataSource.ReloadedErrorSection += TransfersDataSource_ReloadedErrorSection;
+                _transfersDataSource.ClosedSection += TransfersDataSource_ClosedSection;
+                _transfersDataSource.ReloadedFile += TransfersDataSource_ReloadedFile;
+                _transfersDataSource.ClosedFile += TransfersDataSource_ClosedFile;
+                _transfersDataSource.ErrorInfoTapped += TransfersDataSource_ErrorInfoTapped;
+            }
+
             UpdateWindowHeight();
         }
 
         public override void ViewDidAppear()
         {
             base.ViewDidAppear();
+            _appeared = true;
 
             // Handlers are attached on appear and detached on disappear, so events only reach the
-            // controller while the window is visible and are never hooked twice.
-            _tasksDataSource.ClosedFolder += TasksDataSource_ClosedFolder;
-            _tasksDataSource.ExpandedFolder += TasksDataSource_ExpandedFolder;
+            // controller while the window is visible and are never hooked twice. Before
+            // ViewDidLoad's await returns the data sources are null, and it attaches them itself.
+            if (_tasksDataSource != null)
+            {
+                _tasksDataSource.ClosedFolder += TasksDataSource_ClosedFolder;
+                _tasksDataSource.ExpandedFolder += TasksDataSource_ExpandedFolder;
+            }
 
-            _transfersDataSource.CollapsedExpandedHeader += TransfersDataSource_CollapsedExpandedHeader;
-            _transfersDataSource.ReloadedErrorSection += TransfersDataSource_ReloadedErrorSection;
-            _transfersDataSource.ClosedSection += TransfersDataSource_ClosedSection;
-            _transfersDataSource.ReloadedFile += TransfersDataSource_ReloadedFile;
-            _transfersDataSource.ClosedFile += TransfersDataSource_ClosedFile;
-            _transfersDataSource.ErrorInfoTapped += TransfersDataSource_ErrorInfoTapped;
+            if (_transfersDataSource != null)
+            {
+                _transfersDataSource.CollapsedExpandedHeader += TransfersDataSource_CollapsedExpandedHeader;
+                _transfersDataSource.ReloadedErrorSection += TransfersDataSource_ReloadedErrorSection;
+                _transfersDataSource.ClosedSection += TransfersDataSource_ClosedSection;
+                _transfersDataSource.ReloadedFile += TransfersDataSource_ReloadedFile;
+                _transfersDataSource.ClosedFile += TransfersDataSource_ClosedFile;
+                _transfersDataSource.ErrorInfoTapped += TransfersDataSource_ErrorInfoTapped;
+            }
 
             AppDelegate.TransfersService.ProgressChanged += TransfersService_ProgressChanged;
             AppDelegate.TransfersService.StateChanged += TransfersService_StateChanged;
@@ -200,6 +223,7 @@ namespace Lorvevo.Mac
 
         public override void ViewDidDisappear()
         {
+            _appeared = false;
             // The null checks cover a window that disappears before ViewDidLoad has finished
             // awaiting the user preferences.
             if (_tasksDataSource != null)
@@ -348,7 +372,7 @@ namespace Lorvevo.Mac
                     // A task is removed only once its analysis has finished or it is manual, so a
                     // task still being analysed is kept even with no files queued.
                     if (transferTask != null && (transferTask.AnalysisFinished || transferTask.TransferType == (int)TransferType.Manual) && 
-                        AppDelegate.TransfersService?.FilesToTransfer?.Count(x => string.IsNullOrEmpty(x.HeaderText) && x.Status != (int)FileToTransferStatus.Done) == 0)
+                        AppDelegate.TransfersService?.FilesToTransfer?.Count(x => x.TransferTaskId == _folderExpandedId && string.IsNullOrEmpty(x.HeaderText) && x.Status != (int)FileToTransferStatus.Done) == 0)
                     {
                         await AppDelegate.Database.RemoveTransferTask(_folderExpandedId);
 
@@ -515,7 +539,7 @@ namespace Lorvevo.Mac
                         await RemoveFile((FileToTransfer)_popInfo);
                         AppDelegate.AppSettings.Set<bool>("DONT_ASK_REMOVE_FILE", e.DontAskAgain);
 
-                        if (AppDelegate.TransfersService?.FilesToTransfer?.Count(x => string.IsNullOrEmpty(x.HeaderText) && x.Status != (int)FileToTransferStatus.Done) == 0)
+                        if (AppDelegate.TransfersService?.FilesToTransfer?.Count(x => x.TransferTaskId == ((FileToTransfer)_popInfo).TransferTaskId && string.IsNullOrEmpty(x.HeaderText) && x.Status != (int)FileToTransferStatus.Done) == 0)
                         {
                             await AppDelegate.Database.RemoveTransferTask(_folderExpandedId);
 
@@ -562,6 +586,7 @@ namespace Lorvevo.Mac
                 _popWindow?.Close();
                 _popWindow.Answered -= PopWindow_Answered;
                 _popWindow.DidResignKey -= PopWindow_DidResignKey;
+                _popWindow = null;
             }
 
             TransfersWindowController.Instance.ShowWindow(this);

@@ -117,10 +117,13 @@ public class BackgroundButton : NSButton {
 	}
 
 	/// <summary>
-	/// Stores the style even while disabled, but it overwrites the disabled background immediately.
+	/// Stores the style even while disabled; the disabled background stays until re-enabled.
 	/// </summary>
 	public void SetStyle(BackgroundButtonStyle style) {
 		_style = style;
+		if (_isDisabled) {
+			return;
+		}
 		switch (_style) {
 			case BackgroundButtonStyle.Primary:
 				_lblBackground.BackgroundColor = LorvevoColors.OkColor;
@@ -163,7 +166,7 @@ public class BackgroundButton : NSButton {
 		if (theEvent != null) {
 			base.MouseExited(theEvent);
 		}
-		if (_isDisabled || _isLoading) {
+		if (_isDisabled) {
             return;
         }
 		// Restores the style colour, which also clears the hover tint.

@@ -78,9 +78,9 @@ public class ImageTextButton : NSButton
         };
         AddSubview(_lblText);
 
-        // Tracking area covers only the initial bounds, so after Layout changes the width, hover
-        // enter and exit follow the original rectangle.
-        NSTrackingArea trackingArea = new NSTrackingArea(Bounds, NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.ActiveAlways, this, null);
+        // InVisibleRect makes the tracking area follow the visible bounds, so after Layout changes
+        // the width, hover enter and exit follow the resized button.
+        NSTrackingArea trackingArea = new NSTrackingArea(Bounds, NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.ActiveAlways | NSTrackingAreaOptions.InVisibleRect, this, null);
         AddTrackingArea(trackingArea);
     }
 

@@ -29,8 +29,10 @@ public class InputTextBox : NSView {
 
 	public override void Layout() {
 		base.Layout();
-		// Takes focus on every layout pass.
-		_lblText?.BecomeFirstResponder();
+		// Takes focus on every layout pass, unless the field is already being edited.
+		if (_lblText?.CurrentEditor == null) {
+			Window?.MakeFirstResponder(_lblText);
+		}
     }
 
     public InputTextBox(nint handle) : base(handle) {

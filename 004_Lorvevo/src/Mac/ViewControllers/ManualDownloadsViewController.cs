@@ -249,7 +249,15 @@ namespace Lorvevo.Mac.ViewControllers
                 // next; each returns how many files it added.
                 foreach (var transferTask in transfersTasks)
                 {
-                    filesAdded += await transferTask();
+                    // A failing delegate is logged and skipped, so the later ones still run.
+                    try
+                    {
+                        filesAdded += await transferTask();
+                    }
+                    catch (Exception ex)
+                    {
+                        AppDelegate.Analytics.LogException("ManualDownloadsViewController.BtnOk_Activated", ex);
+                    }
                     WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 }
 
