@@ -71,9 +71,7 @@ namespace Lorvevo.Services
 				}
 
 				using var inputStream = fi.OpenRead();
-				// Cast to int, so files of 2 GiB or more overflow FileSize and the progress ratio
-				// built from it.
-				upload.FileSize = (int)inputStream.Length;
+				upload.FileSize = inputStream.Length;
 
 				var request = WebRequest.Create(upload.Endpoint) as HttpWebRequest;
 				request.SendChunked = true;
@@ -192,7 +190,7 @@ namespace Lorvevo.Services
 				var contentType = GetMimeTypeFromExtension(upload.FileName.GetFileExtension());
 
 				// Initialize upload info in transfer object
-				upload.FileSize = (int)fi.Length;
+				upload.FileSize = fi.Length;
 
 				// Perform single file upload with presigned URL
 				var request = WebRequest.Create(upload.Endpoint) as HttpWebRequest;
@@ -491,7 +489,7 @@ namespace Lorvevo.Services
 					return new ResponseResultGeneric<UploadResponse>(HttpStatusCode.InternalServerError, null, null, DesktopStrings.transfer_window_file_not_found);
 				}
 				// Initialize upload info in transfer object
-				upload.FileSize = (int)fi.Length;
+				upload.FileSize = fi.Length;
 				// Resumes the progress count from the bytes saved on the transfer.
 				var totalBytesUploaded = (long)upload.BytesLoaded;
 				using var inputStream = fi.OpenRead();

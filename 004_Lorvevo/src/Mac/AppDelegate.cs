@@ -1038,7 +1038,7 @@ namespace Lorvevo.Mac
                                                 RemoteFileId = fileInfo.FileId,
                                                 Checksum = fileInfo.Checksum?.ChecksumStr,
                                                 Status = (int)FileToTransferStatus.Waiting,
-                                                FileSize = (int)fileInfo.Size,
+                                                FileSize = fileInfo.Size,
                                                 DownloadUrl = fileInfo.Links?.Original,
                                                 LocalFolderPath = localFolder,
                                                 FileName = Path.Combine(localFolder, UtilsDesktop.ReplaceInvalidFileNameChars(fileInfo.Name)),

@@ -1130,7 +1130,7 @@ namespace Lorvevo.Windows
                                                 RemoteFileId = fileInfo.FileId,
                                                 Checksum = fileInfo.Checksum?.ChecksumStr,
                                                 Status = (int)FileToTransferStatus.Waiting,
-                                                FileSize = (int)fileInfo.Size,
+                                                FileSize = fileInfo.Size,
                                                 DownloadUrl = fileInfo.Links?.Original,
                                                 LocalFolderPath = localFolder,
                                                 FileName = Path.Combine(localFolder, UtilsDesktop.ReplaceInvalidFileNameChars(fileInfo.Name)),

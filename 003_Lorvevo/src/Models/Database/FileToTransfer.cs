@@ -41,7 +41,7 @@ namespace Lorvevo.Models.Database
         public string UploadId { get; set; }
         public string MultipartUploadInfos { get; set; }
         public string ErrorMessage { get; set; }
-        public int FileSize { get; set; }
+        public long FileSize { get; set; }
         public DateTime CreatedDate { get; set; }
 
         public int Status
