@@ -29,11 +29,13 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 
 namespace Microsoft.WindowsAPICodePack.Shell
 {
-    public class ShellFile
+    public class ShellFile : System.IDisposable
     {
         string path;
 
         public static ShellFile FromFilePath(string path) => new ShellFile { path = path };
+
+        public void Dispose() { }
 
         public ShellThumbnail Thumbnail => new ShellThumbnail(path);
     }

@@ -97,7 +97,7 @@ namespace Lorvevo.Windows.Controls
                         {
                             try
                             {
-                                ShellFile shellFile = ShellFile.FromFilePath(path);
+                                using (ShellFile shellFile = ShellFile.FromFilePath(path))
                                 using (Bitmap bitmap = shellFile.Thumbnail.Bitmap)
                                     bi = ConvertBitmapToBitmapImage(bitmap);
                             }
