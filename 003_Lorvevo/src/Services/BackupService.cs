@@ -105,7 +105,6 @@ namespace Lorvevo.Services
             try
             {
                 LogSync("Starting synchronisation!");
-                IsSynching = true;
                 _worker = worker;
 
                 // Cancels whatever token an earlier run left behind before a fresh source replaces

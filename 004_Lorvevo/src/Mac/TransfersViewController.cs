@@ -176,17 +176,7 @@ namespace Lorvevo.Mac
             colViewTransfers.DataSource = _transfersDataSource;
 
             if (_appeared)
-            {
-                _tasksDataSource.ClosedFolder += TasksDataSource_ClosedFolder;
-                _tasksDataSource.ExpandedFolder += TasksDataSource_ExpandedFolder;
-
-                _transfersDataSource.CollapsedExpandedHeader += TransfersDataSource_CollapsedExpandedHeader;
-                _transfersDataSource.ReloadedErrorSection += TransfersDataSource_ReloadedErrorSection;
-                _transfersDataSource.ClosedSection += TransfersDataSource_ClosedSection;
-                _transfersDataSource.ReloadedFile += TransfersDataSource_ReloadedFile;
-                _transfersDataSource.ClosedFile += TransfersDataSource_ClosedFile;
-                _transfersDataSource.ErrorInfoTapped += TransfersDataSource_ErrorInfoTapped;
-            }
+                HookDataSources();
 
             UpdateWindowHeight();
         }
@@ -198,27 +188,27 @@ namespace Lorvevo.Mac
 
             // Handlers are attached on appear and detached on disappear, so events only reach the
             // controller while the window is visible and are never hooked twice. Before
-            // ViewDidLoad's await returns the data sources are null, and it attaches them itself.
+            // ViewDidLoad's await returns both data sources are null, and it attaches them itself.
             if (_tasksDataSource != null)
-            {
-                _tasksDataSource.ClosedFolder += TasksDataSource_ClosedFolder;
-                _tasksDataSource.ExpandedFolder += TasksDataSource_ExpandedFolder;
-            }
-
-            if (_transfersDataSource != null)
-            {
-                _transfersDataSource.CollapsedExpandedHeader += TransfersDataSource_CollapsedExpandedHeader;
-                _transfersDataSource.ReloadedErrorSection += TransfersDataSource_ReloadedErrorSection;
-                _transfersDataSource.ClosedSection += TransfersDataSource_ClosedSection;
-                _transfersDataSource.ReloadedFile += TransfersDataSource_ReloadedFile;
-                _transfersDataSource.ClosedFile += TransfersDataSource_ClosedFile;
-                _transfersDataSource.ErrorInfoTapped += TransfersDataSource_ErrorInfoTapped;
-            }
+                HookDataSources();
 
             AppDelegate.TransfersService.ProgressChanged += TransfersService_ProgressChanged;
             AppDelegate.TransfersService.StateChanged += TransfersService_StateChanged;
 
             UpdateWindowHeight();
+        }
+
+        void HookDataSources()
+        {
+            _tasksDataSource.ClosedFolder += TasksDataSource_ClosedFolder;
+            _tasksDataSource.ExpandedFolder += TasksDataSource_ExpandedFolder;
+
+            _transfersDataSource.CollapsedExpandedHeader += TransfersDataSource_CollapsedExpandedHeader;
+            _transfersDataSource.ReloadedErrorSection += TransfersDataSource_ReloadedErrorSection;
+            _transfersDataSource.ClosedSection += TransfersDataSource_ClosedSection;
+            _transfersDataSource.ReloadedFile += TransfersDataSource_ReloadedFile;
+            _transfersDataSource.ClosedFile += TransfersDataSource_ClosedFile;
+            _transfersDataSource.ErrorInfoTapped += TransfersDataSource_ErrorInfoTapped;
         }
 
         public override void ViewDidDisappear()
