@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Lorvevo photo server, which can't be had here: the REST API that
- * 003_Lorvevo's LorvevoRestClient and DesktopRestClient call (accounts, sessions, folders, albums,
+ * the core's LorvevoRestClient and DesktopRestClient call (accounts, sessions, folders, albums,
  * files, uploads with their storage URLs, downloads, link exchange data and the published desktop
  * files: version XML and installers), written from those calls. Everything is held in memory until the process ends.
  * Start: dotnet run --project stubs/LorvevoServer -- --urls http://127.0.0.1:5080
