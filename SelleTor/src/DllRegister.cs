@@ -57,13 +57,13 @@ namespace SelleTor
             {
                 var myAssemblyLocation = typeof(DllRegister).Assembly.Location;
                 var myAssemblyLocationInfo = new FileInfo(myAssemblyLocation);
-                String assemblyFile = Path.Combine(myAssemblyLocationInfo.Directory.FullName, "regasm.exe");
+                String regasmPath = Path.Combine(myAssemblyLocationInfo.Directory.FullName, "regasm.exe");
 
                 String arguments = "/codebase \"" + myAssemblyLocation + "\"";
 
                 using (Process p = new Process())
                 {
-                    p.StartInfo.FileName = assemblyFile;
+                    p.StartInfo.FileName = regasmPath;
                     p.StartInfo.Arguments = arguments;
                     p.StartInfo.UseShellExecute = true;
                     p.StartInfo.Verb = "runas";
@@ -88,9 +88,9 @@ namespace SelleTor
         {
             var myAssemblyLocation = typeof(DllRegister).Assembly.Location;
             var myAssemblyLocationInfo = new FileInfo(myAssemblyLocation);
-            String assemblyFile = Path.Combine(myAssemblyLocationInfo.Directory.FullName, "regasm.exe");
+            String regasmPath = Path.Combine(myAssemblyLocationInfo.Directory.FullName, "regasm.exe");
             String arguments = "/unregister \"" + myAssemblyLocation + "\"";
-            Process.Start(assemblyFile, arguments);
+            Process.Start(regasmPath, arguments);
             base.Uninstall(savedState);
         }
 

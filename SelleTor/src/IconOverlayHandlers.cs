@@ -184,7 +184,7 @@ namespace SelleTor
         /// S_FALSE if it doesn't, or an error code if it could not be determined.</returns>
         public int IsMemberOf(string path, uint attributes)
         {
-            SQLiteAsyncConnection jconnection = null;
+            SQLiteAsyncConnection connection = null;
             SyncDatabase db = null;
 
             try
@@ -217,7 +217,7 @@ namespace SelleTor
                     if(!string.IsNullOrEmpty(dbPath))
                     {
                         // get the sync status of the file
-                        jconnection = GetLorvevoDatabaseConnection();
+                        connection = GetLorvevoDatabaseConnection();
 
                         if (!pathIsFolder)
                         {
@@ -239,7 +239,7 @@ namespace SelleTor
                             }
 
                             // get the path without the filename
-                            var user = GetLoggedUser(jconnection);
+                            var user = GetLoggedUser(connection);
 
                             if (string.IsNullOrEmpty(user))
                             {
@@ -284,7 +284,7 @@ namespace SelleTor
                                 return -1;
                             }
 
-                            var user = GetLoggedUser(jconnection);
+                            var user = GetLoggedUser(connection);
 
                             if (string.IsNullOrEmpty(user))
                             {
@@ -311,7 +311,7 @@ namespace SelleTor
                             // check if icons should be displayed in that folder
                             if (fts != null && fts.Level == 0 && this.TargetStatus == Lorvevo.Models.Database.FileToSyncStatus.PreparedToBeJoomed)
                             {
-                                var syncFolder = jconnection
+                                var syncFolder = connection
                                     .Table<SyncFolder>()
                                     .FirstOrDefaultAsync(x => x.User.Equals(user) && x.LocalId.Equals(path))
                                     .Result;
@@ -339,7 +339,7 @@ namespace SelleTor
             }
             finally
             {
-                jconnection?.CloseAsync().Wait();
+                connection?.CloseAsync().Wait();
                 db?.CloseSync();
 				lockerDB.Release();
             }
@@ -350,28 +350,28 @@ namespace SelleTor
         private SQLiteAsyncConnection GetLorvevoDatabaseConnection()
         {
             // Connect to the database
-            var synClasspath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ".lorvevo", "lorvevo_transfer");
+            var databaseFolder = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ".lorvevo", "lorvevo_transfer");
 
-            DirectoryInfo di = new DirectoryInfo(synClasspath);
+            DirectoryInfo di = new DirectoryInfo(databaseFolder);
             if (!di.Exists)
             {
                 di.Create();
             }
 
-            return new SQLiteAsyncConnection(Path.Combine(synClasspath, "LorvevoSQLite.db3"), Flags, true);
+            return new SQLiteAsyncConnection(Path.Combine(databaseFolder, "LorvevoSQLite.db3"), Flags, true);
         }
 
-        private string GetLoggedUser(SQLiteAsyncConnection jdb)
+        private string GetLoggedUser(SQLiteAsyncConnection connection)
         {
             try
             {
                 // get the currently logged user
-                var loggedUser = jdb.Table<CurrentUser>().FirstOrDefaultAsync(x => x.Id == 1).Result;
+                var loggedUser = connection.Table<CurrentUser>().FirstOrDefaultAsync(x => x.Id == 1).Result;
 
                 // if it is empty or null, we dont have permission to show the icon
                 if (!string.IsNullOrEmpty(loggedUser?.UserEmail))
                 {
-                    var userPreferences = jdb.Table<UserPreferences>().Where(u => u.UserEmail.Equals(loggedUser.UserEmail)).FirstOrDefaultAsync().Result;
+                    var userPreferences = connection.Table<UserPreferences>().Where(u => u.UserEmail.Equals(loggedUser.UserEmail)).FirstOrDefaultAsync().Result;
 
                     if (userPreferences == null || !userPreferences.ShowIconStatus)
                     {
@@ -429,19 +429,19 @@ namespace SelleTor
         /// <returns>S_OK on success, another HRESULT code on failure.</returns>
         public int GetOverlayInfo(IntPtr iconFileBuffer, int iconFileBufferSize, out int iconIndex, out uint flags)
         {
-            string dllPath = Path.Combine(Path.GetTempPath(), GetType().Name + ".ico");
-            if(File.Exists(dllPath))
+            string iconPath = Path.Combine(Path.GetTempPath(), GetType().Name + ".ico");
+            if(File.Exists(iconPath))
             {
-                File.Delete(dllPath);
+                File.Delete(iconPath);
             }
 
-            using (var fs = new FileStream(dllPath, FileMode.Create))
+            using (var fs = new FileStream(iconPath, FileMode.Create))
             {
                 IconOverlay.Save(fs);
                 fs.Flush(true);
             }
 
-            var fname = Encoding.Unicode.GetBytes(dllPath);
+            var fname = Encoding.Unicode.GetBytes(iconPath);
 
             if (fname.Length + 2 < iconFileBufferSize) // +2 for unicode null (2 bytes of 0).
             {
