@@ -440,8 +440,8 @@ namespace Lorvevo.Database
             {
                 // Status 1 marks the current task: any other task at 1 is first reset to 0, so at
                 // most one task is current. The user argument is not used in either statement.
-                await LorvevoCommonDatabase.Database.ExecuteAsync(string.Format("UPDATE [TransferTask] SET [Status] = {0} WHERE [Id]!={1} AND [Status]={2}", 0, taskId, 1));
-                await LorvevoCommonDatabase.Database.ExecuteAsync(string.Format("UPDATE [TransferTask] SET [Status] = {0} WHERE [Id]={1}", 1, taskId));
+                await LorvevoCommonDatabase.Database.ExecuteAsync(string.Format("UPDATE [TransferTask] SET [Status] = {0} WHERE [Id]!={1} AND [Status]={2}", (int)TransferTaskStatus.Waiting, taskId, (int)TransferTaskStatus.Playing));
+                await LorvevoCommonDatabase.Database.ExecuteAsync(string.Format("UPDATE [TransferTask] SET [Status] = {0} WHERE [Id]={1}", (int)TransferTaskStatus.Playing, taskId));
             }
             finally
             {
@@ -537,11 +537,11 @@ namespace Lorvevo.Database
                 {
                     // Status 3 is the error status: true removes only failed files, false keeps
                     // only the failed ones.
-                    await LorvevoCommonDatabase.Database.ExecuteAsync(string.Format("DELETE FROM [FileToTransfer] WHERE [TransferTaskId] = {0} AND [Status]={1} AND ([User]=? OR [User]='')", taskId, 3), user);
+                    await LorvevoCommonDatabase.Database.ExecuteAsync(string.Format("DELETE FROM [FileToTransfer] WHERE [TransferTaskId] = {0} AND [Status]={1} AND ([User]=? OR [User]='')", taskId, (int)FileToTransferStatus.Error), user);
                 }
                 else
                 {
-                    await LorvevoCommonDatabase.Database.ExecuteAsync(string.Format("DELETE FROM [FileToTransfer] WHERE [TransferTaskId] = {0} AND [Status]!={1} AND ([User]=? OR [User]='')", taskId, 3), user);
+                    await LorvevoCommonDatabase.Database.ExecuteAsync(string.Format("DELETE FROM [FileToTransfer] WHERE [TransferTaskId] = {0} AND [Status]!={1} AND ([User]=? OR [User]='')", taskId, (int)FileToTransferStatus.Error), user);
                 }
             }
             finally
