@@ -424,7 +424,7 @@ namespace Lorvevo.Mac
 			try
 			{
 				var ct = GetCancellationToken (true);
-				var result = await AppDelegate.RestClient.GetLastestVersionXml (ct, "MacAppVersion.xml");
+				var result = await AppDelegate.RestClient.GetLatestVersionXml (ct, "MacAppVersion.xml");
 				if (!ct.IsCancellationRequested && result.StatusCode == HttpStatusCode.OK && result.Result != null)
 				{
 					Utils.ProcessVersionXml (result.Result);

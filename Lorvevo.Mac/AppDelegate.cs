@@ -193,7 +193,7 @@ namespace Lorvevo.Mac
             {
                 if (Utils.IsInternetAvailable())
                 {
-                    resp = await RestClient.GetLastestVersionXml(CancellationToken.None, "MacAppVersion.xml");
+                    resp = await RestClient.GetLatestVersionXml(CancellationToken.None, "MacAppVersion.xml");
                 }
             });
 

@@ -850,7 +850,7 @@ namespace Lorvevo.Windows
             {
                 if (Utils.IsInternetAvailable())
                 {
-                    resp = await RestClient.GetLastestVersionXml(CancellationToken.None);
+                    resp = await RestClient.GetLatestVersionXml(CancellationToken.None);
                 }
             });
 

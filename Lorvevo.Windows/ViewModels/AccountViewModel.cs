@@ -366,7 +366,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 var ct = GetCancellationToken();
-                var result = await App.RestClient.GetLastestVersionXml(ct);
+                var result = await App.RestClient.GetLatestVersionXml(ct);
 
                 if (!ct.IsCancellationRequested && result.StatusCode == System.Net.HttpStatusCode.OK && result.Result != null)
                 {

@@ -149,6 +149,6 @@ public sealed class RestClientTests : IClassFixture<StandInServer>, IDisposable
 		http.DefaultRequestHeaders.Add("X-API-KEY", "YOUR_API_KEY");
 		(await http.PutAsync(_client.AppHostUrlPath + "MacAppVersion.xml", new StringContent("<version build=\"9999\" forceUpdate=\"true\"/>"))).EnsureSuccessStatusCode();
 
-		Assert.Equal("<version build=\"9999\" forceUpdate=\"true\"/>", (await _client.GetLastestVersionXml(default, "MacAppVersion.xml")).Result);
+		Assert.Equal("<version build=\"9999\" forceUpdate=\"true\"/>", (await _client.GetLatestVersionXml(default, "MacAppVersion.xml")).Result);
 	}
 }

@@ -643,7 +643,7 @@ namespace Lorvevo.Services
 		/// Fetches the update manifest from the desktop tools path; any failure collapses into a
 		/// generic error with code -1.
 		/// </summary>
-		public async Task<ResponseResultGeneric<string>> GetLastestVersionXml(CancellationToken ct = default, string xmlFileName = "AppVersion.xml")
+		public async Task<ResponseResultGeneric<string>> GetLatestVersionXml(CancellationToken ct = default, string xmlFileName = "AppVersion.xml")
 		{
 			try
 			{
