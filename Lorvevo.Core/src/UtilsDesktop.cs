@@ -181,7 +181,7 @@ namespace Lorvevo
                             // the same label as an album in this folder gets a suffix. For
                             // example, album "Trip" keeps "Trip" and folder "Trip" becomes "Trip
                             // (1)".
-                            string absolutePath = GetUniqueName(uniqueAlbumNames, albumDetails.Result.List[i].Label);
+                            string albumName = GetUniqueName(uniqueAlbumNames, albumDetails.Result.List[i].Label);
                             List<AlbumFile>? albumFiles = null;
                             if (string.IsNullOrEmpty(albumId) == false)
                             {
@@ -196,7 +196,7 @@ namespace Lorvevo
 
                             if (albumFiles != null && albumFiles.Count > 0)
                             {
-                                var newPath = Path.Combine(destinationPath, ReplaceInvalidFileNameChars(absolutePath) ?? "");
+                                var newPath = Path.Combine(destinationPath, ReplaceInvalidFileNameChars(albumName) ?? "");
                                 var filesToAdd = new List<FileToTransfer>();
 
                                 foreach (var albumFile in albumFiles)
@@ -276,9 +276,9 @@ namespace Lorvevo
                             continue;
                         }
 
-                        string absolutePath = GetUniqueName(uniqueAlbumNames, folder.Label);
+                        string folderName = GetUniqueName(uniqueAlbumNames, folder.Label);
                         int nbFilesAddedInside = nbFilesAdded;
-                        var nbFilesAddedAfter = await CreateTaskToDownloadAllFilesFromFolder(ct,appSettings, restClient, database, transfersService, folder.FolderId, transferTaskId, destinationPath + "/" + ReplaceInvalidFileNameChars(absolutePath), userEmail, updateQueueCallback, specificSession, level + 1);
+                        var nbFilesAddedAfter = await CreateTaskToDownloadAllFilesFromFolder(ct,appSettings, restClient, database, transfersService, folder.FolderId, transferTaskId, destinationPath + "/" + ReplaceInvalidFileNameChars(folderName), userEmail, updateQueueCallback, specificSession, level + 1);
                         // The child call returns its own count, or -1 when it stopped early; a
                         // stopped child stops this walk too, so the folder is not marked analysed.
                         if (nbFilesAddedAfter < 0) return -1;

@@ -433,8 +433,8 @@ namespace Lorvevo.Services
         /// </summary>
         private void StartWatchingFolder(SyncFolder syncFolder)
         {
-            var watchingThread = _foldersBeingWatched.FirstOrDefault(x => x.Item2.Id == syncFolder.Id);
-            if(watchingThread == null)
+            var watchedFolder = _foldersBeingWatched.FirstOrDefault(x => x.Item2.Id == syncFolder.Id);
+            if(watchedFolder == null)
             {
                 var watcherId = _fileSystemChangesDetector.StartDetectingForFolder(syncFolder.LocalId);
                 _fileSystemChangesDetector.ChangesDetected -= FileSystemChangesDetector_ChangesDetected;
@@ -1747,14 +1747,14 @@ namespace Lorvevo.Services
                 var childFolders = di.GetDirectories();
                 if (childFolders.Length > 0)
                 {
-                    foreach (DirectoryInfo folderInfo2 in childFolders)
+                    foreach (DirectoryInfo childFolder in childFolders)
                     {
                         // The hidden cache folder is never walked as content.
-                        if (!folderInfo2.Name.Equals(HIDDEN_FOLDER))
+                        if (!childFolder.Name.Equals(HIDDEN_FOLDER))
                         {
                             // Each level adds "<-|#|->" and the child's name; for example, Trip
                             // inside 2020 under the root gets "<-|#|->2020<-|#|->Trip" at level 2.
-                            await UpdateFolderToSync(syncDBPath, folderToSync.Id, syncFolder, folderInfo2.FullName, folderRelativePath + "<-|#|->" + folderInfo2.Name, folderInfo2.Name, level + 1, foldersToRemove, filesToRemove, ct);
+                            await UpdateFolderToSync(syncDBPath, folderToSync.Id, syncFolder, childFolder.FullName, folderRelativePath + "<-|#|->" + childFolder.Name, childFolder.Name, level + 1, foldersToRemove, filesToRemove, ct);
                             if (ct.IsCancellationRequested || _worker.CancellationPending)
                             {
                                 return;

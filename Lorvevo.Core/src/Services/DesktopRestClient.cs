@@ -409,8 +409,8 @@ namespace Lorvevo.Services
 				}
 
 				using (var response = (HttpWebResponse)request.GetResponse())
-				using (var requestStream = response.GetResponseStream())
-				using (var reader = new StreamReader(requestStream))
+				using (var responseStream = response.GetResponseStream())
+				using (var reader = new StreamReader(responseStream))
 				{
 					var responseText = reader.ReadToEnd();
 					if (response.Headers["x-amz-error-code"] != null)
