@@ -229,7 +229,7 @@ namespace Lorvevo.Services
 								return null;
 							}
 							upload.BytesLoaded = totalBytesUploaded;
-							var pourcent = ((double)totalBytesUploaded / (long)fi.Length);
+							var pourcent = ((double)totalBytesUploaded / fi.Length);
 							progressChangedCallback?.Invoke(pourcent);
 						}
 					}
@@ -392,7 +392,7 @@ namespace Lorvevo.Services
 							{
 								return (int)LorvevoStatusCode.UPLOAD_KO;
 							}
-							var pourcent = ((double)totalUploaded / (long)inputStream.Length);
+							var pourcent = ((double)totalUploaded / inputStream.Length);
 							progressChangedCallback?.Invoke(pourcent);
 						}
 					}
