@@ -690,7 +690,7 @@ namespace Lorvevo.Services
                         }
                         else
                         {
-                            movedFileToSync.Status = 8; // Failed status
+                            movedFileToSync.Status = (int)FileToSyncStatus.FailedToBeJoomed; // Failed status
                         }
 
                         await syncDB.UpdateFileToSync(movedFileToSync);
@@ -943,7 +943,7 @@ namespace Lorvevo.Services
                             try
                             {
                                 LogSync($"Setting '{file.FileName}' as uploaded because it's a duplicate file");
-                                file.Status = 4;
+                                file.Status = (int)FileToSyncStatus.SuccessfullyJoomed;
                                 file.RemoteFileId = checksum.FileId;
                                 file.RemoteAlbumId = albumId;
                                 await syncDB.UpdateFileToSync(file);
@@ -1119,7 +1119,7 @@ namespace Lorvevo.Services
         /// </summary>
         public Task TransferFinished(FileToTransfer transfer, Boolean success)
         {
-            return UpdateTransferredFileStatus(transfer, success ? 4 : 8, success);
+            return UpdateTransferredFileStatus(transfer, (int)(success ? FileToSyncStatus.SuccessfullyJoomed : FileToSyncStatus.FailedToBeJoomed), success);
         }
 
         /// <summary>
@@ -1128,7 +1128,7 @@ namespace Lorvevo.Services
         /// </summary>
         public Task TransferStarted(FileToTransfer transfer, Boolean sending)
         {
-            return UpdateTransferredFileStatus(transfer, sending ? 2 : 1, false);
+            return UpdateTransferredFileStatus(transfer, (int)(sending ? FileToSyncStatus.CurrentlyJoomeing : FileToSyncStatus.PreparedToBeJoomed), false);
         }
 
         private async Task UpdateTransferredFileStatus(FileToTransfer transfer, int status, Boolean success)
@@ -1597,7 +1597,7 @@ namespace Lorvevo.Services
                                     // A move job is queued only for files that already have a
                                     // remote id and a status of 4; for the others, updating the
                                     // row and the queued transfer is enough.
-                                    if (!string.IsNullOrEmpty(movedFileToSync.RemoteFileId) && movedFileToSync.Status == 4)
+                                    if (!string.IsNullOrEmpty(movedFileToSync.RemoteFileId) && movedFileToSync.Status == (int)FileToSyncStatus.SuccessfullyJoomed)
                                     {
                                         var moveFileParams = new JobMoveFileParams
                                         {
@@ -1638,7 +1638,7 @@ namespace Lorvevo.Services
                             return;
                         }
 
-                        if (syncFolder.SyncOn && fileToSync.Status == 1 || fileToSync.Status == 4)
+                        if (syncFolder.SyncOn && fileToSync.Status == (int)FileToSyncStatus.PreparedToBeJoomed || fileToSync.Status == (int)FileToSyncStatus.SuccessfullyJoomed)
                         {
                             // Checking if file is already in queue
                             var fileAlreadyEnqueued = await _db.GetFileFromTransferQueue(fileToSync.Id, syncFolder.Id, _userPrefs.UserEmail);
@@ -1669,7 +1669,7 @@ namespace Lorvevo.Services
                                 fileHasChanged = true;
                             }
 
-                            if (fileToSync.Status == 1 || fileHasChanged)
+                            if (fileToSync.Status == (int)FileToSyncStatus.PreparedToBeJoomed || fileHasChanged)
                             {
                                 filesToUpload.Add(fileToSync);
                             }

@@ -1,6 +1,6 @@
 /*
  * Status and type numbers stored as int columns. The numbers are fixed by the SQL of
- * LorvevoDatabase and by the literals of BackupService; the other names are the spellings the
+ * LorvevoDatabase and by the rows already stored; the other names are the spellings the
  * apps use for the same numbers.
  */
 using System;
