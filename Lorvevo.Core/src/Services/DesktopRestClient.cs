@@ -229,7 +229,7 @@ namespace Lorvevo.Services
 								return null;
 							}
 							upload.BytesLoaded = totalBytesUploaded;
-							var pourcent = ((double)totalBytesUploaded / (long)fi.Length);
+							var pourcent = ((double)totalBytesUploaded / fi.Length);
 							progressChangedCallback?.Invoke(pourcent);
 						}
 					}
@@ -392,7 +392,7 @@ namespace Lorvevo.Services
 							{
 								return (int)LorvevoStatusCode.UPLOAD_KO;
 							}
-							var pourcent = ((double)totalUploaded / (long)inputStream.Length);
+							var pourcent = ((double)totalUploaded / inputStream.Length);
 							progressChangedCallback?.Invoke(pourcent);
 						}
 					}
@@ -409,8 +409,8 @@ namespace Lorvevo.Services
 				}
 
 				using (var response = (HttpWebResponse)request.GetResponse())
-				using (var requestStream = response.GetResponseStream())
-				using (var reader = new StreamReader(requestStream))
+				using (var responseStream = response.GetResponseStream())
+				using (var reader = new StreamReader(responseStream))
 				{
 					var responseText = reader.ReadToEnd();
 					if (response.Headers["x-amz-error-code"] != null)
@@ -643,7 +643,7 @@ namespace Lorvevo.Services
 		/// Fetches the update manifest from the desktop tools path; any failure collapses into a
 		/// generic error with code -1.
 		/// </summary>
-		public async Task<ResponseResultGeneric<string>> GetLastestVersionXml(CancellationToken ct = default, string xmlFileName = "AppVersion.xml")
+		public async Task<ResponseResultGeneric<string>> GetLatestVersionXml(CancellationToken ct = default, string xmlFileName = "AppVersion.xml")
 		{
 			try
 			{
