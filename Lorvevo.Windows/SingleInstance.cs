@@ -32,7 +32,7 @@ namespace Lorvevo.Windows
                             // A minimized window is shown again before it is brought to the
                             // foreground.
                             if (User32API.IsIconic(hwnd))
-                                User32API.ShowWindow(hwnd, 9);
+                                User32API.ShowWindow(hwnd, User32API.SW_RESTORE);
                             User32API.SetForegroundWindow(hwnd);
 
                             // reload the possible upload request

@@ -542,7 +542,7 @@ namespace Lorvevo.Windows.ViewModels
 
                 var currentTask = await App.Database.GetTransferTask(_folderExpandedId, _userPrefs?.UserEmail ?? "");
                 int? waitingFilesCount = App.TransfersService?.FilesToTransfer?.Count(x => x.TransferTaskId == _folderExpandedId && String.IsNullOrEmpty(x.HeaderText) && x.Status != FileToTransfer.Finished);
-                if (waitingFilesCount == 0 && (currentTask.AnalysisFinished || currentTask.TransferType == 0))
+                if (waitingFilesCount == 0 && (currentTask.AnalysisFinished || currentTask.TransferType == (int)TransferType.Upload))
                 {
                     // In this case, the files have all been transferred, so we remove the transfer from the list
                     await App.Database.RemoveTransferTask(_folderExpandedId);
