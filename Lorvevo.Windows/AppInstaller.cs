@@ -152,7 +152,7 @@ namespace Lorvevo.Windows
                             // below applies.
                             var shell = new IWshRuntimeLibrary.WshShellClass();
                             object allUsers = "AllUsersDesktop";
-                            desktopPath = (((IWshRuntimeLibrary.IWshShell3)shell).SpecialFolders.Item(ref allUsers) as object).ToString();
+                            desktopPath = ((IWshRuntimeLibrary.IWshShell3)shell).SpecialFolders.Item(ref allUsers).ToString();
                         }
                         catch { }
                     }
@@ -330,7 +330,7 @@ namespace Lorvevo.Windows
             {
                 var shell = new IWshRuntimeLibrary.WshShellClass();
                 object allUsers = "AllUsersDesktop";
-                string desktopPath = (((IWshRuntimeLibrary.IWshShell3)shell).SpecialFolders.Item(ref allUsers) as object).ToString();
+                string desktopPath = ((IWshRuntimeLibrary.IWshShell3)shell).SpecialFolders.Item(ref allUsers).ToString();
                 this.DeleteShortcut(desktopPath, this.ShortcutName);
             }
             catch

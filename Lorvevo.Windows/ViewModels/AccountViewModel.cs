@@ -253,7 +253,7 @@ namespace Lorvevo.Windows.ViewModels
 
             await Task.Run(async () =>
             {
-                var subscription = await ((LorvevoRestClient)App.RestClient).GetSubscription(ct);
+                var subscription = await App.RestClient.GetSubscription(ct);
                 if (ct.IsCancellationRequested)
                     return;
 
@@ -265,7 +265,7 @@ namespace Lorvevo.Windows.ViewModels
 
                     if (Utils.IsInternetAvailable())
                     {
-                        subscription = await ((LorvevoRestClient)App.RestClient).GetSubscription(ct);
+                        subscription = await App.RestClient.GetSubscription(ct);
                         if (ct.IsCancellationRequested)
                             return;
                         continue;
@@ -287,7 +287,7 @@ namespace Lorvevo.Windows.ViewModels
 
             await Task.Run(async () =>
             {
-                var storage = await ((LorvevoRestClient)App.RestClient).GetStorage(ct);
+                var storage = await App.RestClient.GetStorage(ct);
                 if (ct.IsCancellationRequested)
                     return;
 
@@ -299,7 +299,7 @@ namespace Lorvevo.Windows.ViewModels
 
                     if (Utils.IsInternetAvailable())
                     {
-                        storage = await ((LorvevoRestClient)App.RestClient).GetStorage(ct);
+                        storage = await App.RestClient.GetStorage(ct);
                         if (ct.IsCancellationRequested)
                             return;
                     }
@@ -425,7 +425,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 var sessionId = App.AppSettings.GetValueOrDefault("session_id", "");
-                System.Diagnostics.Process.Start($"https://www.{((LorvevoRestClient)App.RestClient).EnvPrefix}lorvevo.example/user-subscription.php?sessionid={sessionId}");
+                System.Diagnostics.Process.Start($"https://www.{App.RestClient.EnvPrefix}lorvevo.example/user-subscription.php?sessionid={sessionId}");
             } catch (Exception ex)
             {
                 App.Analytics.LogException("AccountViewModel.OnSubscriptions", ex);
@@ -482,7 +482,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 var sessionId = App.AppSettings.GetValueOrDefault("session_id", "");
-                System.Diagnostics.Process.Start($"https://account.{((LorvevoRestClient)App.RestClient).EnvPrefix}lorvevo.example/v2/profile?sessionid={sessionId}");
+                System.Diagnostics.Process.Start($"https://account.{App.RestClient.EnvPrefix}lorvevo.example/v2/profile?sessionid={sessionId}");
             }
             catch (Exception ex)
             {

@@ -248,7 +248,7 @@ namespace Lorvevo.Windows.ViewModels
 	            var cancellationToken = GetCancellationToken();
                  // An empty id requests the root's children, which are matched against the first
                  // segment.
-                 var foldersResult = await ((LorvevoRestClient) App.RestClient).GetFolders(
+                 var foldersResult = await App.RestClient.GetFolders(
 		            "",
 		            FoldersSorting.Alphabetic,
 		            SortDirection.Ascending,
@@ -288,7 +288,7 @@ namespace Lorvevo.Windows.ViewModels
 		                    }
 
 		                    // Get the next sub-folders
-		                    foldersResult = await ((LorvevoRestClient) App.RestClient)
+		                    foldersResult = await App.RestClient
 			                    .GetFolders(searchedFolder.FolderId, FoldersSorting.Alphabetic, SortDirection.Ascending, cancellationToken);
 		                    if (cancellationToken.IsCancellationRequested)
 		                    {
@@ -421,7 +421,7 @@ namespace Lorvevo.Windows.ViewModels
 				var albumRows = new List<AlbumRow>();
 
 				var cancellationToken = GetCancellationToken();
-				var foldersResult = await ((LorvevoRestClient)App.RestClient).GetFolders(
+				var foldersResult = await App.RestClient.GetFolders(
 					folderId,
 					FoldersSorting.Alphabetic,
 					SortDirection.Ascending,
@@ -464,7 +464,7 @@ namespace Lorvevo.Windows.ViewModels
 				if (!_onlyFolders)
 				{
 					// The root's null id is sent as an empty string.
-					var albumsResult = await ((LorvevoRestClient)App.RestClient).GetLastAlbums(
+					var albumsResult = await App.RestClient.GetLastAlbums(
 						-1,
 						folderId ?? string.Empty, null,
 						FoldersSorting.Alphabetic,
@@ -563,7 +563,7 @@ namespace Lorvevo.Windows.ViewModels
 				var parentFolderId = this.GetCurrentFolder().Id;
 				// The root's empty Id is sent as a null parent.
 				parentFolderId = string.IsNullOrEmpty(parentFolderId) ? null : parentFolderId;
-				var albumResult = await ((LorvevoRestClient)App.RestClient).CreateAlbum(
+				var albumResult = await App.RestClient.CreateAlbum(
 					NewAlbumName, 
 					parentFolderId,
 					cancellationToken);
@@ -615,7 +615,7 @@ namespace Lorvevo.Windows.ViewModels
 				var cancellationToken = GetCancellationToken();
 				var parentFolderId = this.GetCurrentFolder().Id;
 				parentFolderId = string.IsNullOrEmpty(parentFolderId) ? null : parentFolderId;
-				var albumResult = await ((LorvevoRestClient)App.RestClient).CreateFolder(
+				var albumResult = await App.RestClient.CreateFolder(
 					NewFolderName,
 					parentFolderId,
 					cancellationToken);

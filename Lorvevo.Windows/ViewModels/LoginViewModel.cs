@@ -94,7 +94,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 var ct = GetCancellationToken();
-                var response = await ((LorvevoRestClient)App.RestClient).Login(Username, Password, null, ct);
+                var response = await App.RestClient.Login(Username, Password, null, ct);
                 if (ct.IsCancellationRequested)
                     return;
 

@@ -125,7 +125,7 @@ namespace Lorvevo.Windows.ViewModels
             {
                 SpaceName = App.AppSettings.GetValueOrDefault("space_name", "", null);
                 var ct = GetCancellationToken(false);
-                var userInfoResponse = await ((LorvevoRestClient)App.RestClient).GetUserInfo(ct);
+                var userInfoResponse = await App.RestClient.GetUserInfo(ct);
                 if (ct.IsCancellationRequested)
                 {
                     return;
@@ -199,7 +199,7 @@ namespace Lorvevo.Windows.ViewModels
             {
                 var sessionId = App.AppSettings.GetValueOrDefault("session_id", "", null);
 
-                System.Diagnostics.Process.Start("https://private." + ((LorvevoRestClient)App.RestClient).EnvPrefix + "photospace.example/users/"+SpaceName+"/folders" + "?sessionid=" + sessionId);
+                System.Diagnostics.Process.Start("https://private." + App.RestClient.EnvPrefix + "photospace.example/users/"+SpaceName+"/folders" + "?sessionid=" + sessionId);
 
             } catch (Exception ex)
             {

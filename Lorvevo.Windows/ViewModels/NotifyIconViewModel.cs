@@ -160,7 +160,7 @@ namespace Lorvevo.Windows.ViewModels
                         {
                             var sessionId = App.AppSettings.GetValueOrDefault("session_id", "", null);
                             var spaceName = App.AppSettings.GetValueOrDefault("space_name", "", null);
-                            System.Diagnostics.Process.Start("https://private." + ((LorvevoRestClient)App.RestClient).EnvPrefix + "photospace.example/users/" + spaceName + "/folders" + "?sessionid=" + sessionId);
+                            System.Diagnostics.Process.Start("https://private." + App.RestClient.EnvPrefix + "photospace.example/users/" + spaceName + "/folders" + "?sessionid=" + sessionId);
                         }
                         catch (Exception ex)
                         {

@@ -225,13 +225,13 @@ namespace Lorvevo.Windows.ViewModels
                     lang = "en";
 
                 var ct = GetCancellationToken(false);
-                var response = await ((LorvevoRestClient)App.RestClient).RegisterUser(Username, Password, Subscribe, lang, ct);
+                var response = await App.RestClient.RegisterUser(Username, Password, Subscribe, lang, ct);
                 if (ct.IsCancellationRequested)
                     return;
 
                 if (response.StatusCode == System.Net.HttpStatusCode.Created && response.Result != null)
                 {
-                    var loginResult = await ((LorvevoRestClient)App.RestClient).Login(Username, Password, null, ct);
+                    var loginResult = await App.RestClient.Login(Username, Password, null, ct);
                     if (ct.IsCancellationRequested)
                         return;
 
