@@ -119,8 +119,7 @@ namespace Lorvevo.Windows.ViewModels
 
                 foreach (var task in transfersTasks)
                 {
-                    var prevCount = filesAdded;
-                    filesAdded = prevCount + await task();
+                    filesAdded += await task();
                     WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 }
 
