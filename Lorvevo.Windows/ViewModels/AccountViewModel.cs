@@ -158,14 +158,14 @@ namespace Lorvevo.Windows.ViewModels
                     rtn += " " + DesktopStrings.account_unlimited_storage;
                 else
                 {
-                    double _spaceTotal = _totalSpace;
+                    double spaceTotal = _totalSpace;
                     suffix = DesktopStrings.account_gigabytes;
-                    if (_spaceTotal > 1024)
+                    if (spaceTotal > 1024)
                     {
-                        _spaceTotal /= 1024;
+                        spaceTotal /= 1024;
                         suffix = DesktopStrings.account_terabytes;
                     }
-                    rtn += " " + _spaceTotal.ToString("0.#") + suffix;
+                    rtn += " " + spaceTotal.ToString("0.#") + suffix;
                 }
                 return rtn;
             }
@@ -242,8 +242,8 @@ namespace Lorvevo.Windows.ViewModels
         
         private void CheckUpToDate()
         {
-            int visible = App.AppSettings.GetValueOrDefault("VersionAvailable", 0);
-            this.UpToDate = visible == 0 || System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Build >= visible;
+            int versionAvailable = App.AppSettings.GetValueOrDefault("VersionAvailable", 0);
+            this.UpToDate = versionAvailable == 0 || System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Build >= versionAvailable;
 
         }
 
@@ -340,9 +340,9 @@ namespace Lorvevo.Windows.ViewModels
                 string mainfolderpath = Path.Combine(userPrefs.DefaultDownload, App.AppSettings.GetValueOrDefault("space_name", ""));
                 mainfolderpath = UtilsDesktop.GetUniqueFolderPath(mainfolderpath);
 
-                var transfer_result = await App.Database.AddTransferTask("", TransferType.TO_GENERATE_AND_DOWNLOAD_TREE, false, -1, userPrefs.UserEmail, null, null, null, mainfolderpath);
+                var taskId = await App.Database.AddTransferTask("", TransferType.TO_GENERATE_AND_DOWNLOAD_TREE, false, -1, userPrefs.UserEmail, null, null, null, mainfolderpath);
                 await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(ct, App.AppSettings, App.RestClient, App.Database, App.TransfersService, null,
-                    transfer_result, mainfolderpath, userPrefs.UserEmail, lUpdateQueueCallback);
+                    taskId, mainfolderpath, userPrefs.UserEmail, lUpdateQueueCallback);
             }
             catch (Exception ex)
             {

@@ -615,7 +615,7 @@ namespace Lorvevo.Windows.ViewModels
 				var cancellationToken = GetCancellationToken();
 				var parentFolderId = this.GetCurrentFolder().Id;
 				parentFolderId = string.IsNullOrEmpty(parentFolderId) ? null : parentFolderId;
-				var albumResult = await App.RestClient.CreateFolder(
+				var folderResult = await App.RestClient.CreateFolder(
 					NewFolderName,
 					parentFolderId,
 					cancellationToken);
@@ -623,7 +623,7 @@ namespace Lorvevo.Windows.ViewModels
 				{
 					return;
 				}
-				if (albumResult.StatusCode != HttpStatusCode.Created || albumResult.Result == null)
+				if (folderResult.StatusCode != HttpStatusCode.Created || folderResult.Result == null)
 				{
 					this.HighlightError = true;
 					return;
@@ -635,7 +635,7 @@ namespace Lorvevo.Windows.ViewModels
 
 				// After creation the view moves into the new folder.
 				var newStack = new List<NavigationFolder>(FolderStack);
-				newStack.Add(new NavigationFolder(albumResult.Result.Label, albumResult.Result.FolderId));
+				newStack.Add(new NavigationFolder(folderResult.Result.Label, folderResult.Result.FolderId));
 				FolderStack = newStack;
 
 				// Update the UI with the cached data
@@ -698,10 +698,10 @@ namespace Lorvevo.Windows.ViewModels
 			IsBusy = true;
 			try
 			{
-				if (parameter is AlbumColumn track && !track.IsAddButton && track.IsFolder)
+				if (parameter is AlbumColumn column && !column.IsAddButton && column.IsFolder)
 				{
 					var newStack = new List<NavigationFolder>(FolderStack);
-					newStack.Add(new NavigationFolder(track.Label, track.Id));
+					newStack.Add(new NavigationFolder(column.Label, column.Id));
 					FolderStack = newStack;
 
 					// Update the UI with the cached data
@@ -728,14 +728,14 @@ namespace Lorvevo.Windows.ViewModels
 			IsBusy = true;
 			try
 			{
-				if (parameter is AlbumColumn track)
+				if (parameter is AlbumColumn column)
 				{
 					// Add buttons open the matching create popup, and IsFolder tells the
 					// add-folder button from the add-album one; both names are reset so CanCreate
 					// starts false.
-					if (track.IsAddButton)
+					if (column.IsAddButton)
 					{
-						if (track.IsFolder)
+						if (column.IsFolder)
 						{
 							ShowingCreateFolder = true;
 							HighlightError = false;
@@ -750,7 +750,7 @@ namespace Lorvevo.Windows.ViewModels
 							NewFolderName = string.Empty;
 						}
 					}
-					else if (!track.IsFolder || this._canSelectFolders)
+					else if (!column.IsFolder || this._canSelectFolders)
 					{
 						// Folder columns reach this point only when folder selection is enabled.
 						if (!this._multiSelection)
@@ -759,22 +759,22 @@ namespace Lorvevo.Windows.ViewModels
 							// the list is emptied first, so tapping the selected item again
 							// toggles it off. For example, with A selected, tapping B leaves [B],
 							// and tapping B again leaves the list empty.
-							if (this._selectedAlbums.Count == 1 && this._selectedAlbums[0] != track)
+							if (this._selectedAlbums.Count == 1 && this._selectedAlbums[0] != column)
 							{
 								this._selectedAlbums[0].IsSelected = false;
 							}
 							this._selectedAlbums.Clear();
 						}
-						track.IsSelected = !track.IsSelected;
-						if (track.IsSelected)
+						column.IsSelected = !column.IsSelected;
+						if (column.IsSelected)
 						{
-							this._selectedAlbums.Add(track);
+							this._selectedAlbums.Add(column);
 						}
 						else if (this._multiSelection)
 						{
 							// In single-selection mode the list is already empty here, so only
 							// multi-selection needs the removal.
-							this._selectedAlbums.Remove(track);
+							this._selectedAlbums.Remove(column);
 						}
 						this.HasSelection = _onlyFolders || this._selectedAlbums.Count > 0;
 					}

@@ -111,12 +111,12 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 var page = new AlbumSelectionPage();
-                AlbumSelectionViewModel AlbumSelectionViewModel = (AlbumSelectionViewModel)page.DataContext;
-                AlbumSelectionViewModel.SetNavigation(Navigation);
-                AlbumSelectionViewModel.SetOnlyFolders();
-                AlbumSelectionViewModel.EnableFolderSelection();
-                AlbumSelectionViewModel.SetStartingFolder(null).SafeFireAndForget();
-                AlbumSelectionViewModel.SetSelectedCallback((destinationPath, selection) =>
+                AlbumSelectionViewModel viewModel = (AlbumSelectionViewModel)page.DataContext;
+                viewModel.SetNavigation(Navigation);
+                viewModel.SetOnlyFolders();
+                viewModel.EnableFolderSelection();
+                viewModel.SetStartingFolder(null).SafeFireAndForget();
+                viewModel.SetSelectedCallback((destinationPath, selection) =>
                 {
                     if (selection.Count == 1)
                         destinationPath += selection[0].Label;

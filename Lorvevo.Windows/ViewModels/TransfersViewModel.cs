@@ -436,17 +436,17 @@ namespace Lorvevo.Windows.ViewModels
         {
             try
             {
-                List<FileToTransfer> fml;
+                List<FileToTransfer> errorFiles;
                 if (iStatus == FileToTransfer.Error)
                 {
-                    fml = App.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status == FileToTransfer.Error).ToList();
+                    errorFiles = App.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status == FileToTransfer.Error).ToList();
 
-                    foreach (FileToTransfer f in fml)
+                    foreach (FileToTransfer f in errorFiles)
                     {
                         await ReloadFile(f, true); 
                     }
 
-                    await ResetTransferTaskStatus(fml[0].TransferTaskId); // Change the status of the transfer task
+                    await ResetTransferTaskStatus(errorFiles[0].TransferTaskId); // Change the status of the transfer task
                 }
 
                 WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage()); // Only need to send this message once per segment 
