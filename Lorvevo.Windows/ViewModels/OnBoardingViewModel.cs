@@ -91,13 +91,13 @@ namespace Lorvevo.Windows.ViewModels
 
                 string cmdPath = $@"cd ""{regasmPath}""";
                 string cmdCopy = $@"copy regasm.exe ""{Path.GetTempPath()}""";
-                string cmTempPath = $@"cd ""{Path.GetTempPath()}""";
+                string cmdTempPath = $@"cd ""{Path.GetTempPath()}""";
                 string cmdRegisterDll = $@"regasm /codebase ""{dllPath}""";
                 string cmdRegisterOverlaysDll = $@"regasm /codebase ""{dllOverlaysPath}""";
 
                 LogMessage("1: " + cmdPath);
                 LogMessage("2: " + cmdCopy);
-                LogMessage("3: " + cmTempPath);
+                LogMessage("3: " + cmdTempPath);
                 LogMessage("4: " + cmdRegisterDll);
                 LogMessage("5: " + cmdRegisterOverlaysDll);
 
@@ -105,7 +105,7 @@ namespace Lorvevo.Windows.ViewModels
                 proc.StartInfo.FileName = "CMD.exe";
                 proc.StartInfo.UseShellExecute = true;
                 proc.StartInfo.Verb = "runas";
-                proc.StartInfo.Arguments = "/C " + cmdPath + " & " + cmdCopy + " & " + cmTempPath + " & " + cmdRegisterDll + " & " + cmdRegisterOverlaysDll;
+                proc.StartInfo.Arguments = "/C " + cmdPath + " & " + cmdCopy + " & " + cmdTempPath + " & " + cmdRegisterDll + " & " + cmdRegisterOverlaysDll;
                 proc.Start();
             }
             catch (Exception ex)
