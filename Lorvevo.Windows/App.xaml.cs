@@ -504,9 +504,9 @@ namespace Lorvevo.Windows
         {
             try
             {
-                string filePath = String.Empty;
-                filePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                filePath = Path.Combine(filePath, ".lorvevo");
+                string folderPath = String.Empty;
+                folderPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                folderPath = Path.Combine(folderPath, ".lorvevo");
                 if (_watcher != null)
                 {
                     _watcher.Created -= this.OnNewAppMessage;
@@ -515,7 +515,7 @@ namespace Lorvevo.Windows
                 }
 
                 // Create a new FileSystemWatcher and set its properties.
-                _watcher = new FileSystemWatcher(filePath);
+                _watcher = new FileSystemWatcher(folderPath);
                 _watcher.NotifyFilter = NotifyFilters.LastAccess | NotifyFilters.LastWrite
                    | NotifyFilters.FileName | NotifyFilters.DirectoryName
                    | NotifyFilters.Attributes | NotifyFilters.Size | NotifyFilters.CreationTime | NotifyFilters.Security;
@@ -963,16 +963,16 @@ namespace Lorvevo.Windows
         /// </summary>
         public static void ShowForceUpdate()
         {
-            ForceUpdatePopup gf = new ForceUpdatePopup();
-            gf.WindowStartupLocation = WindowStartupLocation.Manual;
-            gf.Deactivated += new EventHandler(ForceUpdateDeactivated);
-            gf.Closing += new CancelEventHandler(ForceUpdateClosing);
+            ForceUpdatePopup forceUpdatePopup = new ForceUpdatePopup();
+            forceUpdatePopup.WindowStartupLocation = WindowStartupLocation.Manual;
+            forceUpdatePopup.Deactivated += new EventHandler(ForceUpdateDeactivated);
+            forceUpdatePopup.Closing += new CancelEventHandler(ForceUpdateClosing);
 
-            gf.Left = (SystemParameters.WorkArea.Width - gf.Width) / 2;
-            gf.Top = (SystemParameters.WorkArea.Height - gf.Height) / 2;
+            forceUpdatePopup.Left = (SystemParameters.WorkArea.Width - forceUpdatePopup.Width) / 2;
+            forceUpdatePopup.Top = (SystemParameters.WorkArea.Height - forceUpdatePopup.Height) / 2;
 
-            gf.Show();
-            gf.Activate();
+            forceUpdatePopup.Show();
+            forceUpdatePopup.Activate();
         }
 
         /// <summary>

@@ -462,11 +462,11 @@ namespace Lorvevo.Windows.ViewModels
                             continue;
                         }
 
-                        var folderPath = IsFolderOnSyncFolder(di);
+                        var dbPath = IsFolderOnSyncFolder(di);
 
-                        if (string.IsNullOrEmpty(folderPath)) continue;
+                        if (string.IsNullOrEmpty(dbPath)) continue;
 
-                        var db = new SyncDatabase(folderPath);
+                        var db = new SyncDatabase(dbPath);
                         FolderToSync fts = null;
 
                         try
