@@ -158,14 +158,14 @@ namespace Lorvevo.Windows.ViewModels
                     rtn += " " + DesktopStrings.account_unlimited_storage;
                 else
                 {
-                    double _spaceTotal = _totalSpace;
+                    double spaceTotal = _totalSpace;
                     suffix = DesktopStrings.account_gigabytes;
-                    if (_spaceTotal > 1024)
+                    if (spaceTotal > 1024)
                     {
-                        _spaceTotal /= 1024;
+                        spaceTotal /= 1024;
                         suffix = DesktopStrings.account_terabytes;
                     }
-                    rtn += " " + _spaceTotal.ToString("0.#") + suffix;
+                    rtn += " " + spaceTotal.ToString("0.#") + suffix;
                 }
                 return rtn;
             }
@@ -242,8 +242,8 @@ namespace Lorvevo.Windows.ViewModels
         
         private void CheckUpToDate()
         {
-            int visible = App.AppSettings.GetValueOrDefault("VersionAvailable", 0);
-            this.UpToDate = visible == 0 || System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Build >= visible;
+            int versionAvailable = App.AppSettings.GetValueOrDefault("VersionAvailable", 0);
+            this.UpToDate = versionAvailable == 0 || System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Build >= versionAvailable;
 
         }
 
@@ -253,7 +253,7 @@ namespace Lorvevo.Windows.ViewModels
 
             await Task.Run(async () =>
             {
-                var subscription = await ((LorvevoRestClient)App.RestClient).GetSubscription(ct);
+                var subscription = await App.RestClient.GetSubscription(ct);
                 if (ct.IsCancellationRequested)
                     return;
 
@@ -265,7 +265,7 @@ namespace Lorvevo.Windows.ViewModels
 
                     if (Utils.IsInternetAvailable())
                     {
-                        subscription = await ((LorvevoRestClient)App.RestClient).GetSubscription(ct);
+                        subscription = await App.RestClient.GetSubscription(ct);
                         if (ct.IsCancellationRequested)
                             return;
                         continue;
@@ -287,7 +287,7 @@ namespace Lorvevo.Windows.ViewModels
 
             await Task.Run(async () =>
             {
-                var storage = await ((LorvevoRestClient)App.RestClient).GetStorage(ct);
+                var storage = await App.RestClient.GetStorage(ct);
                 if (ct.IsCancellationRequested)
                     return;
 
@@ -299,7 +299,7 @@ namespace Lorvevo.Windows.ViewModels
 
                     if (Utils.IsInternetAvailable())
                     {
-                        storage = await ((LorvevoRestClient)App.RestClient).GetStorage(ct);
+                        storage = await App.RestClient.GetStorage(ct);
                         if (ct.IsCancellationRequested)
                             return;
                     }
@@ -340,9 +340,9 @@ namespace Lorvevo.Windows.ViewModels
                 string mainfolderpath = Path.Combine(userPrefs.DefaultDownload, App.AppSettings.GetValueOrDefault("space_name", ""));
                 mainfolderpath = UtilsDesktop.GetUniqueFolderPath(mainfolderpath);
 
-                var transfer_result = await App.Database.AddTransferTask("", TransferType.TO_GENERATE_AND_DOWNLOAD_TREE, false, -1, userPrefs.UserEmail, null, null, null, mainfolderpath);
+                var taskId = await App.Database.AddTransferTask("", TransferType.TO_GENERATE_AND_DOWNLOAD_TREE, false, -1, userPrefs.UserEmail, null, null, null, mainfolderpath);
                 await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(ct, App.AppSettings, App.RestClient, App.Database, App.TransfersService, null,
-                    transfer_result, mainfolderpath, userPrefs.UserEmail, lUpdateQueueCallback);
+                    taskId, mainfolderpath, userPrefs.UserEmail, lUpdateQueueCallback);
             }
             catch (Exception ex)
             {
@@ -425,7 +425,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 var sessionId = App.AppSettings.GetValueOrDefault("session_id", "");
-                System.Diagnostics.Process.Start($"https://www.{((LorvevoRestClient)App.RestClient).EnvPrefix}lorvevo.example/user-subscription.php?sessionid={sessionId}");
+                System.Diagnostics.Process.Start($"https://www.{App.RestClient.EnvPrefix}lorvevo.example/user-subscription.php?sessionid={sessionId}");
             } catch (Exception ex)
             {
                 App.Analytics.LogException("AccountViewModel.OnSubscriptions", ex);
@@ -482,7 +482,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 var sessionId = App.AppSettings.GetValueOrDefault("session_id", "");
-                System.Diagnostics.Process.Start($"https://account.{((LorvevoRestClient)App.RestClient).EnvPrefix}lorvevo.example/v2/profile?sessionid={sessionId}");
+                System.Diagnostics.Process.Start($"https://account.{App.RestClient.EnvPrefix}lorvevo.example/v2/profile?sessionid={sessionId}");
             }
             catch (Exception ex)
             {

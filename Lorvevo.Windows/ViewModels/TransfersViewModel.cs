@@ -436,17 +436,17 @@ namespace Lorvevo.Windows.ViewModels
         {
             try
             {
-                List<FileToTransfer> fml;
+                List<FileToTransfer> errorFiles;
                 if (iStatus == FileToTransfer.Error)
                 {
-                    fml = App.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status == FileToTransfer.Error).ToList();
+                    errorFiles = App.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status == FileToTransfer.Error).ToList();
 
-                    foreach (FileToTransfer f in fml)
+                    foreach (FileToTransfer f in errorFiles)
                     {
                         await ReloadFile(f, true); 
                     }
 
-                    await ResetTransferTaskStatus(fml[0].TransferTaskId); // Change the status of the transfer task
+                    await ResetTransferTaskStatus(errorFiles[0].TransferTaskId); // Change the status of the transfer task
                 }
 
                 WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage()); // Only need to send this message once per segment 
@@ -542,7 +542,7 @@ namespace Lorvevo.Windows.ViewModels
 
                 var currentTask = await App.Database.GetTransferTask(_folderExpandedId, _userPrefs?.UserEmail ?? "");
                 int? waitingFilesCount = App.TransfersService?.FilesToTransfer?.Count(x => x.TransferTaskId == _folderExpandedId && String.IsNullOrEmpty(x.HeaderText) && x.Status != FileToTransfer.Finished);
-                if (waitingFilesCount == 0 && (currentTask.AnalysisFinished || currentTask.TransferType == 0))
+                if (waitingFilesCount == 0 && (currentTask.AnalysisFinished || currentTask.TransferType == (int)TransferType.Upload))
                 {
                     // In this case, the files have all been transferred, so we remove the transfer from the list
                     await App.Database.RemoveTransferTask(_folderExpandedId);
