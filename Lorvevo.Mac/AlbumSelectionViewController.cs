@@ -625,10 +625,10 @@ namespace Lorvevo.Mac
                 var folders = await AppDelegate.RestClient.GetFolders(folderId, FoldersSorting.Label, SortDirection.Ascending, ct);
                 if (ct.IsCancellationRequested) return;
 
-                FolderRow currentROw = new FolderRow();
+                FolderRow currentFolderRow = new FolderRow();
                 // The add-folder cell is always the first column, even when the listing fails, so
                 // folders can still be created.
-                currentROw.Columns.Add(new FolderColumn(DesktopStrings.new_folder, "", null, "", "", DateTime.MinValue, "", false, true));
+                currentFolderRow.Columns.Add(new FolderColumn(DesktopStrings.new_folder, "", null, "", "", DateTime.MinValue, "", false, true));
                 if (folders.StatusCode == System.Net.HttpStatusCode.OK)
                 {
                     if (folders.Result?.List != null)
@@ -636,20 +636,20 @@ namespace Lorvevo.Mac
                         foreach (var folderDetail in folders.Result.List)
                         {
                             var folderColumn = new FolderColumn(folderDetail.Label, folderDetail.FolderId, null, "", "", DateTime.MinValue, "", false);
-                            currentROw.Columns.Add(folderColumn);
-                            if (currentROw.Columns.Count == 3)
+                            currentFolderRow.Columns.Add(folderColumn);
+                            if (currentFolderRow.Columns.Count == 3)
                             {
-                                folderRows.Add(currentROw);
-                                currentROw = new FolderRow();
+                                folderRows.Add(currentFolderRow);
+                                currentFolderRow = new FolderRow();
                             }
                         }
                     }
                 }
                 // A final partial row is added only if it holds anything; when the count is an
                 // exact multiple of 3 it is empty.
-                if (currentROw.Columns.Count > 0)
+                if (currentFolderRow.Columns.Count > 0)
                 {
-                    folderRows.Add(currentROw);
+                    folderRows.Add(currentFolderRow);
                 }
 
                 // In folders-only mode albumRows stays empty, so cached and fresh album rows

@@ -382,7 +382,7 @@ namespace Lorvevo.Mac
                         // below.
                         SyncDatabase sdb = new SyncDatabase(sdbPath);
 
-                        Exception exep = null;
+                        Exception exception = null;
                         NSImage nsi = null;
                         try
                         {
@@ -428,7 +428,7 @@ namespace Lorvevo.Mac
                         {
                             // The exception is held so that the database close in finally runs
                             // before it propagates.
-                            exep = ex;
+                            exception = ex;
                         }
                         finally
                         {
@@ -436,8 +436,8 @@ namespace Lorvevo.Mac
                                 await sdb.Close();
                         }
 
-                        if (exep != null)
-                            ExceptionDispatchInfo.Capture(exep).Throw();
+                        if (exception != null)
+                            ExceptionDispatchInfo.Capture(exception).Throw();
 
                         return nsi;
                     }

@@ -91,15 +91,15 @@ namespace Lorvevo.Mac
 
                 if (button != null) {
 
-                    nfloat wimdowButtonX = 0;
+                    nfloat windowButtonX = 0;
                     CGRect screenRect, rect;
 
                     rect = button.ConvertRectToView(button.Bounds, null);
                     screenRect = button.Window?.ConvertRectToScreen(rect) ?? CGRect.Empty;
-                    wimdowButtonX = screenRect.X;
+                    windowButtonX = screenRect.X;
 
                     // For example, an icon at x 1200 and 22 wide gives x 1200 + 22 - 346 = 876.
-                    var x = wimdowButtonX + screenRect.Width - popupWidth;
+                    var x = windowButtonX + screenRect.Width - popupWidth;
 
                     var screen = button.Window?.Screen;
 

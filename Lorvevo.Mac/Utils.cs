@@ -81,9 +81,9 @@ namespace Lorvevo.Mac
 
                 // An unparsable current build counts as 0, so any positive published build then
                 // counts as newer.
-                if (!int.TryParse(VersionTrackingMac.CurrentBuild, out var currentBuildNumoeric))
+                if (!int.TryParse(VersionTrackingMac.CurrentBuild, out var currentBuildNumeric))
                 {
-                    currentBuildNumoeric = default(int);
+                    currentBuildNumeric = default(int);
                 }
 				var latestBuildNumeric = default(int);
                 var root = doc.DocumentElement.SelectSingleNode("/version");
@@ -98,7 +98,7 @@ namespace Lorvevo.Mac
 
                     // For example, current 120 and latest 125 gives false, so forceUpdate is read;
                     // latest 120 gives true.
-                    isUpToDate = latestBuildNumeric <= currentBuildNumoeric;
+                    isUpToDate = latestBuildNumeric <= currentBuildNumeric;
 
                     if (!isUpToDate)
                     {

@@ -187,12 +187,12 @@ namespace Lorvevo.Mac.ViewControllers
                 {
                     var transferTitle = DesktopStrings.transfer_folder_folder_prefix + " " + selectedFolder.Label;
 
-                    var compundLabel = _sourcePath + selectedFolder.Label;
+                    var compoundLabel = _sourcePath + selectedFolder.Label;
                     // Only the last separator-delimited segment names the local folder. For
                     // example "Trips<-|#|->Rome%20Day" gives "Rome%20Day", which is unescaped to
                     // "Rome Day", cleaned of invalid file-name characters and combined as
                     // "<download folder>/Rome Day".
-                    var downloadFolder = Path.Combine(_downloadFolder, UtilsDesktop.ReplaceInvalidFileNameChars(Uri.UnescapeDataString(compundLabel.Split(new string[] { "<-|#|->" }, StringSplitOptions.None).Last())));
+                    var downloadFolder = Path.Combine(_downloadFolder, UtilsDesktop.ReplaceInvalidFileNameChars(Uri.UnescapeDataString(compoundLabel.Split(new string[] { "<-|#|->" }, StringSplitOptions.None).Last())));
                     downloadFolder = UtilsDesktop.GetUniqueName(uniquePaths, downloadFolder);
                     downloadFolder = UtilsDesktop.GetUniqueFolderPath(downloadFolder);
 
@@ -217,8 +217,8 @@ namespace Lorvevo.Mac.ViewControllers
                 foreach (var selectedAlbum in _selectedAlbums)
                 {
                     var transferTitle = DesktopStrings.transfer_album_album_prefix + " " + selectedAlbum.Label;
-                    var compundLabel = _sourcePath + selectedAlbum.Label;
-                    var downloadFolder = Path.Combine(_downloadFolder, UtilsDesktop.ReplaceInvalidFileNameChars(Uri.UnescapeDataString(compundLabel.Split(new string[] { "<-|#|->" }, StringSplitOptions.None).Last())));
+                    var compoundLabel = _sourcePath + selectedAlbum.Label;
+                    var downloadFolder = Path.Combine(_downloadFolder, UtilsDesktop.ReplaceInvalidFileNameChars(Uri.UnescapeDataString(compoundLabel.Split(new string[] { "<-|#|->" }, StringSplitOptions.None).Last())));
                     // For albums the path goes through GetUniqueFolderPath both before and after
                     // GetUniqueName.
                     downloadFolder = UtilsDesktop.GetUniqueFolderPath(downloadFolder);
