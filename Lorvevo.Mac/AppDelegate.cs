@@ -783,7 +783,7 @@ namespace Lorvevo.Mac
         /// </summary>
         private static ManualModeViewController OpenManualMode(bool navigate)
         {
-            if (navigate && SettingsWindowController.CurrentViewcontroller is MainTabViewController mainTab)
+            if (navigate && SettingsWindowController.CurrentViewController is MainTabViewController mainTab)
             {
                 mainTab.SelectTab(1);
                 return mainTab.CurrentTabController as ManualModeViewController;
@@ -800,7 +800,7 @@ namespace Lorvevo.Mac
             if (requests == null || requests.Count == 0 || OpenManualMode(true) == null) { return; }
 
             SettingsWindowController.PushViewController("ManualUploadVC");
-            var uploadVC = (ManualUploadViewController)SettingsWindowController.CurrentViewcontroller;
+            var uploadVC = (ManualUploadViewController)SettingsWindowController.CurrentViewController;
 
             var fileUploads = requests.Where(w => w.IsFolder == false).GroupBy(g => g.Path).Select(grp => grp.First().Path).ToList();
             if (fileUploads.Count > 0)

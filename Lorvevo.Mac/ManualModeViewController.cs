@@ -71,7 +71,7 @@ namespace Lorvevo.Mac
             try
             {
                 SettingsWindowController.PushViewController("HelpVC");
-                ((HelpViewController)SettingsWindowController.CurrentViewcontroller).Setup(DesktopStrings.help_manual_title, DesktopStrings.help_manual_text, "manual_image", 135, 124);
+                ((HelpViewController)SettingsWindowController.CurrentViewController).Setup(DesktopStrings.help_manual_title, DesktopStrings.help_manual_text, "manual_image", 135, 124);
                 // Clears the hover look, since the pushed screen covers the button and it gets no
                 // real exit event.
                 btnHelp.MouseExited(null);
@@ -116,13 +116,13 @@ namespace Lorvevo.Mac
                 Action<string, List<AlbumColumn>, List<FolderColumn>> callback = async (sourcePath, selectedAlbums, selectedFolders) =>
                 {
                     SettingsWindowController.PushViewController("ManualDownloadsVC");
-                    var albumVc = ((Mac.ViewControllers.ManualDownloadsViewController)SettingsWindowController.CurrentViewcontroller);
+                    var albumVc = ((Mac.ViewControllers.ManualDownloadsViewController)SettingsWindowController.CurrentViewController);
                     albumVc.SetSourcePath(sourcePath);
                     albumVc.SetSelectedAlbums(selectedAlbums);
                     albumVc.SetSelectedFolders(selectedFolders);
                 };
-                // Read right after the push, when CurrentViewcontroller is the picker just shown.
-                var albumSelectionVc = (AlbumSelectionViewController)SettingsWindowController.CurrentViewcontroller;
+                // Read right after the push, when CurrentViewController is the picker just shown.
+                var albumSelectionVc = (AlbumSelectionViewController)SettingsWindowController.CurrentViewController;
                 albumSelectionVc.SetSelectedCallback(callback);
                 albumSelectionVc.SetTitleBar(DesktopStrings.album_selection_select_download);
                 albumSelectionVc.EnableMultiSelection();

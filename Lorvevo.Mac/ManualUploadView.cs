@@ -199,7 +199,7 @@ namespace Lorvevo.Mac
 
 			// PushViewController is expected to have made the album selection screen current, or
 			// this cast fails.
-			var destinationSelectionVC = (AlbumSelectionViewController)SettingsWindowController.CurrentViewcontroller;
+			var destinationSelectionVC = (AlbumSelectionViewController)SettingsWindowController.CurrentViewController;
 			destinationSelectionVC.SetTitleBar(DesktopStrings.album_selection_select_destination);
 			destinationSelectionVC.SetSelectedCallback(callback);
 			destinationSelectionVC.SetStartingFolder(null).SafeFireAndForget();
@@ -258,7 +258,7 @@ namespace Lorvevo.Mac
 				WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
 			};
 
-			var destinationSelectionVC = (AlbumSelectionViewController)SettingsWindowController.CurrentViewcontroller;
+			var destinationSelectionVC = (AlbumSelectionViewController)SettingsWindowController.CurrentViewController;
 			destinationSelectionVC.SetOnlyFolders();
 			destinationSelectionVC.EnableFolderSelection();
 			destinationSelectionVC.SetTitleBar(DesktopStrings.album_selection_select_destination);

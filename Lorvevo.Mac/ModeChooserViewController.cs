@@ -118,11 +118,11 @@ namespace Lorvevo.Mac
             try
             {
                 // Setup writes to outlets that exist only once the pushed controller's view is
-                // loaded, so it runs after the push, on CurrentViewcontroller. If that controller
+                // loaded, so it runs after the push, on CurrentViewController. If that controller
                 // is not a HelpViewController, the cast throws and the error is logged with no
                 // help text set.
                 SettingsWindowController.PushViewController("HelpVC");
-                ((HelpViewController)SettingsWindowController.CurrentViewcontroller).Setup(DesktopStrings.help_manual_title, DesktopStrings.help_manual_text, "manual_image", 135, 124);
+                ((HelpViewController)SettingsWindowController.CurrentViewController).Setup(DesktopStrings.help_manual_title, DesktopStrings.help_manual_text, "manual_image", 135, 124);
                 // MouseExited is called by hand with a null event, so the button's handler has to
                 // accept null. If it throws, the exception is caught and logged like any other.
                 btnHelpManual.MouseExited(null);
@@ -147,7 +147,7 @@ namespace Lorvevo.Mac
                 // Same order as the manual help: push first, then Setup. The automatic image is
                 // 135 by 70, against 135 by 124 for manual.
                 SettingsWindowController.PushViewController("HelpVC");
-                ((HelpViewController)SettingsWindowController.CurrentViewcontroller).Setup(DesktopStrings.help_auto_title, DesktopStrings.help_auto_text, "cloud_transfers", 135, 70);
+                ((HelpViewController)SettingsWindowController.CurrentViewController).Setup(DesktopStrings.help_auto_title, DesktopStrings.help_auto_text, "cloud_transfers", 135, 70);
                 btnHelpAuto.MouseExited(null);
             }
             catch (Exception contactEx)
@@ -170,7 +170,7 @@ namespace Lorvevo.Mac
                 // Uses SetViewController here, not PushViewController as the help buttons do. Tab
                 // 1 of MainTabViewController is then selected for manual transfer.
                 SettingsWindowController.SetViewController("MainTabVC");
-                ((MainTabViewController)SettingsWindowController.CurrentViewcontroller).SelectTab(1);
+                ((MainTabViewController)SettingsWindowController.CurrentViewController).SelectTab(1);
 
                 btnManual.MouseExited(null);
             }
@@ -193,7 +193,7 @@ namespace Lorvevo.Mac
             {
                 // Same path as the manual button, but selects tab 0.
                 SettingsWindowController.SetViewController("MainTabVC");
-                ((MainTabViewController)SettingsWindowController.CurrentViewcontroller).SelectTab(0);
+                ((MainTabViewController)SettingsWindowController.CurrentViewController).SelectTab(0);
             }
             catch (Exception contactEx)
             {

@@ -183,7 +183,7 @@ namespace Lorvevo.Mac
 
                         // Go to thank you page
                         SettingsWindowController.PushViewController("AccountCreatedVC");
-                        (SettingsWindowController.CurrentViewcontroller as AccountCreatedViewController).Setup(txtEmail.StringValue, response.Result.SpaceName, response.Result.PrivateURL);
+                        (SettingsWindowController.CurrentViewController as AccountCreatedViewController).Setup(txtEmail.StringValue, response.Result.SpaceName, response.Result.PrivateURL);
 
                         // Update analytics
                         AppDelegate.Analytics.SetUserId(txtEmail.StringValue);

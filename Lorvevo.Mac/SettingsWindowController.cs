@@ -22,7 +22,7 @@ namespace Lorvevo.Mac
 		/// <summary>
 		/// Throws if no controller instance has been created yet.
 		/// </summary>
-		public static NSViewController CurrentViewcontroller { get { return instance.ContentViewController; } }
+		public static NSViewController CurrentViewController { get { return instance.ContentViewController; } }
 
         /// <summary>
         /// Replaces the whole stack so the given controller becomes the only, root entry.
