@@ -151,31 +151,31 @@ namespace Lorvevo.Mac
 		{
 			// A button carries either an album or a folder column, so a null album means the click
 			// belongs to a folder.
-			var abStn = (AlbumFolderButton)sender;
-			if (abStn.AlbumColumn != null)
+			var button = (AlbumFolderButton)sender;
+			if (button.AlbumColumn != null)
 			{
 				if (AlbumClicked != null)
-					AlbumClicked(sender, abStn.AlbumColumn);
+					AlbumClicked(sender, button.AlbumColumn);
 			}
 			else
 			{
 				if (FolderClicked != null)
-					FolderClicked(sender, abStn.FolderColumn);
+					FolderClicked(sender, button.FolderColumn);
 			}
 		}
 
 		void Btn_DoubleClicked(object sender, EventArgs e)
 		{
-			var abStn = (AlbumFolderButton)sender;
-			if (abStn.AlbumColumn != null)
+			var button = (AlbumFolderButton)sender;
+			if (button.AlbumColumn != null)
 			{
 				if (AlbumDoubleClicked != null)
-					AlbumDoubleClicked(sender, abStn.AlbumColumn);
+					AlbumDoubleClicked(sender, button.AlbumColumn);
 			}
 			else
 			{
 				if (FolderDoubleClicked != null)
-					FolderDoubleClicked(sender, abStn.FolderColumn);
+					FolderDoubleClicked(sender, button.FolderColumn);
 			}
 		}
 	}

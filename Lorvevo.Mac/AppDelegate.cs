@@ -640,15 +640,15 @@ namespace Lorvevo.Mac
                     WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 };
 
-                foreach (TransferTask tT in tasks)
+                foreach (TransferTask transferTask in tasks)
                 {
-                    if (!string.IsNullOrEmpty(tT.RemoteAlbumId))
+                    if (!string.IsNullOrEmpty(transferTask.RemoteAlbumId))
                     {
-                        await UtilsDesktop.CreateTaskToDownloadAlbumFiles(ct, RestClient, Database, TransfersService, tT.RemoteAlbumId, tT.Id, tT.DownloadFolder, userEmail);
+                        await UtilsDesktop.CreateTaskToDownloadAlbumFiles(ct, RestClient, Database, TransfersService, transferTask.RemoteAlbumId, transferTask.Id, transferTask.DownloadFolder, userEmail);
                     }
                     else
                     {
-                        await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(ct, AppSettings, RestClient, Database, TransfersService, tT.RemoteFolderId, tT.Id, tT.DownloadFolder, userEmail, updateQueueCallback);
+                        await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(ct, AppSettings, RestClient, Database, TransfersService, transferTask.RemoteFolderId, transferTask.Id, transferTask.DownloadFolder, userEmail, updateQueueCallback);
                     }
                 }
 

@@ -1014,13 +1014,13 @@ namespace Lorvevo.Mac
                 }
             }
 
-            FoldersDataSource dataSource2 = new FoldersDataSource(this._syncFolders);
-            dataSource2.RemoveFolder += DataSource_RemoveFolder;
-            dataSource2.CheckedChanged += DataSource_CheckedChanged;
-            dataSource2.EditFolder += DataSource_EditFolder;
-            dataSource2.OpenFolder += DataSource_OpenFolder;
+            FoldersDataSource newDataSource = new FoldersDataSource(this._syncFolders);
+            newDataSource.RemoveFolder += DataSource_RemoveFolder;
+            newDataSource.CheckedChanged += DataSource_CheckedChanged;
+            newDataSource.EditFolder += DataSource_EditFolder;
+            newDataSource.OpenFolder += DataSource_OpenFolder;
 
-            this.colViewSyncFolders.DataSource = dataSource2;
+            this.colViewSyncFolders.DataSource = newDataSource;
         }
 
         async Task CheckLorvevoFolder(UserPreferences userPrefs)

@@ -399,30 +399,30 @@ namespace Lorvevo.Mac
                             }
                             FileToSyncStatus status = (FileToSyncStatus)folderToSync.Status;
 
-                            string varKey = string.Empty;
+                            string imageName = string.Empty;
                             // Upload and download share the transfer icon, and any status value
                             // not listed gets the error icon.
                             switch (status)
                             {
                                 case FileToSyncStatus.Downloading:
                                 case FileToSyncStatus.Uploading:
-                                    varKey = "folder_status_transfer";
+                                    imageName = "folder_status_transfer";
                                     break;
                                 case FileToSyncStatus.Error:
-                                    varKey = "folder_status_error";
+                                    imageName = "folder_status_error";
                                     break;
                                 case FileToSyncStatus.NotSynched:
-                                    varKey = "folder_status_not_sync";
+                                    imageName = "folder_status_not_sync";
                                     break;
                                 case FileToSyncStatus.Synched:
-                                    varKey = "folder_status_ok";
+                                    imageName = "folder_status_ok";
                                     break;
                                 default:
-                                    varKey = "folder_status_error";
+                                    imageName = "folder_status_error";
                                     break;
                             }
 
-                            nsi = NSImage.ImageNamed(varKey);
+                            nsi = NSImage.ImageNamed(imageName);
                         }
                         catch (Exception ex)
                         {

@@ -265,12 +265,12 @@ namespace Lorvevo.Mac
                     else
                     {
                         //The apple way
-                        QLThumbnailGenerationRequest hey = new QLThumbnailGenerationRequest(NSUrl.FromFilename(_ftt.FullPath), new CGSize(128, 128), 1.0f, QLThumbnailGenerationRequestRepresentationTypes.Thumbnail);
+                        QLThumbnailGenerationRequest request = new QLThumbnailGenerationRequest(NSUrl.FromFilename(_ftt.FullPath), new CGSize(128, 128), 1.0f, QLThumbnailGenerationRequestRepresentationTypes.Thumbnail);
                         // A null result or representation leaves the thumbnail empty; only an
                         // exception falls back to default_thumb.
-                        QLThumbnailGeneratorResult th = await QLThumbnailGenerator.SharedGenerator.GenerateRepresentationsAsync(hey);
-                        if (th?.Arg1?.NSImage != null)
-                            _imgThumb.Image = th.Arg1.NSImage;
+                        QLThumbnailGeneratorResult thumbnail = await QLThumbnailGenerator.SharedGenerator.GenerateRepresentationsAsync(request);
+                        if (thumbnail?.Arg1?.NSImage != null)
+                            _imgThumb.Image = thumbnail.Arg1.NSImage;
                     }
                 }
                 catch (Exception)
@@ -320,10 +320,10 @@ namespace Lorvevo.Mac
             {
                 // Fixed at y 10 in the lower 103 points that LoadView reserved when ExpandedError
                 // is set.
-                NSView z = new NSView(new CGRect(10,10,this.View.Frame.Width - 20, 93));
-                z.WantsLayer = true;
-                z.Layer.BackgroundColor = LorvevoColors.ErrorColor.CGColor;
-                this.View.AddSubview(z);
+                NSView errorView = new NSView(new CGRect(10,10,this.View.Frame.Width - 20, 93));
+                errorView.WantsLayer = true;
+                errorView.Layer.BackgroundColor = LorvevoColors.ErrorColor.CGColor;
+                this.View.AddSubview(errorView);
 
                 NSTextField title = new NSTextField();
                 title.DrawsBackground = false;
@@ -334,8 +334,8 @@ namespace Lorvevo.Mac
                 title.TextColor = NSColor.White;
                 title.StringValue = _ftt.ErrorMessage;
                 title.Alignment = NSTextAlignment.Center;
-                title.Frame = new CGRect(10, 60, z.Frame.Width - 20, 25);
-                z.AddSubview(title);
+                title.Frame = new CGRect(10, 60, errorView.Frame.Width - 20, 25);
+                errorView.AddSubview(title);
 
                 NSTextField help = new NSTextField();
                 help.DrawsBackground = false;
@@ -347,8 +347,8 @@ namespace Lorvevo.Mac
                 help.StringValue = DesktopStrings.transfer_window_error_detail;
                 help.Alignment = NSTextAlignment.Center;
                 help.LineBreakMode = NSLineBreakMode.ByWordWrapping;
-                help.Frame = new CGRect(20, 2, z.Frame.Width - 40, 60);
-                z.AddSubview(help);
+                help.Frame = new CGRect(20, 2, errorView.Frame.Width - 40, 60);
+                errorView.AddSubview(help);
             }
         }
 

@@ -134,11 +134,11 @@ namespace Lorvevo.Mac
             lblHeaderView.AddSubview(btnSettings);
 
             // Tasks CollectionView
-            var layout1 = new NSCollectionViewFlowLayout();
-            layout1.ItemSize = new CGSize(View.Bounds.Width, TASK_CELL_HEIGHT);
-            layout1.MinimumInteritemSpacing = 0;
-            layout1.MinimumLineSpacing = (nfloat)0.0;
-            colViewTasks.CollectionViewLayout = layout1;
+            var tasksLayout = new NSCollectionViewFlowLayout();
+            tasksLayout.ItemSize = new CGSize(View.Bounds.Width, TASK_CELL_HEIGHT);
+            tasksLayout.MinimumInteritemSpacing = 0;
+            tasksLayout.MinimumLineSpacing = (nfloat)0.0;
+            colViewTasks.CollectionViewLayout = tasksLayout;
             colViewTasks.RegisterClassForItem(typeof(SyncFolderRow), taskCellIdentifier);
 
             // Transfers CollectionView
