@@ -468,13 +468,13 @@ namespace Lorvevo.Mac
 
 			try
 			{
-				var exePath = Path.Combine (Path.GetTempPath(), "Lorvevo.Mac.pkg");
+				var installerPath = Path.Combine (Path.GetTempPath(), "Lorvevo.Mac.pkg");
 				using var client = new WebClient ();
-				await client.DownloadFileTaskAsync (Utils.AppInstallerUrl, exePath);
-				var file = new FileInfo (exePath);
+				await client.DownloadFileTaskAsync (Utils.AppInstallerUrl, installerPath);
+				var file = new FileInfo (installerPath);
 				if (file.Exists)
 				{
-					Process.Start ("open", exePath);
+					Process.Start ("open", installerPath);
 					NSApplication.SharedApplication.ActivationPolicy = NSApplicationActivationPolicy.Accessory;
 					NSApplication.SharedApplication.Terminate (this);
 				}

@@ -360,7 +360,7 @@ namespace Lorvevo.Mac
 
                         // Finds the nearest sync database at this folder or above it; an empty
                         // result means the folder isn't inside a synced tree.
-                        var sdbPath = IsFolderOnSyncFolder(dir);
+                        var sdbPath = GetSyncDatabasePath(dir);
                         if (String.IsNullOrEmpty(sdbPath) == true)
                         {
                             return null;
@@ -458,7 +458,7 @@ namespace Lorvevo.Mac
         /// parent up to the root and returns the first match, or null. For /a/b/c it tries c, then
         /// b, then a, then /.
         /// </summary>
-        string IsFolderOnSyncFolder(DirectoryInfo dir)
+        string GetSyncDatabasePath(DirectoryInfo dir)
         {
             string sdbPath = System.IO.Path.Combine(dir.FullName, ".lorvevo", "lorvevo_transfer", "syncDB.db3");
             if (File.Exists(sdbPath) == true)
@@ -468,7 +468,7 @@ namespace Lorvevo.Mac
 
             if (dir.Parent != null)
             {
-                return IsFolderOnSyncFolder(dir.Parent);
+                return GetSyncDatabasePath(dir.Parent);
             }
             else
             {

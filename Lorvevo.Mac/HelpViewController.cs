@@ -107,9 +107,9 @@ namespace Lorvevo.Mac
             {
                 SettingsWindowController.PopViewController();
             }
-            catch (Exception contactEx)
+            catch (Exception ex)
             {
-                AppDelegate.Analytics.LogException("HelpVC.Close", contactEx);
+                AppDelegate.Analytics.LogException("HelpVC.Close", ex);
             }
             finally
             {

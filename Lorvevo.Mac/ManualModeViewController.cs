@@ -116,10 +116,10 @@ namespace Lorvevo.Mac
                 Action<string, List<AlbumColumn>, List<FolderColumn>> callback = async (sourcePath, selectedAlbums, selectedFolders) =>
                 {
                     SettingsWindowController.PushViewController("ManualDownloadsVC");
-                    var albumVc = ((Mac.ViewControllers.ManualDownloadsViewController)SettingsWindowController.CurrentViewController);
-                    albumVc.SetSourcePath(sourcePath);
-                    albumVc.SetSelectedAlbums(selectedAlbums);
-                    albumVc.SetSelectedFolders(selectedFolders);
+                    var downloadsVc = ((Mac.ViewControllers.ManualDownloadsViewController)SettingsWindowController.CurrentViewController);
+                    downloadsVc.SetSourcePath(sourcePath);
+                    downloadsVc.SetSelectedAlbums(selectedAlbums);
+                    downloadsVc.SetSelectedFolders(selectedFolders);
                 };
                 // Read right after the push, when CurrentViewController is the picker just shown.
                 var albumSelectionVc = (AlbumSelectionViewController)SettingsWindowController.CurrentViewController;

@@ -127,9 +127,9 @@ namespace Lorvevo.Mac
                 // accept null. If it throws, the exception is caught and logged like any other.
                 btnHelpManual.MouseExited(null);
             }
-            catch (Exception contactEx)
+            catch (Exception ex)
             {
-                AppDelegate.Analytics.LogException("ModeChooser.HelpManual", contactEx);
+                AppDelegate.Analytics.LogException("ModeChooser.HelpManual", ex);
             }
             finally
             {
@@ -150,9 +150,9 @@ namespace Lorvevo.Mac
                 ((HelpViewController)SettingsWindowController.CurrentViewController).Setup(DesktopStrings.help_auto_title, DesktopStrings.help_auto_text, "cloud_transfers", 135, 70);
                 btnHelpAuto.MouseExited(null);
             }
-            catch (Exception contactEx)
+            catch (Exception ex)
             {
-                AppDelegate.Analytics.LogException("ModeChooser.HelpAuto", contactEx);
+                AppDelegate.Analytics.LogException("ModeChooser.HelpAuto", ex);
             }
             finally
             {
@@ -174,9 +174,9 @@ namespace Lorvevo.Mac
 
                 btnManual.MouseExited(null);
             }
-            catch (Exception contactEx)
+            catch (Exception ex)
             {
-                AppDelegate.Analytics.LogException("ModeChooser.Manual", contactEx);
+                AppDelegate.Analytics.LogException("ModeChooser.Manual", ex);
             }
             finally
             {
@@ -195,9 +195,9 @@ namespace Lorvevo.Mac
                 SettingsWindowController.SetViewController("MainTabVC");
                 ((MainTabViewController)SettingsWindowController.CurrentViewController).SelectTab(0);
             }
-            catch (Exception contactEx)
+            catch (Exception ex)
             {
-                AppDelegate.Analytics.LogException("ModeChooser.Settings", contactEx);
+                AppDelegate.Analytics.LogException("ModeChooser.Settings", ex);
             }
             finally
             {

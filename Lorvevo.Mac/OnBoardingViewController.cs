@@ -114,9 +114,9 @@ namespace Lorvevo.Mac
                     SettingsWindowController.PushViewController("ModeChooserVC");
                 }
             }
-            catch (Exception contactEx)
+            catch (Exception ex)
             {
-                AppDelegate.Analytics.LogException("OnBoardingViewontroller.Next", contactEx);
+                AppDelegate.Analytics.LogException("OnBoardingViewontroller.Next", ex);
             }
             finally
             {

@@ -975,7 +975,7 @@ namespace Lorvevo.Mac
         /// </summary>
         public void UpdateWindowHeight()
         {
-            var maxHeightRatio = (nfloat)450;
+            var maxHeight = (nfloat)450;
             nfloat height = lblHeaderView.Frame.Height;
 
             if (FolderExpanded)
@@ -1023,7 +1023,7 @@ namespace Lorvevo.Mac
                 }
             }
 
-            var h = (nfloat)Math.Min(height, maxHeightRatio);
+            var h = (nfloat)Math.Min(height, maxHeight);
             TransfersWindowController.Instance.SetHeight(h);
         }
 
@@ -1036,10 +1036,10 @@ namespace Lorvevo.Mac
             // Error files (status 3) go to their own list, which the data source and layout
             // delegate show as a separate section.
             List<FileToTransfer> transfers = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status != 3).ToList();
-            List<FileToTransfer> cancelledList = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status == 3).ToList();
+            List<FileToTransfer> errorList = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status == 3).ToList();
 
-            _transfersDataSource.SetData(transfers, cancelledList);
-            _transferDelegate.SetData(transfers, cancelledList);
+            _transfersDataSource.SetData(transfers, errorList);
+            _transferDelegate.SetData(transfers, errorList);
             ReloadTransfers();
         }
 

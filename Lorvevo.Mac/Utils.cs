@@ -146,13 +146,13 @@ namespace Lorvevo.Mac
 			// CIColorClamp with equal RGB values in its min and max vectors forces every pixel to
 			// this color, while alpha is clamped only to the range 0 to 1, so the indicator keeps
 			// its own transparency.
-			var redVector = new CIVector(red, green, blue, 0);
-			var greenVector = new CIVector(red, green, blue, 1);
+			var minComponents = new CIVector(red, green, blue, 0);
+			var maxComponents = new CIVector(red, green, blue, 1);
 
 			var filter = CIFilter.FromName("CIColorClamp");
 			filter.SetDefaults();
-			filter.SetValueForKey(redVector, new NSString("inputMinComponents"));
-			filter.SetValueForKey(greenVector, new NSString("inputMaxComponents"));
+			filter.SetValueForKey(minComponents, new NSString("inputMinComponents"));
+			filter.SetValueForKey(maxComponents, new NSString("inputMaxComponents"));
 			progressIndicator.ContentFilters = new[] { filter };
 		}
 

@@ -87,15 +87,15 @@ namespace Lorvevo.Mac.Windows
 
 			try
 			{
-                var exePath = Path.Combine(Path.GetTempPath(), "Lorvevo.Mac.pkg");
+                var installerPath = Path.Combine(Path.GetTempPath(), "Lorvevo.Mac.pkg");
 
                 using (WebClient client = new WebClient())
                 {
-                    await client.DownloadFileTaskAsync(Utils.AppInstallerUrl, exePath);
+                    await client.DownloadFileTaskAsync(Utils.AppInstallerUrl, installerPath);
 
-                    if (new FileInfo(exePath).Exists)
+                    if (new FileInfo(installerPath).Exists)
                     {
-                        Process.Start("open", exePath);
+                        Process.Start("open", installerPath);
 
                         NSApplication.SharedApplication.ActivationPolicy = NSApplicationActivationPolicy.Accessory;
 
