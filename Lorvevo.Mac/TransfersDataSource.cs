@@ -79,8 +79,7 @@ namespace Lorvevo.Mac
         {
             // Section 0 maps to the waiting list only when it has items, matching
             // GetNumberOfSections.
-            var ftt = indexPath.Section == 0 && WaitingList.Count > 0 ? WaitingList[(int)indexPath.Item] : ErrorList[(int)indexPath.Item];
-            return ftt;
+            return indexPath.Section == 0 && WaitingList.Count > 0 ? WaitingList[(int)indexPath.Item] : ErrorList[(int)indexPath.Item];
         }
 
         public override NSCollectionViewItem GetItem(NSCollectionView collectionView, NSIndexPath indexPath)

@@ -60,8 +60,7 @@ namespace Lorvevo.Mac
 			// GetExtension keeps the leading dot, so "clip.MOV" becomes ".mov" and matches the
 			// list.
 			var extension = Path.GetExtension(path).ToLower();
-			var isVideo = VideoExtensions.Contains(extension);
-			return isVideo;
+			return VideoExtensions.Contains(extension);
 		}
 
 		/// <summary>
