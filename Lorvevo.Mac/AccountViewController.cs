@@ -245,7 +245,7 @@ namespace Lorvevo.Mac
 		{
 			try
 			{
-				var response = await ((LorvevoRestClient)AppDelegate.RestClient).GetStorage (ct);
+				var response = await AppDelegate.RestClient.GetStorage (ct);
 				if (ct.IsCancellationRequested)
 					return;
 						
@@ -256,7 +256,7 @@ namespace Lorvevo.Mac
 							
 					if (Utils.IsInternetAvailable ())
 					{
-						response = await ((LorvevoRestClient)AppDelegate.RestClient).GetStorage (ct);
+						response = await AppDelegate.RestClient.GetStorage (ct);
 						if (ct.IsCancellationRequested)
 							return;
 					}
@@ -274,7 +274,7 @@ namespace Lorvevo.Mac
 		{
 			try
 			{
-				var response = await ((LorvevoRestClient)AppDelegate.RestClient).GetSubscription (ct);
+				var response = await AppDelegate.RestClient.GetSubscription (ct);
 				if (ct.IsCancellationRequested)
 					return;
 						
@@ -285,7 +285,7 @@ namespace Lorvevo.Mac
 							
 					if (Utils.IsInternetAvailable ())
 					{
-						response = await ((LorvevoRestClient)AppDelegate.RestClient).GetSubscription (ct);
+						response = await AppDelegate.RestClient.GetSubscription (ct);
 						if (ct.IsCancellationRequested)
 							return;
 					}
@@ -500,7 +500,7 @@ namespace Lorvevo.Mac
 			try
 			{
 				var sessionId = AppDelegate.AppSettings.Get ("session_id", "");
-				var url = new NSUrl ("https://www." + ((LorvevoRestClient)AppDelegate.RestClient).EnvPrefix + "service.example/user-subscription.php?sessionid=" + sessionId);
+				var url = new NSUrl ("https://www." + AppDelegate.RestClient.EnvPrefix + "service.example/user-subscription.php?sessionid=" + sessionId);
 				NSWorkspace.SharedWorkspace.OpenUrl (url);
 			}
 			catch (Exception ex)
@@ -571,7 +571,7 @@ namespace Lorvevo.Mac
 			try
 			{
 				var sessionId = AppDelegate.AppSettings.Get ("session_id", "");
-				var url = new NSUrl ("https://account." + ((LorvevoRestClient)AppDelegate.RestClient).EnvPrefix + "service.example/v2/profile?sessionid=" + sessionId);
+				var url = new NSUrl ("https://account." + AppDelegate.RestClient.EnvPrefix + "service.example/v2/profile?sessionid=" + sessionId);
 				NSWorkspace.SharedWorkspace.OpenUrl (url);
 			}
 			catch (Exception ex)

@@ -887,7 +887,7 @@ namespace Lorvevo.Mac
         {
             var sessionId = AppSettings.Get("session_id", "");
             var spaceName = AppSettings.Get("space_name", "");
-            NSWorkspace.SharedWorkspace.OpenUrl(new NSUrl("https://private." + ((LorvevoRestClient)RestClient).EnvPrefix + "photospace.example/users/" + spaceName + "/folders" + "?sessionid=" + sessionId));
+            NSWorkspace.SharedWorkspace.OpenUrl(new NSUrl("https://private." + RestClient.EnvPrefix + "photospace.example/users/" + spaceName + "/folders" + "?sessionid=" + sessionId));
         }
 
         #endregion

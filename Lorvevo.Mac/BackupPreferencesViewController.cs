@@ -680,7 +680,7 @@ namespace Lorvevo.Mac
             StringBuilder builder = new StringBuilder();
             if (userPrefs.SyncModeOn)
             {
-                foreach (var s in await ((LorvevoCommonDatabase)AppDelegate.Database).GetSyncFolders(userPrefs.UserEmail))
+                foreach (var s in await AppDelegate.Database.GetSyncFolders(userPrefs.UserEmail))
                 {
                     if (s.SyncOn)
                     {
@@ -783,7 +783,7 @@ namespace Lorvevo.Mac
             // cancelled save stops early but keeps what it already wrote.
             var cancellationToken = GetCancellationToken();
 
-            var syncFolders = await ((LorvevoCommonDatabase)AppDelegate.Database).GetSyncFolders(userPrefs.UserEmail);
+            var syncFolders = await AppDelegate.Database.GetSyncFolders(userPrefs.UserEmail);
             if (cancellationToken.IsCancellationRequested)
                 return;
 
@@ -830,7 +830,7 @@ namespace Lorvevo.Mac
                     // The .lorvevo folders are removed from the source folder and all its
                     // subfolders before the record is deleted.
                     RemoveAllLorvevoHiddenFolders(syncFolder.LocalId);
-                    await ((LorvevoCommonDatabase)AppDelegate.Database).DeleteSyncFolder(syncFolder);
+                    await AppDelegate.Database.DeleteSyncFolder(syncFolder);
 
                     // Removing the default album folder sets RemovedLorvevoFolder, so
                     // CheckLorvevoFolder does not create it again on the next load.
@@ -846,7 +846,7 @@ namespace Lorvevo.Mac
             {
                 if (syncFolder != null)
                 {
-                    await ((LorvevoCommonDatabase)AppDelegate.Database).SaveSyncFolder(syncFolder);
+                    await AppDelegate.Database.SaveSyncFolder(syncFolder);
                     // The flags are cleared after the save, so a later save does not treat the
                     // folder as new or as redirected again.
                     syncFolder.NewlyAdded = false;
@@ -973,7 +973,7 @@ namespace Lorvevo.Mac
         {
             UserPreferences userPrefs = await AppDelegate.GetCurrentUserPrefs();
             await CheckLorvevoFolder(userPrefs);
-            var syncFolders = await ((LorvevoCommonDatabase)AppDelegate.Database).GetSyncFolders(userPrefs.UserEmail);
+            var syncFolders = await AppDelegate.Database.GetSyncFolders(userPrefs.UserEmail);
             if (syncFolders != null)
             {
                 // Walking backwards keeps the indexes valid if an item is dropped during the loop.
@@ -988,13 +988,13 @@ namespace Lorvevo.Mac
                         sf.WasOnBeforeMissing = sf.SyncOn;
                         sf.SyncOn = false;
                         sf.SourceNotFound = true;
-                        await ((LorvevoCommonDatabase)AppDelegate.Database).SaveSyncFolder(sf);
+                        await AppDelegate.Database.SaveSyncFolder(sf);
                     }
                     else if (sf.SourceNotFound && System.IO.Directory.Exists(sf.LocalId))
                     {
                         sf.SyncOn = sf.WasOnBeforeMissing;
                         sf.SourceNotFound = false;
-                        await ((LorvevoCommonDatabase)AppDelegate.Database).SaveSyncFolder(sf);
+                        await AppDelegate.Database.SaveSyncFolder(sf);
                     }
                 }
             }
@@ -1054,7 +1054,7 @@ namespace Lorvevo.Mac
 
                 // The default folder is registered only if no stored folder has the same local
                 // path, so repeated loads never add it twice.
-                var lorvevoFolder = (await ((LorvevoCommonDatabase)AppDelegate.Database).GetSyncFolders(userPrefs.UserEmail)).FirstOrDefault(x => x.LocalId.Equals(lorvevoFolderPath));
+                var lorvevoFolder = (await AppDelegate.Database.GetSyncFolders(userPrefs.UserEmail)).FirstOrDefault(x => x.LocalId.Equals(lorvevoFolderPath));
                 if (lorvevoFolder == null)
                 {
                     var sf = new SyncFolder
@@ -1067,7 +1067,7 @@ namespace Lorvevo.Mac
                         Count = 0,
                         SyncOn = true,
                     };
-                    await ((LorvevoCommonDatabase)AppDelegate.Database).SaveSyncFolder(sf);
+                    await AppDelegate.Database.SaveSyncFolder(sf);
                 }
             }
             catch (Exception ex)
