@@ -610,7 +610,7 @@ namespace Lorvevo.Mac
                             {
                                 // Status 5 is the only status counted as done here; every other
                                 // status counts as still pending.
-                                var totalDone = filesInThisTask.Count(x => x.Status == 5);
+                                var totalDone = filesInThisTask.Count(x => x.Status == FileToTransfer.Finished);
                                 // The shown index is the file now in flight, one past the finished
                                 // ones, and stops at the total once all are done. With 3 of 10
                                 // done this reads "4 of 10"; with 10 of 10 it reads "10 of 10".

@@ -146,7 +146,7 @@ namespace Lorvevo.Mac
             _lblSizeProgress.Alignment = NSTextAlignment.Right;
             // Status 3 rows lift the labels by 10 to leave room for the error line drawn at yPos +
             // 3.
-            _lblSizeProgress.Frame = new CGRect(55, yPos + (_ftt.Status == 3 ? 22 : 12), this.View.Frame.Width - 120, 25);
+            _lblSizeProgress.Frame = new CGRect(55, yPos + (_ftt.Status == FileToTransfer.Error ? 22 : 12), this.View.Frame.Width - 120, 25);
             this.View.AddSubview(_lblSizeProgress);
 
             //create file name label
@@ -165,7 +165,7 @@ namespace Lorvevo.Mac
             _lblFileName.LineBreakMode = NSLineBreakMode.TruncatingTail;
             // Width depends on the progress label's fitting size, so this must come after that
             // label's text is set.
-            _lblFileName.Frame = new CGRect(55, yPos + (_ftt.Status == 3 ? 22 : 12), this.View.Frame.Width - _lblSizeProgress.FittingSize.Width - 120, 25);
+            _lblFileName.Frame = new CGRect(55, yPos + (_ftt.Status == FileToTransfer.Error ? 22 : 12), this.View.Frame.Width - _lblSizeProgress.FittingSize.Width - 120, 25);
             this.View.AddSubview(_lblFileName);
 
             //create video icon
@@ -177,7 +177,7 @@ namespace Lorvevo.Mac
             }
 
             //create either a check for finished transfers, or a close button
-            if (_ftt.Status == 5)
+            if (_ftt.Status == FileToTransfer.Finished)
             {
                 _imgCheck = new NSImageView(new CGRect(this.View.Frame.Width - 35, yPos + 17.5, 21, 21));
                 _imgCheck.Image = NSImage.ImageNamed("transfer_finished");
@@ -193,7 +193,7 @@ namespace Lorvevo.Mac
             }
 
             //create reload button, for errors
-            if (_ftt.Status == 3)
+            if (_ftt.Status == FileToTransfer.Error)
             {
                 _btnReload = new ImageButton(new CGRect(this.View.Frame.Width - 60, yPos+17, 22, 22));
                 _btnReload.SetImage("reload_dark");
@@ -280,7 +280,7 @@ namespace Lorvevo.Mac
             }
 
             //create error message if file has an error
-            if (_ftt.Status == 3)
+            if (_ftt.Status == FileToTransfer.Error)
             {
                 string resultat = _ftt.ErrorMessage;
 

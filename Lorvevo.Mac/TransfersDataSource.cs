@@ -182,12 +182,12 @@ namespace Lorvevo.Mac
         {
             // The error section reports 3 and the waiting section 0; listeners tell the sections
             // apart by these values.
-            ClosedSection?.Invoke(sender, 3);
+            ClosedSection?.Invoke(sender, FileToTransfer.Error);
         }
 
         void WaitingHeader_Closed(object sender, EventArgs e)
         {
-            ClosedSection?.Invoke(sender, 0);
+            ClosedSection?.Invoke(sender, FileToTransfer.Waiting);
         }
 
         /// <summary>

@@ -302,7 +302,7 @@ namespace Lorvevo.Mac
                     // if some file is neither completed nor status 3; with none left the
                     // confirmation is skipped.
                     if (AppDelegate.TransfersService?.FilesToTransfer?.Count(x =>
-                        x.TransferTaskId == _folderExpandedId && x.Status != (int)FileToTransferStatus.Done && x.Status != 3) == 0)
+                        x.TransferTaskId == _folderExpandedId && x.Status != (int)FileToTransferStatus.Done && x.Status != FileToTransfer.Error) == 0)
                         hasPendingFiles = false;
                 }
 
@@ -337,10 +337,10 @@ namespace Lorvevo.Mac
                 List<FileToTransfer> fttList = new List<FileToTransfer>();
                 // fttList is replaced by the query; it is null only when the service or its list
                 // is null, and that case just closes the folder.
-                if (iStatus == 3)
-                    fttList = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status == 3).ToList();
+                if (iStatus == FileToTransfer.Error)
+                    fttList = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status == FileToTransfer.Error).ToList();
                 else
-                    fttList = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status != 3).ToList();
+                    fttList = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status != FileToTransfer.Error).ToList();
 
                 if (fttList == null)
                     OnCloseFolder(_folderExpandedId);
@@ -348,9 +348,9 @@ namespace Lorvevo.Mac
                 {
                     // Memory and database are cleared with the same status rule, so the in-memory
                     // queue and the stored queue stay in step.
-                    AppDelegate.TransfersService?.FilesToTransfer?.RemoveAll(x => x.TransferTaskId == _folderExpandedId && (iStatus == 3 ? x.Status == 3 : x.Status != 3));
+                    AppDelegate.TransfersService?.FilesToTransfer?.RemoveAll(x => x.TransferTaskId == _folderExpandedId && (iStatus == FileToTransfer.Error ? x.Status == FileToTransfer.Error : x.Status != FileToTransfer.Error));
 
-                    await AppDelegate.Database.RemoveFilesToTransferForTaskAndStatus(_folderExpandedId, iStatus == 3, _userPrefs?.UserEmail ?? "");
+                    await AppDelegate.Database.RemoveFilesToTransferForTaskAndStatus(_folderExpandedId, iStatus == FileToTransfer.Error, _userPrefs?.UserEmail ?? "");
 
                     // Resetting the task status must follow the removal, since it counts the files
                     // still left in memory.
@@ -390,7 +390,7 @@ namespace Lorvevo.Mac
             IsBusy = true;
             try
             {
-                List<FileToTransfer> fttList = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status == 3).ToList();
+                List<FileToTransfer> fttList = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status == FileToTransfer.Error).ToList();
 
                 // Each file is reset with fromSection set, so the task status and queue message
                 // are sent once for the whole section rather than per file.
@@ -730,7 +730,7 @@ namespace Lorvevo.Mac
                 if (transferTask.Auto)
                 {
                     // Sync is turned off only for tasks that are neither completed nor status 3.
-                    if (transferTask.Status != (int)TransferTaskStatus.CompletedSuccess && transferTask.Status != 3)
+                    if (transferTask.Status != (int)TransferTaskStatus.CompletedSuccess && transferTask.Status != (int)TransferTaskStatus.CompletedError)
                     {
                         // Update SyncFolder.SyncOn = false
                         List<SyncFolder> foundSyncFolders = await AppDelegate.Database.GetSyncFolders(_userPrefs?.UserEmail ?? "");
@@ -750,7 +750,7 @@ namespace Lorvevo.Mac
                         for (int i = AppDelegate.TransfersService.FilesToTransfer.Count - 1; i >= 0; i--)
                         {
                             FileToTransfer file = AppDelegate.TransfersService.FilesToTransfer[i];
-                            if (file.TransferTaskId == taskId && file.Status == 3)
+                            if (file.TransferTaskId == taskId && file.Status == FileToTransfer.Error)
                                 await RemoveFile(file);
                         }
                     }
@@ -808,19 +808,19 @@ namespace Lorvevo.Mac
         async Task ResetTransferTaskStatus(int taskId)
         {
             TransferTask transferTask = await AppDelegate.Database.GetTransferTask(taskId, _userPrefs?.UserEmail ?? "");
-            if (transferTask != null && transferTask.Status == 3)
+            if (transferTask != null && transferTask.Status == (int)TransferTaskStatus.CompletedError)
             {
                 if (AppDelegate.TransfersService.FilesToTransfer.Count(x =>
                         x.TransferTaskId == taskId && // Same folder
                         x.Status != (int)FileToTransferStatus.Done && // Not completed
-                        x.Status != 3)
+                        x.Status != FileToTransfer.Error)
                     > 0)
                 {
                     await AppDelegate.Database.SetTransferTaskState(taskId, TransferTaskStatus.Waiting, _userPrefs?.UserEmail ?? "");
                 }
                 else if (AppDelegate.TransfersService.FilesToTransfer.Count(x =>
                         x.TransferTaskId == taskId && // Same folder
-                        x.Status == 3)
+                        x.Status == FileToTransfer.Error)
                     == 0)
                 {
                     await AppDelegate.Database.SetTransferTaskState(taskId, TransferTaskStatus.CompletedSuccess, _userPrefs?.UserEmail ?? "");
@@ -1035,8 +1035,8 @@ namespace Lorvevo.Mac
 
             // Error files (status 3) go to their own list, which the data source and layout
             // delegate show as a separate section.
-            List<FileToTransfer> transfers = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status != 3).ToList();
-            List<FileToTransfer> errorList = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status == 3).ToList();
+            List<FileToTransfer> transfers = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status != FileToTransfer.Error).ToList();
+            List<FileToTransfer> errorList = AppDelegate.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _folderExpandedId && x.Status == FileToTransfer.Error).ToList();
 
             _transfersDataSource.SetData(transfers, errorList);
             _transferDelegate.SetData(transfers, errorList);
