@@ -640,15 +640,15 @@ namespace Lorvevo.Mac
                     WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 };
 
-                foreach (TransferTask tT in tasks)
+                foreach (TransferTask transferTask in tasks)
                 {
-                    if (!string.IsNullOrEmpty(tT.RemoteAlbumId))
+                    if (!string.IsNullOrEmpty(transferTask.RemoteAlbumId))
                     {
-                        await UtilsDesktop.CreateTaskToDownloadAlbumFiles(ct, RestClient, Database, TransfersService, tT.RemoteAlbumId, tT.Id, tT.DownloadFolder, userEmail);
+                        await UtilsDesktop.CreateTaskToDownloadAlbumFiles(ct, RestClient, Database, TransfersService, transferTask.RemoteAlbumId, transferTask.Id, transferTask.DownloadFolder, userEmail);
                     }
                     else
                     {
-                        await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(ct, AppSettings, RestClient, Database, TransfersService, tT.RemoteFolderId, tT.Id, tT.DownloadFolder, userEmail, updateQueueCallback);
+                        await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(ct, AppSettings, RestClient, Database, TransfersService, transferTask.RemoteFolderId, transferTask.Id, transferTask.DownloadFolder, userEmail, updateQueueCallback);
                     }
                 }
 
@@ -783,7 +783,7 @@ namespace Lorvevo.Mac
         /// </summary>
         private static ManualModeViewController OpenManualMode(bool navigate)
         {
-            if (navigate && SettingsWindowController.CurrentViewcontroller is MainTabViewController mainTab)
+            if (navigate && SettingsWindowController.CurrentViewController is MainTabViewController mainTab)
             {
                 mainTab.SelectTab(1);
                 return mainTab.CurrentTabController as ManualModeViewController;
@@ -800,7 +800,7 @@ namespace Lorvevo.Mac
             if (requests == null || requests.Count == 0 || OpenManualMode(true) == null) { return; }
 
             SettingsWindowController.PushViewController("ManualUploadVC");
-            var uploadVC = (ManualUploadViewController)SettingsWindowController.CurrentViewcontroller;
+            var uploadVC = (ManualUploadViewController)SettingsWindowController.CurrentViewController;
 
             var fileUploads = requests.Where(w => w.IsFolder == false).GroupBy(g => g.Path).Select(grp => grp.First().Path).ToList();
             if (fileUploads.Count > 0)
@@ -887,7 +887,7 @@ namespace Lorvevo.Mac
         {
             var sessionId = AppSettings.Get("session_id", "");
             var spaceName = AppSettings.Get("space_name", "");
-            NSWorkspace.SharedWorkspace.OpenUrl(new NSUrl("https://private." + ((LorvevoRestClient)RestClient).EnvPrefix + "photospace.example/users/" + spaceName + "/folders" + "?sessionid=" + sessionId));
+            NSWorkspace.SharedWorkspace.OpenUrl(new NSUrl("https://private." + RestClient.EnvPrefix + "photospace.example/users/" + spaceName + "/folders" + "?sessionid=" + sessionId));
         }
 
         #endregion

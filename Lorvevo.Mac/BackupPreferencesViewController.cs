@@ -610,7 +610,7 @@ namespace Lorvevo.Mac
                             {
                                 // Status 5 is the only status counted as done here; every other
                                 // status counts as still pending.
-                                var totalDone = filesInThisTask.Count(x => x.Status == 5);
+                                var totalDone = filesInThisTask.Count(x => x.Status == FileToTransfer.Finished);
                                 // The shown index is the file now in flight, one past the finished
                                 // ones, and stops at the total once all are done. With 3 of 10
                                 // done this reads "4 of 10"; with 10 of 10 it reads "10 of 10".
@@ -680,7 +680,7 @@ namespace Lorvevo.Mac
             StringBuilder builder = new StringBuilder();
             if (userPrefs.SyncModeOn)
             {
-                foreach (var s in await ((LorvevoCommonDatabase)AppDelegate.Database).GetSyncFolders(userPrefs.UserEmail))
+                foreach (var s in await AppDelegate.Database.GetSyncFolders(userPrefs.UserEmail))
                 {
                     if (s.SyncOn)
                     {
@@ -783,7 +783,7 @@ namespace Lorvevo.Mac
             // cancelled save stops early but keeps what it already wrote.
             var cancellationToken = GetCancellationToken();
 
-            var syncFolders = await ((LorvevoCommonDatabase)AppDelegate.Database).GetSyncFolders(userPrefs.UserEmail);
+            var syncFolders = await AppDelegate.Database.GetSyncFolders(userPrefs.UserEmail);
             if (cancellationToken.IsCancellationRequested)
                 return;
 
@@ -830,7 +830,7 @@ namespace Lorvevo.Mac
                     // The .lorvevo folders are removed from the source folder and all its
                     // subfolders before the record is deleted.
                     RemoveAllLorvevoHiddenFolders(syncFolder.LocalId);
-                    await ((LorvevoCommonDatabase)AppDelegate.Database).DeleteSyncFolder(syncFolder);
+                    await AppDelegate.Database.DeleteSyncFolder(syncFolder);
 
                     // Removing the default album folder sets RemovedLorvevoFolder, so
                     // CheckLorvevoFolder does not create it again on the next load.
@@ -846,7 +846,7 @@ namespace Lorvevo.Mac
             {
                 if (syncFolder != null)
                 {
-                    await ((LorvevoCommonDatabase)AppDelegate.Database).SaveSyncFolder(syncFolder);
+                    await AppDelegate.Database.SaveSyncFolder(syncFolder);
                     // The flags are cleared after the save, so a later save does not treat the
                     // folder as new or as redirected again.
                     syncFolder.NewlyAdded = false;
@@ -973,7 +973,7 @@ namespace Lorvevo.Mac
         {
             UserPreferences userPrefs = await AppDelegate.GetCurrentUserPrefs();
             await CheckLorvevoFolder(userPrefs);
-            var syncFolders = await ((LorvevoCommonDatabase)AppDelegate.Database).GetSyncFolders(userPrefs.UserEmail);
+            var syncFolders = await AppDelegate.Database.GetSyncFolders(userPrefs.UserEmail);
             if (syncFolders != null)
             {
                 // Walking backwards keeps the indexes valid if an item is dropped during the loop.
@@ -988,13 +988,13 @@ namespace Lorvevo.Mac
                         sf.WasOnBeforeMissing = sf.SyncOn;
                         sf.SyncOn = false;
                         sf.SourceNotFound = true;
-                        await ((LorvevoCommonDatabase)AppDelegate.Database).SaveSyncFolder(sf);
+                        await AppDelegate.Database.SaveSyncFolder(sf);
                     }
                     else if (sf.SourceNotFound && System.IO.Directory.Exists(sf.LocalId))
                     {
                         sf.SyncOn = sf.WasOnBeforeMissing;
                         sf.SourceNotFound = false;
-                        await ((LorvevoCommonDatabase)AppDelegate.Database).SaveSyncFolder(sf);
+                        await AppDelegate.Database.SaveSyncFolder(sf);
                     }
                 }
             }
@@ -1014,13 +1014,13 @@ namespace Lorvevo.Mac
                 }
             }
 
-            FoldersDataSource dataSource2 = new FoldersDataSource(this._syncFolders);
-            dataSource2.RemoveFolder += DataSource_RemoveFolder;
-            dataSource2.CheckedChanged += DataSource_CheckedChanged;
-            dataSource2.EditFolder += DataSource_EditFolder;
-            dataSource2.OpenFolder += DataSource_OpenFolder;
+            FoldersDataSource newDataSource = new FoldersDataSource(this._syncFolders);
+            newDataSource.RemoveFolder += DataSource_RemoveFolder;
+            newDataSource.CheckedChanged += DataSource_CheckedChanged;
+            newDataSource.EditFolder += DataSource_EditFolder;
+            newDataSource.OpenFolder += DataSource_OpenFolder;
 
-            this.colViewSyncFolders.DataSource = dataSource2;
+            this.colViewSyncFolders.DataSource = newDataSource;
         }
 
         async Task CheckLorvevoFolder(UserPreferences userPrefs)
@@ -1054,7 +1054,7 @@ namespace Lorvevo.Mac
 
                 // The default folder is registered only if no stored folder has the same local
                 // path, so repeated loads never add it twice.
-                var lorvevoFolder = (await ((LorvevoCommonDatabase)AppDelegate.Database).GetSyncFolders(userPrefs.UserEmail)).FirstOrDefault(x => x.LocalId.Equals(lorvevoFolderPath));
+                var lorvevoFolder = (await AppDelegate.Database.GetSyncFolders(userPrefs.UserEmail)).FirstOrDefault(x => x.LocalId.Equals(lorvevoFolderPath));
                 if (lorvevoFolder == null)
                 {
                     var sf = new SyncFolder
@@ -1067,7 +1067,7 @@ namespace Lorvevo.Mac
                         Count = 0,
                         SyncOn = true,
                     };
-                    await ((LorvevoCommonDatabase)AppDelegate.Database).SaveSyncFolder(sf);
+                    await AppDelegate.Database.SaveSyncFolder(sf);
                 }
             }
             catch (Exception ex)

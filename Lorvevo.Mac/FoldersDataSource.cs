@@ -360,7 +360,7 @@ namespace Lorvevo.Mac
 
                         // Finds the nearest sync database at this folder or above it; an empty
                         // result means the folder isn't inside a synced tree.
-                        var sdbPath = IsFolderOnSyncFolder(dir);
+                        var sdbPath = GetSyncDatabasePath(dir);
                         if (String.IsNullOrEmpty(sdbPath) == true)
                         {
                             return null;
@@ -382,7 +382,7 @@ namespace Lorvevo.Mac
                         // below.
                         SyncDatabase sdb = new SyncDatabase(sdbPath);
 
-                        Exception exep = null;
+                        Exception exception = null;
                         NSImage nsi = null;
                         try
                         {
@@ -399,36 +399,36 @@ namespace Lorvevo.Mac
                             }
                             FileToSyncStatus status = (FileToSyncStatus)folderToSync.Status;
 
-                            string varKey = string.Empty;
+                            string imageName = string.Empty;
                             // Upload and download share the transfer icon, and any status value
                             // not listed gets the error icon.
                             switch (status)
                             {
                                 case FileToSyncStatus.Downloading:
                                 case FileToSyncStatus.Uploading:
-                                    varKey = "folder_status_transfer";
+                                    imageName = "folder_status_transfer";
                                     break;
                                 case FileToSyncStatus.Error:
-                                    varKey = "folder_status_error";
+                                    imageName = "folder_status_error";
                                     break;
                                 case FileToSyncStatus.NotSynched:
-                                    varKey = "folder_status_not_sync";
+                                    imageName = "folder_status_not_sync";
                                     break;
                                 case FileToSyncStatus.Synched:
-                                    varKey = "folder_status_ok";
+                                    imageName = "folder_status_ok";
                                     break;
                                 default:
-                                    varKey = "folder_status_error";
+                                    imageName = "folder_status_error";
                                     break;
                             }
 
-                            nsi = NSImage.ImageNamed(varKey);
+                            nsi = NSImage.ImageNamed(imageName);
                         }
                         catch (Exception ex)
                         {
                             // The exception is held so that the database close in finally runs
                             // before it propagates.
-                            exep = ex;
+                            exception = ex;
                         }
                         finally
                         {
@@ -436,8 +436,8 @@ namespace Lorvevo.Mac
                                 await sdb.Close();
                         }
 
-                        if (exep != null)
-                            ExceptionDispatchInfo.Capture(exep).Throw();
+                        if (exception != null)
+                            ExceptionDispatchInfo.Capture(exception).Throw();
 
                         return nsi;
                     }
@@ -458,7 +458,7 @@ namespace Lorvevo.Mac
         /// parent up to the root and returns the first match, or null. For /a/b/c it tries c, then
         /// b, then a, then /.
         /// </summary>
-        string IsFolderOnSyncFolder(DirectoryInfo dir)
+        string GetSyncDatabasePath(DirectoryInfo dir)
         {
             string sdbPath = System.IO.Path.Combine(dir.FullName, ".lorvevo", "lorvevo_transfer", "syncDB.db3");
             if (File.Exists(sdbPath) == true)
@@ -468,7 +468,7 @@ namespace Lorvevo.Mac
 
             if (dir.Parent != null)
             {
-                return IsFolderOnSyncFolder(dir.Parent);
+                return GetSyncDatabasePath(dir.Parent);
             }
             else
             {

@@ -79,8 +79,7 @@ namespace Lorvevo.Mac
         {
             // Section 0 maps to the waiting list only when it has items, matching
             // GetNumberOfSections.
-            var ftt = indexPath.Section == 0 && WaitingList.Count > 0 ? WaitingList[(int)indexPath.Item] : ErrorList[(int)indexPath.Item];
-            return ftt;
+            return indexPath.Section == 0 && WaitingList.Count > 0 ? WaitingList[(int)indexPath.Item] : ErrorList[(int)indexPath.Item];
         }
 
         public override NSCollectionViewItem GetItem(NSCollectionView collectionView, NSIndexPath indexPath)
@@ -183,12 +182,12 @@ namespace Lorvevo.Mac
         {
             // The error section reports 3 and the waiting section 0; listeners tell the sections
             // apart by these values.
-            ClosedSection?.Invoke(sender, 3);
+            ClosedSection?.Invoke(sender, FileToTransfer.Error);
         }
 
         void WaitingHeader_Closed(object sender, EventArgs e)
         {
-            ClosedSection?.Invoke(sender, 0);
+            ClosedSection?.Invoke(sender, FileToTransfer.Waiting);
         }
 
         /// <summary>

@@ -60,8 +60,7 @@ namespace Lorvevo.Mac
 			// GetExtension keeps the leading dot, so "clip.MOV" becomes ".mov" and matches the
 			// list.
 			var extension = Path.GetExtension(path).ToLower();
-			var isVideo = VideoExtensions.Contains(extension);
-			return isVideo;
+			return VideoExtensions.Contains(extension);
 		}
 
 		/// <summary>
@@ -81,9 +80,9 @@ namespace Lorvevo.Mac
 
                 // An unparsable current build counts as 0, so any positive published build then
                 // counts as newer.
-                if (!int.TryParse(VersionTrackingMac.CurrentBuild, out var currentBuildNumoeric))
+                if (!int.TryParse(VersionTrackingMac.CurrentBuild, out var currentBuildNumeric))
                 {
-                    currentBuildNumoeric = default(int);
+                    currentBuildNumeric = default(int);
                 }
 				var latestBuildNumeric = default(int);
                 var root = doc.DocumentElement.SelectSingleNode("/version");
@@ -98,7 +97,7 @@ namespace Lorvevo.Mac
 
                     // For example, current 120 and latest 125 gives false, so forceUpdate is read;
                     // latest 120 gives true.
-                    isUpToDate = latestBuildNumeric <= currentBuildNumoeric;
+                    isUpToDate = latestBuildNumeric <= currentBuildNumeric;
 
                     if (!isUpToDate)
                     {
@@ -146,13 +145,13 @@ namespace Lorvevo.Mac
 			// CIColorClamp with equal RGB values in its min and max vectors forces every pixel to
 			// this color, while alpha is clamped only to the range 0 to 1, so the indicator keeps
 			// its own transparency.
-			var redVector = new CIVector(red, green, blue, 0);
-			var greenVector = new CIVector(red, green, blue, 1);
+			var minComponents = new CIVector(red, green, blue, 0);
+			var maxComponents = new CIVector(red, green, blue, 1);
 
 			var filter = CIFilter.FromName("CIColorClamp");
 			filter.SetDefaults();
-			filter.SetValueForKey(redVector, new NSString("inputMinComponents"));
-			filter.SetValueForKey(greenVector, new NSString("inputMaxComponents"));
+			filter.SetValueForKey(minComponents, new NSString("inputMinComponents"));
+			filter.SetValueForKey(maxComponents, new NSString("inputMaxComponents"));
 			progressIndicator.ContentFilters = new[] { filter };
 		}
 
