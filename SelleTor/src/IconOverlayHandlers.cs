@@ -212,7 +212,7 @@ namespace SelleTor
 
                 if (dir != null && dir.Exists)
                 {
-                    dbPath = IsFolderOnSyncFolder(dir);
+                    dbPath = GetSyncDatabasePath(dir);
 
                     if(!string.IsNullOrEmpty(dbPath))
                     {
@@ -392,7 +392,7 @@ namespace SelleTor
         {
         }
 
-        private string IsFolderOnSyncFolder(DirectoryInfo dir)
+        private string GetSyncDatabasePath(DirectoryInfo dir)
         {
             DirectoryInfo[] directories = dir.GetDirectories();
 
@@ -413,7 +413,7 @@ namespace SelleTor
 
             if(dir.Parent != null )
             {
-                return IsFolderOnSyncFolder(dir.Parent);
+                return GetSyncDatabasePath(dir.Parent);
             }
 
             return null;
