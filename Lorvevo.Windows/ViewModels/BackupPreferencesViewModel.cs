@@ -462,7 +462,7 @@ namespace Lorvevo.Windows.ViewModels
                             continue;
                         }
 
-                        var dbPath = IsFolderOnSyncFolder(di);
+                        var dbPath = GetSyncDatabasePath(di);
 
                         if (string.IsNullOrEmpty(dbPath)) continue;
 
@@ -525,7 +525,7 @@ namespace Lorvevo.Windows.ViewModels
         }
 
 
-        private string IsFolderOnSyncFolder(DirectoryInfo dir)
+        private string GetSyncDatabasePath(DirectoryInfo dir)
         {
             var path = Path.Combine(dir.FullName, ".lorvevo", "lorvevo_transfer", "syncDB.db3");
             if (File.Exists(path))
@@ -535,7 +535,7 @@ namespace Lorvevo.Windows.ViewModels
 
             if (dir.Parent != null)
             {
-                return IsFolderOnSyncFolder(dir.Parent);
+                return GetSyncDatabasePath(dir.Parent);
             }
 
             return null;
